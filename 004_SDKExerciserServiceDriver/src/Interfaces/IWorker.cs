@@ -1,0 +1,16 @@
+using System.Threading;
+using System.Threading.Tasks;
+using SDKExerciserService.Driver.Workers;
+
+namespace SDKExerciserService.Driver.Interfaces
+{
+    /// <summary>
+    /// New starts one unit of work, which is expected to observe the token.
+    /// </summary>
+    public interface IWorker
+    {
+        Config Config { get; }
+
+        Task New(CancellationToken token);
+    }
+}

@@ -1,0 +1,20 @@
+namespace generateAPDataGUI.DistributionControls
+{
+    public partial class Uniform : IDistributionControl
+    {
+        /// <summary>
+        /// Typed as the base pattern so every control fits IDistributionControl.
+        /// </summary>
+        public generateAPData.ArrivalPattern.ArrivalDistributionPattern ArrivalPattern { get; set; }
+
+        /// <summary>
+        /// Binds to the instance passed in, so edits land in GenerateSettings.
+        /// </summary>
+        public Uniform(generateAPData.ArrivalPattern.Uniform arrivalPattern)
+        {
+            InitializeComponent();
+            ArrivalPattern = arrivalPattern;
+            DataContext = ArrivalPattern;
+        }
+    }
+}

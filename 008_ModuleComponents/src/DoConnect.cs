@@ -1,0 +1,12 @@
+using Prism.Events;
+
+namespace ModuleComponents
+{
+    /// <summary>
+    /// Do the connect
+    /// </summary>
+    public class DoConnect : PubSubEvent<ConnectInfo>
+    {
+
+    }
+}

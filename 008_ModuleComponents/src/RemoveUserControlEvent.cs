@@ -1,0 +1,11 @@
+using Prism.Events;
+
+namespace ModuleComponents
+{
+    /// <summary>
+    /// Removal request for <see cref="ModuleUserControl"/>.
+    /// </summary>
+    public class RemoveUserControlEvent : PubSubEvent<ModuleUserControl>
+    {
+    }
+}

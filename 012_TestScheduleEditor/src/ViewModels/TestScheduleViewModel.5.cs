@@ -1,0 +1,16 @@
+using Microsoft.Practices.Prism.Mvvm;
+using System;
+using TestSchedule.DTO;
+using TestSchedule.DTO.Remoting;
+
+namespace TestScheduleEditor.ViewModels
+{
+	public partial class TestScheduleViewModel : BindableBase
+	{
+		/// <summary>
+		/// Signature for handlers notified when the owning parent closes; it carries only the
+		/// sender and empty event args.
+		/// </summary>
+		public delegate void OnParentClosed(object sender, EventArgs args);
+	}//TestScheduleViewModel
+}//TestScheduleEditor.ViewModels

@@ -1,0 +1,11 @@
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace TestScheduler.Events
+{
+    /// <summary>
+    /// Published to pass a free-text status report to subscribers.
+    /// </summary>
+    public class StatusReportEvent : PubSubEvent<StatusReportPayload>
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace TestScheduler.Events
+{
+    /// <summary>
+    /// Published once for each task run, whatever the final status.
+    /// </summary>
+    public class TaskCompletedEvent : PubSubEvent<TaskCompletedPayload>
+    {
+
+    }
+}

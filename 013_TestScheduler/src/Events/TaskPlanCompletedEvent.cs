@@ -1,0 +1,11 @@
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace TestScheduler.Events
+{
+    /// <summary>
+    /// Published to signal that the whole plan has finished.
+    /// </summary>
+    public class TaskPlanCompletedEvent : PubSubEvent<TaskPlanCompletedPayload>
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace TestScheduler.Events
+{
+    /// <summary>
+    /// Published to let time-offset triggers check their offset.
+    /// </summary>
+    public class TimeOffsetEvent : PubSubEvent<TimeOffsetPayload>
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace TestScheduler.Events
+{
+    /// <summary>
+    /// Carries the time offset that time triggers compare against.
+    /// </summary>
+    public class TimeOffsetPayload: BasePayload
+    {
+        public TimeSpan TimeOffset { get; private set; }
+
+        public TimeOffsetPayload(TimeSpan timeOffset, IEventAggregator eventAggregator) : base(eventAggregator)
+        {
+            TimeOffset = timeOffset;
+        }
+    }
+}
