@@ -7,7 +7,8 @@ using System.Threading.Tasks;
 using CommandLine;
 using CommandLine.Text;
 using log4net;
-using Microsoft.Practices.Prism.PubSubEvents;
+using log4net.Config;
+using Prism.Events;
 using TestScheduler.Events;
 
 namespace TestScheduler
@@ -25,11 +26,14 @@ namespace TestScheduler
 
         static void Main(string[] args)
         {
+            XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
             var programArguments = new ProgramArguments();
-            // On a parse failure, including a missing required --file, the usage text is built and
+            // On a parse failure, including a missing required --file, the usage text is written and
             // the process exits with code 2.
-            if(CommandLine.Parser.Default.ParseArguments(args, programArguments))
+            var parserResult = new CommandLine.Parser(s => s.HelpWriter = null).ParseArguments<ProgramArguments>(args);
+            if(parserResult is Parsed<ProgramArguments> parsed)
             {
+                programArguments = parsed.Value;
                 string filePath = programArguments.File;
                 string notificationPipeName = programArguments.NotificationPipeName;
                 string commandPipeName = programArguments.CommandPipeName;
@@ -42,7 +46,7 @@ namespace TestScheduler
             }
             else
             {
-                programArguments.GetUsage();
+                Console.Error.WriteLine(programArguments.GetUsage(parserResult));
                 Environment.Exit(2);
             }
         }
@@ -174,11 +178,10 @@ namespace TestScheduler
         [Option('C', "pipe2", Required = false, HelpText = "Command pipe ID (GUID)")]
         public string CommandPipeName { get; set; }
 
-        [Option('S', "skip-subfolder", Required = false, DefaultValue = false, HelpText = "Skip creating subfolder for the results")]
+        [Option('S', "skip-subfolder", Required = false, Default = false, HelpText = "Skip creating subfolder for the results")]
         public bool SkipSubfolder { get; set; }
 
-        [HelpOption]
-        public string GetUsage()
+        public string GetUsage(ParserResult<ProgramArguments> parserResult)
         {
             var usage = new HelpText
             {
@@ -186,7 +189,7 @@ namespace TestScheduler
                 AdditionalNewLineAfterOption = true,
                 AddDashesToOption = true,
             };
-            usage.AddOptions(this);
+            usage.AddOptions(parserResult);
 
             string usageText = usage;
 

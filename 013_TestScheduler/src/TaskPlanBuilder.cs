@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestSchedule.DTO;
 using TestScheduler.Conditions;
 using TestScheduler.Events;
@@ -48,6 +48,7 @@ namespace TestScheduler
             _taskPlanSettings.LogFolder = taskPlanSettings.LogFolder;
             _taskPlanSettings.FailureBehavior = taskPlanSettings.FailureBehavior;
             _taskPlanSettings.MaxDurationHours = taskPlanSettings.MaxDurationHours;
+            _taskPlanSettings.BaseDirectory = taskPlanSettings.BaseDirectory;
         }
 
         public void AddTask(ITask task, TimeCondition timeCondition)
@@ -92,7 +93,7 @@ namespace TestScheduler
             // 7 gets helper -7; the real task then waits for that helper to complete. Task ids
             // must therefore be nonzero and not already used in negated form.
             AddTask(offsetTask, taskCompletionCondition);
-            AddTask(task, new TaskCompletionCondition(new[] { offsetTask.TaskId }, WaitMode.ForAll, true));
+            AddTask(task, new TaskCompletionCondition(new[] { offsetTask.TaskId }, WaitMode.All, true));
         }
 
         public static int GetIdForOffsetTask(int actualTaskId)
@@ -131,7 +132,7 @@ namespace TestScheduler
             //create a dummy task
             var offsetTask = new OffsetTask(GetIdForOffsetTask(task.TaskId), "Time offset task", offset);
             AddTask(offsetTask, taskStartCondition);
-            AddTask(task, new TaskCompletionCondition(new[] { offsetTask.TaskId }, WaitMode.ForAll, true));
+            AddTask(task, new TaskCompletionCondition(new[] { offsetTask.TaskId }, WaitMode.All, true));
         }
 
         public void RemoveTask(ITask task)

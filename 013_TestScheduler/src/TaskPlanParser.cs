@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestSchedule.DTO;
 using TestScheduler.Conditions;
 using TestScheduler.Interfaces;
@@ -45,7 +45,7 @@ namespace TestScheduler
                         AddOnTaskCompletionTask(taskPlanBuilder, task, testScheduleDTO.Settings);
                         break;
 
-                    case TriggerType.TaskStart:
+                    case TriggerType.TaskStartup:
                         AddOnTaskStartTask(taskPlanBuilder, task, testScheduleDTO.Settings);
                         break;
 
@@ -67,7 +67,7 @@ namespace TestScheduler
                     // InvalidCastException here.
                     return new SDKExerciserTask(task.Id, task.Name, (TestSchedule.DTO.TaskSettings.SDKExerciserTaskSettingsDTO)(object)task.Settings, globalSettings);
 
-                case TaskType.RestartQSSTask:
+                case TaskType.RestartGarvovexSenseServices:
                     return new RestartQSSTask(task.Id, task.Name, (TestSchedule.DTO.TaskSettings.RestartQSSTaskSettingsDTO)(object)task.Settings);
             }
 

@@ -26,7 +26,7 @@ namespace TestScheduler.Conditions
 
         public IOnTaskCompletionTrigger GetTriggerFor(ITask task)
         {
-            if (TaskAwaitMode == WaitMode.WaitAll)
+            if (TaskAwaitMode == WaitMode.All)
             {
                 return new OnAllTaskCompletionTrigger(task, TaskAwaitQueue, SuccessfulOnly);
             }

@@ -23,7 +23,7 @@ namespace TestScheduler.Conditions
 
         public IOnTaskStartedTrigger GetTriggerFor(ITask task)
         {
-            if (TaskAwaitMode == WaitMode.WaitAll)
+            if (TaskAwaitMode == WaitMode.All)
             {
                 return new OnAllTaskStartedTrigger(task, TaskAwaitQueue);
             }

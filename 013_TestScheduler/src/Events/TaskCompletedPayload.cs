@@ -1,4 +1,4 @@
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestSchedule.DTO;
 
 namespace TestScheduler.Events

@@ -1,6 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 
 namespace TestScheduler.Interfaces
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
 using TestSchedule.DTO;
@@ -59,7 +59,7 @@ namespace TestScheduler.Tasks
                     cancellationToken.ThrowIfCancellationRequested();
                     return;
                 }
-                ea.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Successful, ea));
+                ea.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Success, ea));
             }, eventAggregator);
         }
 

@@ -7,7 +7,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
 using TestSchedule.DTO.TaskSettings;
@@ -95,7 +95,7 @@ namespace TestScheduler.Tasks
                     // Repository restarts every dependent service too, so the other flags are
                     // ignored when it is set.
                     await RestartService("Repository").ConfigureAwait(false);
-                    eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Successful, eventAggregator));
+                    eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Success, eventAggregator));
                     return; // Do not restart any other ones since that wouldn't work. 
                 }
                 // Services restart one after another in this fixed order. No flag maps to
@@ -112,7 +112,7 @@ namespace TestScheduler.Tasks
                 if (Settings.RestartPrinting)
                     await RestartService("Printing").ConfigureAwait(false);
                 
-                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Successful, eventAggregator));
+                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Success, eventAggregator));
             }
             catch (OperationCanceledException)
             {
@@ -126,22 +126,22 @@ namespace TestScheduler.Tasks
                     _log.Error("Restart Qlik Sense Services task failed", ex);
                     return true;
                 });
-                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
             }
             catch (System.TimeoutException ex)
             {
                 _log.Error("Restart Qlik Sense Services task timed out", ex);
-                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Timeout, eventAggregator));
+                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.TimedOut, eventAggregator));
             }
             catch(ArgumentException ex)
             {
                 _log.Error("Restart Qlik Sense Services task failed", ex);
-                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
             }
             catch (Exception ex)
             {
                 _log.Error("Unexpected exception", ex);
-                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
             }
         }
 

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestSchedule.DTO.TaskSettings;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
@@ -126,7 +126,7 @@ namespace TestScheduler.Tasks
                     else
                     {
                         _log.Error($"Failed to start task \"{TaskId} - {TaskName}\"");
-                        eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                        eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
                     }
                 }
                 catch (OperationCanceledException)
@@ -136,12 +136,12 @@ namespace TestScheduler.Tasks
                 catch (SystemException ex)
                 {
                     _log.Error($"Error while running task \"{TaskId} - {TaskName}\"", ex);
-                    eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                    eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
                 }
                 catch (Exception ex)
                 {
                     _log.Error($"Unexpected exception while running task \"{TaskId} - {TaskName}\"", ex);
-                    eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                    eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
                 }
             }
         }
@@ -149,7 +149,7 @@ namespace TestScheduler.Tasks
         private void HandleSDKExerciserAbort(Process process, IEventAggregator eventAggregator)
         {
             TerminateSDKExerciser(process);
-            eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+            eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
         }
 
         /// <summary>
@@ -183,12 +183,12 @@ namespace TestScheduler.Tasks
         {
             eventAggregator.GetEvent<TaskCompletedEvent>().Publish(exitCode == 0
                 ? new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Success, eventAggregator)
-                : new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+                : new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
         }
 
         private void HandleSDKExerciserFatal(IEventAggregator eventAggregator)
         {
-            eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Failed, eventAggregator));
+            eventAggregator.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Faulted, eventAggregator));
         }
 
         private void HandleCancellation(Process process, IEventAggregator eventAggregator, CancellationToken cancellationToken)

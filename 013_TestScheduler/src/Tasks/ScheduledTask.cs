@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using log4net;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
 using TestSchedule.DTO;
@@ -73,7 +73,7 @@ namespace TestScheduler.Tasks
                         Thread.Sleep(1000);
                     }
 
-                ea.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Successful, ea));
+                ea.GetEvent<TaskCompletedEvent>().Publish(new TaskCompletedPayload(TaskId, TaskName, TestSchedule.DTO.TaskStatus.Success, ea));
                 _log.InfoFormat("Task {0}-{1} finished.", TaskId, TaskName);
             }, eventAggregator);
         }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
 using TestSchedule.DTO;
@@ -55,7 +55,7 @@ namespace TestScheduler.Triggers
                 if (IsOn || IsCancelled)
                     return;
                 // Completions of tasks not in the list never cancel; only awaited ones count.
-                if(_successfulOnly && _taskAwaitQueue.Contains(e.TaskId) && e.TaskStatus != TaskStatus.Successful)
+                if(_successfulOnly && _taskAwaitQueue.Contains(e.TaskId) && e.TaskStatus != TaskStatus.Success)
                 {
                     Cancel(e.EventAggregator);
                     return;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
 using TestSchedule.DTO;
@@ -53,7 +53,7 @@ namespace TestScheduler.Triggers
                     return;
                 // This check does not test membership, so an unrelated non-Successful completion
                 // reaches here too; removing an absent id changes nothing.
-                if (_successfulOnly && e.TaskStatus != TaskStatus.Successful)
+                if (_successfulOnly && e.TaskStatus != TaskStatus.Success)
                 {
                     _taskAwaitQueue.RemoveAll(t => t == e.TaskId);
                     // Cancel only when no awaited task remains that could still succeed.

@@ -1,5 +1,5 @@
 using System;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using TestScheduler.Events;
 using TestScheduler.Interfaces;
 
