@@ -130,8 +130,7 @@ namespace TestScheduler
         {
             _log.Info($"Stopping task plan \"{Name}\"");
             _timeEventEmitter.Shutdown();
-            foreach (var id in _tasks.Keys)
-                StopOne(id);
+            Stop(_tasks.Keys.ToList());
         }
 
         /// <summary>
@@ -140,16 +139,14 @@ namespace TestScheduler
         public void StopTask(int taskId)
         {
             _log.Info($"Stopping task {taskId}");
-            StopOne(TaskPlanBuilder.GetIdForOffsetTask(taskId));
-            StopOne(taskId);
+            Stop(new[] { TaskPlanBuilder.GetIdForOffsetTask(taskId), taskId }.Where(_tasks.ContainsKey).ToList());
         }
 
-        private void StopOne(int taskId)
+        private void Stop(List<int> taskIds)
         {
-            if (!_tasks.ContainsKey(taskId))
-                return;
-            _taskTriggers[taskId].Cancel(_eventAggregator);
-            _cancellationTokenSources[taskId].Cancel();
+            // Tokens first, so a task that a cancellation sets off on its way still starts cancelled.
+            taskIds.ForEach(id => _cancellationTokenSources[id].Cancel());
+            taskIds.ForEach(id => _taskTriggers[id].Cancel(_eventAggregator));
         }
 
         /// <summary>

@@ -237,7 +237,7 @@ namespace Tests.TestSchedulerTests
         [Fact]
         public void StopAllEndsThePlan()
         {
-            var path = schedules.Write("IgnoreNContinue", 1, Sdk(1, "TimeOffset", At(3600)), Sdk(2, "TaskCompletion", After("All", false, 0, 1)));
+            var path = schedules.Write("IgnoreNContinue", 1, Sdk(1, "TimeOffset", At(3600)), Sdk(2, "TaskCompletion", After("All", true, 0, 1)));
 
             using (var scheduler = new Scheduler($"-F \"{path}\""))
             using (var editor = new Editor(scheduler))

@@ -83,7 +83,7 @@ namespace Tests.TestSchedulerTests
             Assert.True(plan.Run().WaitOne(TimeSpan.FromSeconds(20)));
             plan.ReportStatus();
 
-            Assert.Equal(expected, string.Join("|", report.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l)));
+            Assert.Equal(expected, string.Join("|", report.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l, StringComparer.Ordinal)));
         }
 
         [Fact]
