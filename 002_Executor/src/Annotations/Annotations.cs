@@ -253,6 +253,22 @@ namespace Executor.Annotations
     {
     }
 
+    /// <summary>
+    /// Marks a method that raises PropertyChanged for the property it is given.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Indicates that a parameter is a path to a file or a folder.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
+    public class PathReferenceAttribute : Attribute
+    {
+    }
+
     [Flags]
     public enum ImplicitUseKindFlags
     {

@@ -488,10 +488,10 @@ namespace Executor.ViewModels
             if (_process.Start())
             {
                 Executing = true;
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
                 _process.OutputDataReceived += ProcessOnOutputDataReceived;
                 _process.ErrorDataReceived += ProcessOnErrorDataReceived;
+                _process.BeginOutputReadLine();
+                _process.BeginErrorReadLine();
                 _process.Exited += (sender, args) => Executing = false;
             }
             else
@@ -562,11 +562,12 @@ namespace Executor.ViewModels
             Log.Debug("Executor: Sending cancel command through named pipe to pid<{0}>", _process.Id);
 
             var client = new NamedPipeClient();
-            if (!client.TryCreateAndConnectNamedPipe(pipename, _process.Id))
+            var connected = client.TryCreateAndConnectNamedPipe(pipename, _process.Id, FileVersionInfo.GetVersionInfo(_process.StartInfo.FileName));
+            if (connected)
                 client.SendMsg("Cancel");
 
             client.Close();
-            return true;
+            return connected;
         }
 
         [NotifyPropertyChangedInvocator]

@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 using System.Windows.Controls;
 using Prism.Interactivity.InteractionRequest;
 
@@ -33,6 +34,18 @@ namespace Tools.Views
         public void Close()
         {
             FinishInteraction?.Invoke();
+        }
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            ((IConfirmation)Notification).Confirmed = true;
+            Close();
+        }
+
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            ((IConfirmation)Notification).Confirmed = false;
+            Close();
         }
     }
 }
