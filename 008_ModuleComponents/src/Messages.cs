@@ -1,6 +1,6 @@
 namespace ModuleComponents
 {
-    using Microsoft.Practices.Prism.PubSubEvents;
+    using Prism.Events;
 
     /// <summary>
     /// Class that is sent when a new user control should be added to the Dock control.

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ModuleComponents.Annotations;
+using JetBrains.Annotations;
 
 namespace ModuleComponents
 {
@@ -90,7 +90,7 @@ namespace ModuleComponents
         /// </summary>
         /// <param name="sender">Object that sends the event</param>
         /// <param name="args">Event arguments that allow the closing to be cancelled</param>
-        public void OnClosing(object sender, CancelEventArgs args)
+        public virtual void OnClosing(object sender, CancelEventArgs args)
         {
             // All handlers share one args object and run in subscription order. Any of them may
             // set Cancel, and a later one can clear it again. The caller decides by checking

@@ -96,7 +96,7 @@ namespace ModuleComponents.Helpers
             // "<base>\SDKExerciser\A\B\SDKExerciserConsole.exe" becomes
             // "A\B\SDKExerciserConsole.exe".
             var pth = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SDKExerciser");
-            return Executable.FullName.Replace(pth + "\\", "");
+            return Executable.FullName.Replace(pth + Path.DirectorySeparatorChar, "");
         }
     }
 }

@@ -43,7 +43,7 @@ namespace ModuleComponents.Helpers
                 if (dir != null)
                 {
                     //  if we found the driver directory, add it to the list
-                    var driverName = dir.FullName.Replace(directoryScanResult.FullName + "\\", "");
+                    var driverName = dir.FullName.Replace(directoryScanResult.FullName + Path.DirectorySeparatorChar, "");
                     var desc = new ExerciserDescription(driverName, driver);
 
                     // Drivers whose name is not in the configured sort order are flagged as

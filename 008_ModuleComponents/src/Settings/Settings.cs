@@ -170,6 +170,12 @@ namespace ModuleComponents.Settings
             return null;
         }
 
-
+        /// <summary>
+        /// Forgets every loaded section, so the next GetSettings reads its file again.
+        /// </summary>
+        public static void DropSettings()
+        {
+            _sections.Clear();
+        }
     }
 }

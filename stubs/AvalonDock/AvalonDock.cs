@@ -1,0 +1,184 @@
+// Stand-in for AvalonDock (Xceed.Wpf.AvalonDock): the package is not served here, so this holds only
+// what the views call and what a shell needs to host documents. The DockingManager is a TabControl: each
+// LayoutDocument added to its DocumentPane shows its Content as a tab titled with its Title, and that
+// content's logical parent is the DockingManager. Closing a document asks Closing first (which may
+// cancel), then removes the tab and raises Closed.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using Xceed.Wpf.AvalonDock.Layout;
+
+[assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/avalondock", "Xceed.Wpf.AvalonDock")]
+[assembly: XmlnsDefinition("http://schemas.xceed.com/wpf/xaml/avalondock", "Xceed.Wpf.AvalonDock.Layout")]
+
+namespace Xceed.Wpf.AvalonDock.Layout
+{
+    public abstract class LayoutContent : INotifyPropertyChanged
+    {
+        private string _title;
+        private object _content;
+        private bool _isActive;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>Raised before the document closes; setting Cancel keeps it open.</summary>
+        public event EventHandler<CancelEventArgs> Closing;
+
+        public event EventHandler Closed;
+
+        public string Title
+        {
+            get { return _title; }
+            set { _title = value; OnPropertyChanged(nameof(Title)); }
+        }
+
+        public object Content
+        {
+            get { return _content; }
+            set { _content = value; OnPropertyChanged(nameof(Content)); }
+        }
+
+        public bool IsActive
+        {
+            get { return _isActive; }
+            set
+            {
+                if (_isActive == value)
+                    return;
+                _isActive = value;
+                OnPropertyChanged(nameof(IsActive));
+            }
+        }
+
+        public LayoutDocumentPane Parent { get; internal set; }
+
+        /// <summary>Closes the document unless a Closing handler cancels.</summary>
+        public void Close()
+        {
+            var args = new CancelEventArgs();
+            Closing?.Invoke(this, args);
+            if (args.Cancel)
+                return;
+            Parent?.Children.Remove((LayoutDocument)this);
+            Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected void OnPropertyChanged(string name)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+    }
+
+    public class LayoutDocument : LayoutContent
+    {
+    }
+
+    public class LayoutDocumentPane
+    {
+        public LayoutDocumentPane()
+        {
+            Children.CollectionChanged += (s, e) =>
+            {
+                if (e.OldItems != null)
+                    foreach (LayoutDocument doc in e.OldItems)
+                        doc.Parent = null;
+                if (e.NewItems != null)
+                    foreach (LayoutDocument doc in e.NewItems)
+                        doc.Parent = this;
+            };
+        }
+
+        public ObservableCollection<LayoutDocument> Children { get; } = new ObservableCollection<LayoutDocument>();
+    }
+}
+
+namespace Xceed.Wpf.AvalonDock
+{
+    public class DockingManager : TabControl
+    {
+        public DockingManager()
+        {
+            DocumentPane.Children.CollectionChanged += OnDocumentsChanged;
+        }
+
+        /// <summary>The documents shown as tabs.</summary>
+        public LayoutDocumentPane DocumentPane { get; } = new LayoutDocumentPane();
+
+        /// <summary>The content of the selected document.</summary>
+        public object ActiveContent
+        {
+            get { return SelectedItem; }
+            set { SelectedItem = value; }
+        }
+
+        private void OnDocumentsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.OldItems != null)
+                foreach (LayoutDocument doc in e.OldItems)
+                {
+                    doc.IsActive = false;
+                    doc.PropertyChanged -= OnDocumentPropertyChanged;
+                    Items.Remove(doc.Content);
+                }
+            if (e.NewItems != null)
+                foreach (LayoutDocument doc in e.NewItems)
+                {
+                    doc.PropertyChanged += OnDocumentPropertyChanged;
+                    Items.Add(doc.Content);
+                    SelectedItem = doc.Content;
+                }
+        }
+
+        private void OnDocumentPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            var doc = (LayoutDocument)sender;
+            if (e.PropertyName == nameof(LayoutContent.IsActive) && doc.IsActive)
+                SelectedItem = doc.Content;
+            else if (e.PropertyName == nameof(LayoutContent.Title) && ItemContainerGenerator.ContainerFromItem(doc.Content) is TabItem tab)
+                tab.Header = doc.Title;
+        }
+
+        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+        {
+            base.PrepareContainerForItemOverride(element, item);
+            var doc = DocumentPane.Children.FirstOrDefault(d => d.Content == item);
+            if (doc != null && element is TabItem tab)
+                tab.Header = doc.Title;
+        }
+
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            foreach (var doc in DocumentPane.Children)
+                doc.IsActive = doc.Content == SelectedItem;
+        }
+    }
+}
+
+namespace Xceed.Wpf.AvalonDock.Controls
+{
+    public static class Extentions
+    {
+        /// <summary>All visual descendants of type T, depth first.</summary>
+        public static IEnumerable<T> FindVisualChildren<T>(this DependencyObject depObj) where T : DependencyObject
+        {
+            if (depObj == null)
+                yield break;
+            for (var i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
+            {
+                var child = VisualTreeHelper.GetChild(depObj, i);
+                if (child is T match)
+                    yield return match;
+                foreach (var descendant in child.FindVisualChildren<T>())
+                    yield return descendant;
+            }
+        }
+    }
+}
