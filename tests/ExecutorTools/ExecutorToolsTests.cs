@@ -86,7 +86,7 @@ class P
         }
 
         [Fact]
-        public void AScriptChangedSinceItWasOpenedRunsOnlyWhenConfirmed()
+        public void AScriptChangedSinceItWasOpenedIsNotRunUnlessConfirmed()
         {
             var executor = NewExecutor(out var script);
             executor.Timestamp = new Timestamp(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(-1));
