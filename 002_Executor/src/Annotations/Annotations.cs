@@ -1,4 +1,5 @@
 using System;
+using JetBrains.Annotations;
 
 namespace Executor.Annotations
 {
@@ -250,6 +251,22 @@ namespace Executor.Annotations
     /// </summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
     public sealed class RazorSectionAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks a method that raises PropertyChanged for the property it is given.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Indicates that a parameter is a path to a file or a folder.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
+    public class PathReferenceAttribute : Attribute
     {
     }
 
