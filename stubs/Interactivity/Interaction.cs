@@ -142,7 +142,8 @@ namespace System.Windows.Interactivity
 
     /// <summary>
     /// Runs its actions when the named event of SourceObject (or of the element it is attached to,
-    /// when SourceObject is not set) is raised; the event's args are the actions' parameter.
+    /// when SourceObject is not set) is raised; the event's args are the actions' parameter. A source
+    /// without that event is not listened to.
     /// </summary>
     public class EventTrigger : TriggerBase
     {
@@ -193,13 +194,13 @@ namespace System.Windows.Interactivity
         private void Hook()
         {
             Unhook();
-            var source = SourceObject ?? AssociatedObject;
+            // A SourceObject that is set (or bound, even while the binding gives null) is the source;
+            // only without one does the trigger listen to the element it is attached to.
+            var source = ReadLocalValue(SourceObjectProperty) == DependencyProperty.UnsetValue ? AssociatedObject : SourceObject;
             var name = GetEventName();
-            if (source == null || string.IsNullOrEmpty(name))
-                return;
-            var ev = source.GetType().GetEvent(name);
+            var ev = source == null || string.IsNullOrEmpty(name) ? null : source.GetType().GetEvent(name);
             if (ev == null)
-                throw new ArgumentException(string.Format("Event <{0}> not found on <{1}>", name, source.GetType()));
+                return;
             _handler = Delegate.CreateDelegate(ev.EventHandlerType, this, OnEventMethod);
             ev.AddEventHandler(source, _handler);
             _source = source;
