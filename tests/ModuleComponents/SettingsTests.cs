@@ -8,8 +8,12 @@ using Xunit;
 
 namespace Tests.ModuleComponentsTests
 {
-    public class SettingsTests
+    public class SettingsTests : IDisposable
     {
+        private readonly string key = "i9-" + Guid.NewGuid().ToString("N");
+
+        public void Dispose() => File.Delete(ConfigFile(key));
+
         public class SampleSettings : SettingsData
         {
             private SampleData _settings = new SampleData();
@@ -41,7 +45,6 @@ namespace Tests.ModuleComponentsTests
         [Fact]
         public void MissingFileIsWrittenWithDefaults()
         {
-            var key = "i9-defaults-" + Guid.NewGuid().ToString("N");
 
             new ModuleComponents.Settings.Settings(key, typeof(SampleSettings));
 
@@ -54,7 +57,6 @@ namespace Tests.ModuleComponentsTests
         [Fact]
         public void FileValuesReplaceDefaultsAndSaveWritesChangesBack()
         {
-            var key = "i9-load-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile(key)));
             File.WriteAllText(ConfigFile(key), "{ \"Name\": \"from file\", \"Order\": [\"z\"] }");
 
@@ -72,7 +74,6 @@ namespace Tests.ModuleComponentsTests
         [Fact]
         public void MalformedFileThrowsAndIsLeftAsItWas()
         {
-            var key = "i9-bad-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile(key)));
             File.WriteAllText(ConfigFile(key), "{ \"Name\": ");
 
