@@ -1,8 +1,9 @@
 using System;
-using Microsoft.Practices.Prism.Modularity;
-using Microsoft.Practices.Prism.PubSubEvents;
-using Microsoft.Practices.Prism.Regions;
-using Microsoft.Practices.Unity;
+using Prism.Modularity;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Regions;
+using Unity;
 using ModuleComponents;
 using TestScheduleEditor.ViewModels;
 using TestScheduleEditor.Views;
@@ -78,7 +79,11 @@ namespace TestScheduleEditor
             EventAggregator.GetEvent<AddUserControlEvent>().Publish(view);
         }
 
-        public void Initialize()
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+        }
+
+        public void OnInitialized(IContainerProvider containerProvider)
         {
             _container.RegisterType<TestScheduleCommandViewModel, TestScheduleCommandViewModel>();
             // The command view is created lazily by the container when the command region first

@@ -15,13 +15,13 @@ namespace TestScheduleEditor.Model
 		{
 			switch (task.TriggerType)
 			{
-				case TriggerType.TimeOffsetTrigger:
+				case TriggerType.TimeOffset:
 					return GetPrerequisites((TimeOffsetTriggerSettingsDTO)task.TriggerSettings);
 
-				case TriggerType.TaskCompletionTrigger:
+				case TriggerType.TaskCompletion:
 					return GetPrerequisites((TaskCompletionTriggerSettingsDTO)task.TriggerSettings);
 
-				case TriggerType.TaskStartupTrigger:
+				case TriggerType.TaskStartup:
 					return GetPrerequisites((TaskStartupTriggerSettingsDTO)task.TriggerSettings);
 
 				default: return String.Empty;
@@ -66,7 +66,7 @@ namespace TestScheduleEditor.Model
 				// Builds " 4, 7," and then drops the trailing comma, giving "of all tasks: 4, 7".
 				var list = taskCompletion.Tasks.Aggregate(new StringBuilder(), (b, d) => b.AppendFormat(" {0},", d.Id));
 				list.Remove(list.Length - 1, 1);
-				sb.AppendFormat("of {0} tasks:{1}", (taskCompletion.WaitMode == WaitMode.WaitForAll) ? "all" : "any of", list);
+				sb.AppendFormat("of {0} tasks:{1}", (taskCompletion.WaitMode == WaitMode.All) ? "all" : "any of", list);
 			}//if
 			else if (taskCompletion.Tasks.Count == 1)
 			{
@@ -91,7 +91,7 @@ namespace TestScheduleEditor.Model
 			{
 				var list = taskStartup.Tasks.Aggregate(new StringBuilder(), (b, d) => b.AppendFormat(" {0},", d.Id));
 				list.Remove(list.Length - 1, 1);
-				sb.AppendFormat("of {0} tasks:{1}", (taskStartup.WaitMode == WaitMode.WaitForAll) ? "all" : "any of", list);
+				sb.AppendFormat("of {0} tasks:{1}", (taskStartup.WaitMode == WaitMode.All) ? "all" : "any of", list);
 			}//if
 			else if (taskStartup.Tasks.Count == 1)
 			{

@@ -1,18 +1,14 @@
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 
 namespace TestScheduleEditor.Model
 {
     /// <summary>
     /// Class TaskDependency.
-    /// Implements the <see cref="Microsoft.Practices.Prism.Mvvm.BindableBase" />
+    /// Implements the <see cref="Prism.Mvvm.BindableBase" />
     /// </summary>
-    /// <seealso cref="Microsoft.Practices.Prism.Mvvm.BindableBase" />
-    public class TaskDependency : BindableBase
+    /// <seealso cref="Prism.Mvvm.BindableBase" />
+    public partial class TaskDependency : BindableBase
     {
-        /// <summary>
-        /// The is selected
-        /// </summary>
-        private bool _isSelected = false;
         /// <summary>
         /// The identifier
         /// </summary>
@@ -21,29 +17,6 @@ namespace TestScheduleEditor.Model
         /// The name
         /// </summary>
         private string _name;
-
-        /// <summary>
-        /// Gets or sets a value indicating whether this instance is selected.
-        /// </summary>
-        /// <value><c>true</c> if this instance is selected; otherwise, <c>false</c>.</value>
-        public bool IsSelected
-        {
-            get
-            {
-                return this._isSelected;
-            }
-            set
-            {
-                // Raising the change notice only on a real change keeps a two-way bound checkbox
-                // from re-firing bindings, such as the all-selected converter, when it writes back
-                // the same value.
-                if (value != this._isSelected)
-                {
-                    this._isSelected = value;
-                    OnPropertyChanged(() => this.IsSelected);
-                }
-            }
-        }
 
         /// <summary>
         /// Gets or sets the identifier.

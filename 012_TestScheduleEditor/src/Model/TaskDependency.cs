@@ -1,18 +1,14 @@
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 using System;
 using TestSchedule.DTO;
 
 namespace TestScheduleEditor.Model
 {
     /// <summary>Helper object used on the Input tab for startup ask depnedencies</summary>
-    public class TaskDependency : BindableBase
+    public partial class TaskDependency : BindableBase
     {
         #region Members
 
-        /// <summary>Unique Identifier for a Task</summary>
-        public int Id { get; set; }
-        /// <summary>A friendly name to be displayed in the UI</summary>
-        public string Name { get; set; }
         /// <summary>Whether or not the scheduler waits for the task to complete before starting the task with this dependency</summary>
         public bool WaitForCompletion { get; set; }
 

@@ -11,10 +11,12 @@ namespace TestScheduleEditor.ViewModels
     using System.Threading.Tasks;
     using System.Windows.Input;
 
-    using Microsoft.Practices.Prism.Commands;
-    using Microsoft.Practices.Prism.Mvvm;
+    using Prism.Commands;
+    using Prism.Mvvm;
 
     using Prism.Interactivity.InteractionRequest;
+
+    using TestSchedule.DTO.Remoting;
 
     using TestScheduleEditor.Interactions;
 

@@ -4,12 +4,11 @@ using System.IO.Pipes;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
 using System.Windows;
-using Microsoft.Practices.Prism.Commands;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Commands;
+using Prism.Events;
 using ModuleComponents;
 using ModuleComponents.Helpers;
 using ModuleComponents.Logging;
-using ModuleComponents.Pipelines;
 using Prism.Interactivity.InteractionRequest;
 using IxriZo.Styles;
 
@@ -70,7 +69,7 @@ namespace TestScheduleEditor.ViewModels
 		/// Non-cancelable arguments skip the prompt, and the close goes ahead.
 		/// </summary>
 		public override void OnWindowClose(object eventArgs) {
-			if (CurrentState == ExecutionState.NotStarted)
+			if (CurrentState == ExecutionState.NotRunning)
 				return;
 			_cancelEventArgs = eventArgs as CancelEventArgs;
 			if (_cancelEventArgs == null)

@@ -10,11 +10,12 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using Microsoft.Practices.Prism.Commands;
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Commands;
+using Prism.Mvvm;
 using TestSchedule.DTO;
 using TestSchedule.DTO.Events;
-using Microsoft.Practices.Prism.PubSubEvents;
+using TestSchedule.DTO.Remoting;
+using Prism.Events;
 using ModuleComponents.Logging;
 using Prism.Interactivity.InteractionRequest;
 using TestScheduleEditor.Model;
@@ -301,7 +302,7 @@ namespace TestScheduleEditor.ViewModels
             dynamic eo = new ExpandoObject();
             eo.TaskDTO = task;
             eo.Prerequisites = PrerequisitesInfo.GetPrerequisites(task);
-            eo.Status = TaskStatus.Initial;
+            eo.Status = TaskStatus.NotStarted;
             eo.IsEnabled = task.IsEnabled;
             eo.Id = task.Id;
             eo.Name = task.Name;
@@ -347,17 +348,17 @@ namespace TestScheduleEditor.ViewModels
         }
 
         /// <summary>
-        /// Only a task still in Initial or Waiting takes a new status. Once it leaves those two
-        /// states, its status stays fixed for this run until ResetTasksStatus. For example, Running
-        /// then Waiting keeps Running, and Waiting then Initial is refused.
+        /// Only a task still NotStarted or Started takes a new status. Once it reaches a final
+        /// status, its status stays fixed for this run until ResetTasksStatus. For example, Success
+        /// then Started keeps Success, and Started then NotStarted is refused.
         /// </summary>
         private bool IsValidTransition(TaskStatus oldStatus, TaskStatus newStatus)
         {
             switch (oldStatus)
             {
-                case TaskStatus.Initial:
-                case TaskStatus.Waiting:
-                    if (oldStatus == TaskStatus.Waiting && newStatus == TaskStatus.Initial)
+                case TaskStatus.NotStarted:
+                case TaskStatus.Started:
+                    if (oldStatus == TaskStatus.Started && newStatus == TaskStatus.NotStarted)
                     {
                         return false;
                     }
@@ -632,7 +633,7 @@ namespace TestScheduleEditor.ViewModels
         {
             foreach (dynamic task in ScheduledTasks)
             {
-                task.Status = TaskStatus.Initial;
+                task.Status = TaskStatus.NotStarted;
             }
             OnPropertyChanged(() => ScheduledTasks);
         }

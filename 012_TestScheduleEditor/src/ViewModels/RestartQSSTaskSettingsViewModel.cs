@@ -1,5 +1,5 @@
 using System.Windows.Input;
-using Microsoft.Practices.Prism.Commands;
+using Prism.Commands;
 using Prism.Interactivity.InteractionRequest;
 using TestSchedule.DTO.TaskSettings;
 

@@ -1,5 +1,4 @@
 using System;
-using ModuleComponents.Pipelines.Messages;
 
 namespace TestScheduleEditor.ViewModels {
 	/// <summary>

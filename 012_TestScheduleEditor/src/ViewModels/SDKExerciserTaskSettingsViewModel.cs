@@ -1,4 +1,4 @@
-using Microsoft.Practices.Prism.Commands;
+using Prism.Commands;
 using ModuleComponents.Helpers;
 using ModuleComponents.Logging;
 using Prism.Interactivity.InteractionRequest;
@@ -142,8 +142,8 @@ namespace TestScheduleEditor.ViewModels
             // Keys are the exerciser directories' full paths. Duplicate or null directories make
             // ToDictionary throw.
             SDKExerciserPaths = list.ToDictionary(
-                k => k.Value.Directory?.FullName,
-                k => k.Key);
+                k => k.Driver.Directory?.FullName,
+                k => k.Name);
         }
         #endregion Constructors
 

@@ -1,5 +1,5 @@
 using System;
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 using TestSchedule.DTO;
 using TestSchedule.DTO.TaskSettings;
 
@@ -121,7 +121,7 @@ namespace TestScheduleEditor.ViewModels
         {
             switch (type)
             {
-                case TaskType.SDKExerciser:
+                case TaskType.SDKExerciserTask:
                     if (newDTO)
                     {
                         _taskDTO.Settings = new SDKExerciserTaskSettingsDTO();
@@ -129,7 +129,7 @@ namespace TestScheduleEditor.ViewModels
                     SDKExerciserTaskSettings.Settings = (SDKExerciserTaskSettingsDTO)_taskDTO.Settings;
                     TaskSettings = SDKExerciserTaskSettings;
                     break;
-                case TaskType.RestartQSS:
+                case TaskType.RestartGarvovexSenseServices:
                     if (newDTO)
                     {
                         _taskDTO.Settings = new RestartQSSTaskSettingsDTO();

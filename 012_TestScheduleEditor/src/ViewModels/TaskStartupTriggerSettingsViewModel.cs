@@ -1,5 +1,5 @@
-using Microsoft.Practices.Prism.Commands;
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Commands;
+using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -141,7 +141,7 @@ namespace TestScheduleEditor.ViewModels
 		/// <summary>List of options for combo to display</summary>
 		public Dictionary<WaitMode, string> WaitModes => _waitModes ?? (_waitModes = new Dictionary<WaitMode, string>
 		{
-			{ WaitMode.WaitForAll, "All" }, { WaitMode.WaitForAny, "Any" },
+			{ WaitMode.All, "All" }, { WaitMode.Any, "Any" },
 		});
 
 		/// <summary>Wait for all or any of the preceding tasks?</summary>
@@ -258,7 +258,7 @@ namespace TestScheduleEditor.ViewModels
 				return ancestors;
 
 			// Only StartupTriggerType has a list of tasks
-			if (task.TriggerType == TriggerType.TimeOffsetTrigger)
+			if (task.TriggerType == TriggerType.TimeOffset)
 				return ancestors;
 
 			// Lets not be constantly re-checking this

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Prism.Commands;
+using Prism.Commands;
 using ModuleComponents.Helpers;
 using Prism.Interactivity.InteractionRequest;
 using System;
@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Input;
 using TestSchedule.DTO;
 using TestScheduleEditor.Interactions;
-using TestScheduleViewModel;
 
 namespace TestScheduleEditor.ViewModels
 {
@@ -97,8 +96,8 @@ namespace TestScheduleEditor.ViewModels
         /// </summary>
         public static Dictionary<TaskType, string> TaskTypes => new Dictionary<TaskType, string>()
         {
-            { TaskType.SDKExerciser, "SDK Exerciser load script" },
-            { TaskType.RestartQSS, "Restart Qlik Sense services" }
+            { TaskType.SDKExerciserTask, "SDK Exerciser load script" },
+            { TaskType.RestartGarvovexSenseServices, "Restart Qlik Sense services" }
         };
 
         public TaskType TaskType
@@ -122,7 +121,7 @@ namespace TestScheduleEditor.ViewModels
         public Dictionary<TriggerType, string> TriggerTypes => new Dictionary<TriggerType, string>()
         {
             { TriggerType.TimeOffset, "Time offset" },
-            { TriggerType.TaskStart, "On task startup" },
+            { TriggerType.TaskStartup, "On task startup" },
             { TriggerType.TaskCompletion, "On task completion" }
         };
 

@@ -1,9 +1,9 @@
 using System.IO;
 using System.Windows.Input;
-using Microsoft.Practices.Prism.Commands;
-using Microsoft.Practices.Prism.Mvvm;
-using Microsoft.Practices.Prism.PubSubEvents;
-using Microsoft.Practices.Unity;
+using Prism.Commands;
+using Prism.Mvvm;
+using Prism.Events;
+using Unity;
 using ModuleComponents;
 using ModuleComponents.Helpers;
 using TestSchedule.DTO;

@@ -1,7 +1,5 @@
 using ModuleComponents;
-using ModuleComponents.Constants;
 using Prism.Interactivity.InteractionRequest;
-using IxriZo.Styles.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -11,8 +9,8 @@ using System.Windows.Input;
 using TestScheduleEditor.Interactions;
 using TestScheduleEditor.Model;
 using TestSchedule.DTO;
-using Microsoft.Practices.Prism.Mvvm;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Mvvm;
+using Prism.Events;
 using ModuleComponents.Helpers;
 
 namespace TestScheduleEditor.ViewModels
@@ -103,7 +101,7 @@ namespace TestScheduleEditor.ViewModels
             var exerciserList = ExerciserHelper.GetExerciserList();
             // ToDictionary throws on a duplicate key, so two exercisers sharing a directory, or
             // two with a null Directory, make this throw rather than return a map.
-            var sdkPath = exerciserList?.ToDictionary(k => k.Value.Directory?.FullName, k => k.Key);
+            var sdkPath = exerciserList?.ToDictionary(k => k.Driver.Directory?.FullName, k => k.Name);
             return sdkPath ?? new Dictionary<string, string>();
         }
 

@@ -4,9 +4,9 @@ using System.Collections.ObjectModel;
 using System.Dynamic;
 using System.IO;
 using System.Linq;
-using Microsoft.Practices.Prism.Commands;
-using Microsoft.Practices.Prism.Mvvm;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Commands;
+using Prism.Mvvm;
+using Prism.Events;
 using Microsoft.Win32;
 using TestSchedule.DTO;
 using Prism.Interactivity.InteractionRequest;
@@ -17,8 +17,8 @@ namespace TestScheduleEditor.ViewModels
     {
         public static Dictionary<FailureHandlingMode, string> FAILURE_HANDLING_MODES = new Dictionary<FailureHandlingMode, string>
         {
-            {FailureHandlingMode.IGNORE, "Ignore & Continue" },
-            {FailureHandlingMode.STOP, "Stop" }
+            {FailureHandlingMode.IgnoreNContinue, "Ignore & Continue" },
+            {FailureHandlingMode.Stop, "Stop" }
         };
 
         private void OnDeleteTaskConfirmation(Confirmation confirmation)
@@ -54,7 +54,7 @@ namespace TestScheduleEditor.ViewModels
             foreach (dynamic scheduledTask in ScheduledTasksEx)
             {
                 var taskDTO = (TaskDTO)scheduledTask.TaskDTO;
-                if (taskDTO.TriggerType != TriggerType.TIME_OFFSET)
+                if (taskDTO.TriggerType != TriggerType.TimeOffset)
                 {
                     var dependencyTrigger = taskDTO.TriggerSettings as TaskStartupTriggerSettingsDTO;
                     if (dependencyTrigger == null)
@@ -72,7 +72,7 @@ namespace TestScheduleEditor.ViewModels
                         // it falls back to a time-offset trigger.
                         var oldTrigger = dependencyTrigger.TimeOffset;
 
-                        taskDTO.TriggerType = TriggerType.TIME_OFFSET;
+                        taskDTO.TriggerType = TriggerType.TimeOffset;
                         taskDTO.TriggerSettings = new TimeOffsetTriggerSettingsDTO
                         {
                             Hours   = oldTrigger.Hours,

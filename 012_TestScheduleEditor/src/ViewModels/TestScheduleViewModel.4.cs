@@ -1,5 +1,5 @@
 using System;
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 using TestSchedule.DTO;
 
 namespace TestScheduleEditor.ViewModels {

@@ -1,7 +1,6 @@
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 using System;
 using TestSchedule.DTO;
-using TestSchedule.DTO.Remoting;
 
 namespace TestScheduleEditor.ViewModels
 {

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
 using TestSchedule.DTO;
@@ -115,14 +115,14 @@ namespace TestScheduleEditor.ViewModels
 		{
 			switch (triggerType)
 			{
-				case TriggerType.TimeOffsetTrigger:
+				case TriggerType.TimeOffset:
 					if (newDTO)
 						_taskDTO.TriggerSettings = new TimeOffsetTriggerSettingsDTO();
 					TimeOffsetTriggerSettings.Settings = (TimeOffsetTriggerSettingsDTO)_taskDTO.TriggerSettings;
 					TriggerSettings = TimeOffsetTriggerSettings;
 					break;
 
-				case TriggerType.TaskCompletionTrigger:
+				case TriggerType.TaskCompletion:
 					if (newDTO)
 						_taskDTO.TriggerSettings = new TaskCompletionTriggerSettingsDTO();
 					TaskCompletionTriggerSettings.Settings = (TaskCompletionTriggerSettingsDTO)_taskDTO.TriggerSettings;
@@ -132,7 +132,7 @@ namespace TestScheduleEditor.ViewModels
 					TriggerSettings = TaskCompletionTriggerSettings;
 					break;
 
-				case TriggerType.TaskStartupTrigger:
+				case TriggerType.TaskStartup:
 					if (newDTO)
 						_taskDTO.TriggerSettings = new TaskStartupTriggerSettingsDTO();
 					TaskStartupTriggerSettings.Settings = (TaskStartupTriggerSettingsDTO)_taskDTO.TriggerSettings;

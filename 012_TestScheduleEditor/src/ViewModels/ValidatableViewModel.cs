@@ -1,4 +1,4 @@
-using Microsoft.Practices.Prism.Mvvm;
+using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -14,7 +14,7 @@ namespace TestScheduleEditor.Views
 		/// Unity injects the view model through this setter; it only becomes the DataContext, so
 		/// XAML bindings see it and nothing reads it back.
 		/// </summary>
-		[Microsoft.Practices.Unity.Dependency]
+		[Unity.Dependency]
 		public TestScheduleCommandViewModel ViewModel {
 			set { DataContext = value; }
 		}

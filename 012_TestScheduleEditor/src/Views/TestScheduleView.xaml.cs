@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using Microsoft.Practices.Prism.PubSubEvents;
+using Prism.Events;
 using ModuleComponents;
 using Prism.Interactivity.InteractionRequest;
 using TestScheduleEditor.ViewModels;
@@ -16,7 +16,7 @@ namespace TestScheduleEditor.Views
 	[ModuleExport(typeof(object), typeof(TestScheduleView))]
 	public partial class TestScheduleView : ModuleUserControl
 	{
-		[Microsoft.Practices.Unity.Dependency]
+		[Unity.Dependency]
 		public TestScheduleViewModel ViewModel {
 			set { DataContext = value; }
 		}
