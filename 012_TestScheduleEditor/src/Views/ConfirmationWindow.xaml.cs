@@ -1,9 +1,11 @@
 namespace TestScheduleEditor.Views
 {
     using System;
+    using System.Windows;
     using System.Windows.Controls;
 
     using Prism.Interactivity.InteractionRequest;
+    using TestScheduleEditor.Interactions;
 
     /// <summary>
     /// Interaction logic for ConfirmationWindow.xaml
@@ -42,6 +44,27 @@ namespace TestScheduleEditor.Views
             var fi = this.FinishInteraction;
             if (fi != null)
                 fi();
+        }
+
+        private void YesClick(object sender, RoutedEventArgs e) => Answer(true, true, false);
+
+        /// <summary>
+        /// No goes on without (Confirmed) in a 3-way question and refuses a plain confirmation.
+        /// </summary>
+        private void NoClick(object sender, RoutedEventArgs e) => Answer(Notification is Confirmation3WayInteraction, false, true);
+
+        private void CancelClick(object sender, RoutedEventArgs e) => Answer(false, false, false);
+
+        private void Answer(bool confirmed, bool yes, bool no)
+        {
+            if (Notification is IConfirmation confirmation)
+                confirmation.Confirmed = confirmed;
+            if (Notification is Confirmation3WayInteraction threeWay)
+            {
+                threeWay.YesSelected = yes;
+                threeWay.NoSelected = no;
+            }
+            Close();
         }
 
         /// <summary>

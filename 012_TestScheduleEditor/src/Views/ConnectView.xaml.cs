@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using TestScheduleEditor.ViewModels;
 
@@ -15,6 +16,11 @@ namespace TestScheduleEditor.Views
             DataContext = new ConnectViewModel();
 
             InitializeComponent();
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            ((ConnectViewModel)DataContext).OnLoad();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Windows;
 using ModuleComponents;
 using TestScheduleEditor.ViewModels;
 using Xceed.Wpf.AvalonDock;
@@ -14,6 +15,14 @@ namespace TestScheduleEditor.Views
         public ExecuteTestScheduleView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Loads the schedule and starts it (or, for a connected view model, attaches to it).
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            ((ExecuteTestScheduleViewModel)DataContext).OnLoad();
         }
 
         /// <summary>

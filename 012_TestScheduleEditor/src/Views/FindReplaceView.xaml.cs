@@ -23,5 +23,10 @@ namespace TestScheduleEditor.Views
             // Focus is set on load, because before that the text box cannot take keyboard focus.
             textBoxFind.Focus();
         }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            ((FindReplaceViewModel)DataContext).OnWindowUnload();
+        }
     }
 }

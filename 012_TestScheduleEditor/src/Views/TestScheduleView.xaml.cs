@@ -13,7 +13,6 @@ using Xceed.Wpf.AvalonDock.Layout;
 
 namespace TestScheduleEditor.Views
 {
-	[ModuleExport(typeof(object), typeof(TestScheduleView))]
 	public partial class TestScheduleView : ModuleUserControl
 	{
 		[Unity.Dependency]
@@ -23,6 +22,10 @@ namespace TestScheduleEditor.Views
 
 		public TestScheduleView() {
 			InitializeComponent();
+		}
+
+		private void OnLoaded(object sender, RoutedEventArgs e) {
+			((TestScheduleViewModel)DataContext).OnLoad();
 		}
 
 		/// <summary>
