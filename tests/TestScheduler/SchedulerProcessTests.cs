@@ -16,6 +16,7 @@ namespace Tests.TestSchedulerTests
     /// Runs TestScheduler.exe (copied beside the tests) under mono and drives it as the editor does. One
     /// class, so the processes (which all serve the well-known sentinel pipe) run one at a time.
     /// </summary>
+    [Collection("TestScheduler processes")]
     public class SchedulerProcessTests : IDisposable
     {
         private static readonly string Exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(TaskPlan).Assembly.CodeBase).LocalPath), "TestScheduler.exe");
