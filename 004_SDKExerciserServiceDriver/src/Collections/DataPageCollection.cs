@@ -321,7 +321,12 @@ namespace SDKExerciserService.Driver.Collections
             Enabled,
             Excluded,
             Selected,
-            All
+            All,
+            SelectedAlternativeOptions,
+            NotSelectedAlternativeOptions,
+            Any,
+            NoSelectionOptions = Enabled,
+            NotSelected = Excluded
         }
     }
 }

@@ -106,6 +106,16 @@ namespace SDKExerciserService.Driver.Common
         }
 
         /// <summary>
+        /// Collects the illegal exceptions as above; handled is Yes when there is at least one
+        /// </summary>
+        public static IEnumerable<Exception> HandleExceptions(AggregateException ex, bool isCancelled, out ErrorHandled handled)
+        {
+            var exceptions = HandleExceptions(ex, isCancelled, out int illegalExceptionCount);
+            handled = illegalExceptionCount > 0 ? ErrorHandled.Yes : ErrorHandled.No;
+            return exceptions;
+        }
+
+        /// <summary>
         /// An exception is legal if it comes from cancellation or an aborted engine call
         /// </summary>
         public static bool IsLegalException(Exception ex)
@@ -203,5 +213,11 @@ namespace SDKExerciserService.Driver.Common
                 tcs.SetException(new TimeoutException());
             });
         }
+    }
+
+    public enum ErrorHandled
+    {
+        No,
+        Yes
     }
 }

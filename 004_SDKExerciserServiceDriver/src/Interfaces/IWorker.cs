@@ -12,5 +12,11 @@ namespace SDKExerciserService.Driver.Interfaces
         Config Config { get; }
 
         Task New(CancellationToken token);
+
+        /// <summary>
+        /// Runs one iteration as the virtual user of the given thread id; the session scheduler
+        /// restarts it for each iteration.
+        /// </summary>
+        Task NewWithIteration(CancellationToken token, int threadid);
     }
 }

@@ -148,7 +148,7 @@ namespace SDKExerciserService.Driver.Logging
 
         public void NotifyStatus(string scheduler, int workers, int errors, int warnings, long requests)
         {
-            _log.Status(scheduler, workers, errors, warnings, requests);
+            _log.Status(scheduler, workers, errors, warnings, requests, GlobalValues.SessionCount);
         }
     }
 }

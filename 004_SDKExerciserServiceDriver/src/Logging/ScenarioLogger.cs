@@ -59,7 +59,7 @@ namespace SDKExerciserService.Driver.Logging
                 objectType, stack);
         }
 
-        public static void LogException(Exception exception, string errorMsgSeed, string userName = "",
+        public static void LogException(Exception exception, string errorMsgSeed = "", string userName = "",
             string appSessionName = "", string applicationName = "", string virtualUserId = "", string action = "", int actionId = -1,
             string objectId = "", string objectType = "")
         {

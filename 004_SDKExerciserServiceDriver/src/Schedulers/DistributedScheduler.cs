@@ -24,7 +24,7 @@ namespace SDKExerciserService.Driver.Schedulers
 
             // A pattern is required; a null pattern or one with no distribution fails at
             // construction rather than at scheduling.
-            if (arrivalPattern == null || arrivalPattern.DistributionType == ArrivalPattern.ArrivalPattern.Distribution.NoDefinition)
+            if (arrivalPattern == null || arrivalPattern.DistributionType == ArrivalPattern.ArrivalPattern.DistributionTypeEnum.Undefined)
                 throw new ScenarioException("No arrivalpattern defined for Distributed scheduler");
 
             _arrivalDistributionPattern = arrivalPattern.GetArrivalDistributionPattern(instanceNumber);

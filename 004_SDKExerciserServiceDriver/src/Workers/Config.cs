@@ -52,9 +52,9 @@ namespace SDKExerciserService.Driver.Workers
 
                         Directory.SetCurrentDirectory(currentDir);
 
-                        // A trailing backslash is always appended, so callers can concatenate file
-                        // names directly, e.g. "logs" becomes "<exe dir>\logs\".
-                        _logDir = $"{diLogDir.FullName}\\";
+                        // A trailing directory separator is always appended, so callers can concatenate
+                        // file names directly, e.g. "logs" becomes "<exe dir>/logs/".
+                        _logDir = $"{diLogDir.FullName}{Path.DirectorySeparatorChar}";
                     }
                     catch (Exception)
                     {
@@ -62,7 +62,7 @@ namespace SDKExerciserService.Driver.Workers
                         // the failure happened after SetCurrentDirectory, the working directory is
                         // left at the exe folder.
                         DirectoryInfo diLogDir = new DirectoryInfo(value);
-                        _logDir = $"{diLogDir.FullName}\\";
+                        _logDir = $"{diLogDir.FullName}{Path.DirectorySeparatorChar}";
                     }
                 }
             }

@@ -46,5 +46,16 @@ namespace SDKExerciserService.Driver.Workers
             }
         }
 
+        /// <summary>
+        /// Sets up the connection for the next user number, named from the virtual proxy prefix
+        /// unless a username is given, and returns that number
+        /// </summary>
+        public static int Setup(ILocation location, Config config, string username = "")
+        {
+            var userId = Logging.GlobalValues.IncrementUserCounter();
+            SetupAsync(location, config, string.IsNullOrWhiteSpace(username) ? $"{config.VirtualProxyPrefix}_{userId}" : username).Wait();
+            return userId;
+        }
+
     }
 }

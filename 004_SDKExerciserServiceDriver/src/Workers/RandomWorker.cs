@@ -39,10 +39,15 @@ namespace SDKExerciserService.Driver.Workers
         
         public Task New(CancellationToken token)
         {
-            return Execute(token);
+            return Execute(token, Config.Iterations);
         }
 
-        private async Task Execute(CancellationToken cancellationToken)
+        public Task NewWithIteration(CancellationToken token, int threadid)
+        {
+            return Execute(token, 1);
+        }
+
+        private async Task Execute(CancellationToken cancellationToken, int iterations)
         {
             var scenarioContext = new ScenarioContext(Config, cancellationToken);
             // Shared across iterations so each sheet's object list is fetched only once per
@@ -51,7 +56,7 @@ namespace SDKExerciserService.Driver.Workers
 
             // A negative Iterations value means run until cancelled; zero runs no iterations at
             // all.
-            for (var i = 0; Config.Iterations < 0 || i < Config.Iterations; i++)
+            for (var i = 0; iterations < 0 || i < iterations; i++)
             {
                 bool succeeded = false;
                 try
@@ -72,7 +77,7 @@ namespace SDKExerciserService.Driver.Workers
                     succeeded = await CreateAndRunRandomScenario(scenarioContext, sheetObjects);
 
                     // Don't wait if the last iteration has been executed
-                    if (i + 1 >= Config.Iterations && Config.Iterations >= 0)
+                    if (i + 1 >= iterations && iterations >= 0)
                         continue;
 
                     // A failed iteration asks the waiter for its failure wait; cancellation ends
@@ -260,8 +265,8 @@ namespace SDKExerciserService.Driver.Workers
             var e = CommonMethods.HandleExceptions(ex);
             if (e != null)
             {
-                ScenarioLogger.LogException(ex, userName: scenarioContext.State?.UserName, sessionId: scenarioContext.State?.AppSessionName,
-                    app: scenarioContext.Configuration.App, virtUserNo: scenarioContext.State?.VirtualUserId);
+                ScenarioLogger.LogException(ex, userName: scenarioContext.State?.UserName, appSessionName: scenarioContext.State?.AppSessionName,
+                    applicationName: scenarioContext.Configuration.App, virtualUserId: scenarioContext.State?.VirtualUserId);
             }
         }
     }

@@ -55,23 +55,29 @@ namespace SDKExerciserService.Driver.Workers
         {
             ThrowIfInvalidScenario();
 
-            return Execute(cancellationToken);
+            return Execute(cancellationToken, Config.Iterations, GlobalValues.NextThreadId);
         }
 
-        private async Task Execute(CancellationToken cancellationToken)
+        public Task NewWithIteration(CancellationToken cancellationToken, int threadid)
+        {
+            ThrowIfInvalidScenario();
+
+            return Execute(cancellationToken, 1, threadid);
+        }
+
+        private async Task Execute(CancellationToken cancellationToken, int iterations, int threadId)
         {
             if (cancellationToken.IsCancellationRequested)
                 return;
 
             var applicationName = Config.App;
-            var threadId = GlobalValues.NextThreadId;
             using (var scenario = new Scenario())
             {
                 // The scenario is parsed once and reused for every iteration; only its state is
                 // rebuilt each time.
                 scenario.CreateFromJson(Config.Scenario, Config.SessionAppFromTemplate);
 
-                for (int i = 0; Config.Iterations < 0 || i < Config.Iterations; i++)
+                for (int i = 0; iterations < 0 || i < iterations; i++)
                 {
                     if (cancellationToken.IsCancellationRequested)
                         return;
@@ -89,8 +95,8 @@ namespace SDKExerciserService.Driver.Workers
                         // The previous state is passed in so a new one can be derived from it for
                         // this session.
                         scenario.State = await WorkerMethods.NewStateAsync(config: Config, sessionNumber: sessionNumber,
-                            iteration: threadId,
-                            cancellationToken: cancellationToken, scenarioState: scenario.State);
+                            threadId: threadId,
+                            cancellationToken: cancellationToken, currentState: scenario.State);
 
                         var appIdentifier = await WorkerMethods.GetAppIdentifierAsync(Config,
                             cancellationToken, scenario.State, itemNumber);
@@ -112,7 +118,7 @@ namespace SDKExerciserService.Driver.Workers
                             await scenario.Execute(itemNumber);
 
                             // No need to wait after last iteration
-                            if (i + 1 < Config.Iterations || Config.Iterations < 0)
+                            if (i + 1 < iterations || iterations < 0)
                                 await Task.Delay(waiter.TimeToWaitAfterIteration(false), cancellationToken);
                         }
                     }
@@ -125,8 +131,8 @@ namespace SDKExerciserService.Driver.Workers
                         if (e != null)
                         {
                             ScenarioLogger.LogException(ex, 
-                                userName: scenario.State?.UserName, sessionId: scenario.State?.AppSessionName,
-                                app: applicationName, virtUserNo: scenario.State?.VirtualUserId);
+                                userName: scenario.State?.UserName, appSessionName: scenario.State?.AppSessionName,
+                                applicationName: applicationName, virtualUserId: scenario.State?.VirtualUserId);
                         }
 
                         await Task.Delay(waiter.TimeToWaitAfterIteration(true), cancellationToken);

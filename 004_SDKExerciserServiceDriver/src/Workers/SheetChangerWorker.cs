@@ -49,7 +49,7 @@ namespace SDKExerciserService.Driver.Workers
             {
                 var sessionNumber = GlobalValues.IncrementSessionCounter();
                 var state = await WorkerMethods.NewStateAsync(config: Config, sessionNumber: sessionNumber,
-                    iteration: threadId, cancellationToken: cancellationToken);
+                    threadId: threadId, cancellationToken: cancellationToken);
                 var appIdentifier = await WorkerMethods.GetAppIdentifierAsync(Config,
                     cancellationToken, state, itemNumber);
 
@@ -119,6 +119,11 @@ namespace SDKExerciserService.Driver.Workers
         }
 
         public Task New(CancellationToken cancellationToken)
+        {
+            return Execute(cancellationToken);
+        }
+
+        public Task NewWithIteration(CancellationToken cancellationToken, int threadid)
         {
             return Execute(cancellationToken);
         }

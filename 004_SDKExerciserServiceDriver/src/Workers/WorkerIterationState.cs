@@ -3,7 +3,6 @@ using Qlik.Sense.Client;
 using Qlik.Sense.Client.Visualizations;
 using SDKExerciserService.Driver.Logging;
 using SDKExerciserService.Driver.Workers.ScenarioItems;
-using SDKExerciserService.Driver.Workers.VisualizationForScenario;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -110,7 +109,7 @@ namespace SDKExerciserService.Driver.Workers
                     // First time setup, so set up a connection and a username.
                     ? SDKExerciserService.Driver.Workers.Connection.Setup(Connection, config, UserName)
                     // Otherwise, the UserName set in the first iteration is still valid.  Take the next session ID.
-                    : GlobalValues.NextSessionId;
+                    : GlobalValues.IncrementSessionCounter();
 
                 // Based upon userId, create a UserName.
                 UserName = !string.IsNullOrWhiteSpace(UserName) ? UserName : string.Format("{0}_{1}", config.VirtualProxyPrefix, userId);

@@ -14,7 +14,7 @@ using SDKExerciserService.Driver.Interfaces;
 using SDKExerciserService.Driver.Logging;
 using SDKExerciserService.Driver.QlikCloud;
 using SDKExerciserService.Driver.Workers.ScenarioItems;
-using Config = SDKExerciserService.Driver.Common.Config;
+using Config = SDKExerciserService.Driver.Workers.Config;
 
 namespace SDKExerciserService.Driver.Workers
 {
@@ -161,10 +161,6 @@ namespace SDKExerciserService.Driver.Workers
                     return new ScenarioWorker(cfg);
                 case Config.WorkerEnum.RandomWorker:
                     return new RandomWorker(cfg);
-                case Config.WorkerEnum.ComplexityIndexWorker:
-                    return new ComplexityIndexWorker(cfg);
-                case Config.WorkerEnum.CreateCreateScenario:
-                    return new CreateCreateScenario(cfg);
                 case Config.WorkerEnum.SheetChangerWorker:
                     return new SheetChangerWorker(cfg);
                 case Config.WorkerEnum.GetAppStructureWorker:

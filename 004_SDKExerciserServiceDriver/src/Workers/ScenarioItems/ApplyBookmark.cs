@@ -6,7 +6,6 @@ using Qlik.Sense.Client;
 using SDKExerciserService.Driver.Common;
 using SDKExerciserService.Driver.Extensions;
 using SDKExerciserService.Driver.Logging;
-using SDKExerciserService.Driver.Objects;
 using SDKExerciserService.Driver.SimplifiedObjects;
 
 namespace SDKExerciserService.Driver.Workers.ScenarioItems

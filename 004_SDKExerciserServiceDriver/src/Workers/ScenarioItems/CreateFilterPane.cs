@@ -2,7 +2,6 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
 {
     using Qlik.Engine;
     using Qlik.Sense.Client.Visualizations;
-    using Shared;
     using System;
     using System.Collections.Generic;
     using System.Threading.Tasks;

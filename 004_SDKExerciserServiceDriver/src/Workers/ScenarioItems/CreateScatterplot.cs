@@ -11,23 +11,23 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
     [TranslatableDescription("ScenarioItems_CreateScatterplot")]
     public class CreateScatterplot : CreateChart
     {
-        [TranslatableDescription("Create scatterplot_BubbleSizes")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_BubbleSizes")]
         public int BubbleSizes { get; set; }
-        [TranslatableDescription("Create scatterplot_RangeBubbleSizes")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_RangeBubbleSizes")]
         public IEnumerable<int> RangeBubbleSizes { get; set; }
-        [TranslatableDescription("Create scatterplot_GridLine")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_GridLine")]
         public GridLines GridLine { get; set; }
-        [TranslatableDescription("Create scatterplot_Labels")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_Labels")]
         public ScatterplotLabels Labels { get; set; }
-        [TranslatableDescription("Create scatterplot_Legend")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_Legend")]
         public Legend Legend { get; set; }
-        [TranslatableDescription("Create scatterplot_RefLines")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_RefLines")]
         public ScatterPlotRefLineContainer RefLines { get; set; }
-        [TranslatableDescription("Create scatterplot_XAxis")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_XAxis")]
         public ScatterplotXAxis XAxis { get; set; }
-        [TranslatableDescription("Create scatterplot_YAxis")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_YAxis")]
         public ScatterplotYAxis YAxis { get; set; }
-        [TranslatableDescription("Create scatterplot_Color")]
+        [TranslatableDescription("ScenarioItems_CreateScatterplot_Color")]
         public ColorMode Color { get; set; }
 
         public CreateScatterplot()

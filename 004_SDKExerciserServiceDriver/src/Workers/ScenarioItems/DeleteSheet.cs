@@ -123,7 +123,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             State.EnqueueTask(State.Doc.GetAppLayoutAsync());
             State.EnqueueTask(State.Doc.GetAppPropertiesAsync());
             await State.WaitAll();
-            DoNotifyEndAction(itemNumber, actionId, type: Contracts.ObjectTypeNames.Sheet, resultData: string.Format("Deleted sheets: {0}", string.Join(",", deletedSheets)));
+            DoNotifyEndAction(itemNumber, actionId, objectType: Contracts.ObjectTypeNames.Sheet, details: string.Format("Deleted sheets: {0}", string.Join(",", deletedSheets)));
         }
     }
 }

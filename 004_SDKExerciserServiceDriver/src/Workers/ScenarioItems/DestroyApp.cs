@@ -30,7 +30,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
 
             State.EnqueueTask(State.App.DestroyAppAsync(guid));
             await State.WaitAll();
-            DoNotifyEndAction(itemNumber, actionId, name: guid, type: "App");
+            DoNotifyEndAction(itemNumber, actionId, objectId: guid, objectType: "App");
         }
     }
 }

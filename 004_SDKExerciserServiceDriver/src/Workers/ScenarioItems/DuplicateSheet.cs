@@ -56,7 +56,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             State.EnqueueTask(clonedSheet.GetPropertiesAsync());
             await State.WaitAll();
 #pragma warning restore 4014
-            DoNotifyEndAction(itemNumber, actionId, type: Contracts.ObjectTypeNames.Sheet);
+            DoNotifyEndAction(itemNumber, actionId, objectType: Contracts.ObjectTypeNames.Sheet);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             var result = await Task
                 .Factory.StartNew(FetchProcessorInfo)
                 .EnqueueTask(State).ConfigureAwait(false);
-            DoNotifyEndAction(itemNumber, actionId, resultData: result);
+            DoNotifyEndAction(itemNumber, actionId, details: result);
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using SDKExerciserService.Driver.Extensions;
 using SDKExerciserService.Driver.Logging;
 using Qlik.Engine;
 using Qlik.Sense.Client;
-using SDKExerciserService.Driver.Workers.Common;
 
 namespace SDKExerciserService.Driver.Workers.ScenarioItems
 {

@@ -122,7 +122,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             if (num < 1)
             {
               ScenarioLogger.LogError(State, "No sheets in sheetlist, sheet not changed",
-                ScenarioLogger.ErrorLevel.ERROR, Action, errorParam4: "sheet");
+                ScenarioLogger.ErrorLevel.ERROR, Action, objectType: "sheet");
               return;
             }
             // Upper bound is exclusive, so with 3 sheets the index is 0, 1 or 2.

@@ -201,7 +201,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
         {
           ScenarioLogger.LogError(State,
             $"No search result found. term<{SearchTerm}> Field<{Field}> Id<{Name}> ObjectType<{ObjectType}>",
-            ScenarioLogger.ErrorLevel.ERROR, Action, actionId, errorParam4: "listbox");
+            ScenarioLogger.ErrorLevel.ERROR, Action, actionId, objectType: "listbox");
         }
       }
       await State.WaitAll();

@@ -5,6 +5,7 @@ using Qlik.Engine;
 using Qlik.Sense.Client;
 
 using SDKExerciserService.Driver.Common;
+using SDKExerciserService.Driver.Logging;
 using SDKExerciserService.Driver.Extensions;
 
 namespace SDKExerciserService.Driver.Workers.ScenarioItems
@@ -23,7 +24,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
         public override async Task ExecuteAction(int itemNumber)
         {
             string logData = "\"vu\":\"" + State.VirtualUserId + "\"";
-            var actionId = DoNotifyStartAction(itemNumber,logData:logData);
+            var actionId = DoNotifyStartAction(itemNumber,details: logData);
             if (SessionAppFromTemplate)
             {
                 var sessionApp = await State.App.CreateSessionAppFromAppAsync(State.ApplicationGuid).EnqueueTask(State).ConfigureAwait(false);
@@ -48,7 +49,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             }
             await State.WaitAll();
             logData = "\"vu\":\"" + State.VirtualUserId + "\";\"au\":\"" + State.UserName + "\";\"ProxySessionName\":\"\";\"EngineSessionName\":\"" + State.AppSessionName + "\";\"ApplicationGuid\":\"" + State.ApplicationGuid + "\"";
-            DoNotifyEndAction(itemNumber, actionId, logData: logData);
+            DoNotifyEndAction(itemNumber, actionId, details: logData);
         }
 
         private async Task LogQvVersion()

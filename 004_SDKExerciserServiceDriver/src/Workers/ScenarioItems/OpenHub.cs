@@ -43,7 +43,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             }
 
             string logData = "\"vu\":\"" + State.VirtualUserId + "\"";
-            var actionId = DoNotifyStartAction(itemNumber, logData: logData);
+            var actionId = DoNotifyStartAction(itemNumber, details: logData);
             // The app list is requested up front so it runs alongside the other hub requests; in
             // Create mode its result is never awaited here.
             var appListTask = State.App.GetAppListAsync().EnqueueTask(State);
@@ -87,7 +87,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
 
             await State.WaitAll();
             logData = "\"vu\":\"" + State.VirtualUserId + "\";\"au\":\"" + State.UserName + "\";\"ProxySessionName\":\"\";\"EngineSessionName\":\"" + State.AppSessionName + "\"";
-            DoNotifyEndAction(itemNumber, actionId, logData: logData);
+            DoNotifyEndAction(itemNumber, actionId, details: logData);
         }
 
         /// <summary>

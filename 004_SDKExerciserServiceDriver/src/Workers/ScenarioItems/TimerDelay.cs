@@ -253,7 +253,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
 
             // The reported time is the sampled delay, not the elapsed time, so an infinite or
             // cancelled wait still reports the drawn value.
-            DoNotify("End", actionId, string.Empty, string.Empty, result, milliseconds: delay.TotalMilliseconds, memory: -1, itemIndex: itemNumber);
+            DoNotify("End", actionId, string.Empty, string.Empty, result, responseTime: delay.TotalMilliseconds, itemNumber: itemNumber);
         }
 
         #endregion

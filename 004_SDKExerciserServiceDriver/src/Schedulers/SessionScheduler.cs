@@ -9,7 +9,11 @@ using SDKExerciserService.Driver.Workers;
 
 namespace SDKExerciserService.Driver.Schedulers
 {
-	public class DynScheduler: IScheduler, IDisposable
+	/// <summary>
+	/// The default scheduler (Config.SchedulerEnum.SessionScheduler): keeps up to maxSessions users
+	/// running, each restarted for its next iteration until the iterations are done.
+	/// </summary>
+	public class SessionScheduler: IScheduler, IDisposable
 	{
 		private readonly CancellationTokenSource _cancellationSource;
 		private CancellationToken _cancellationToken;
@@ -21,8 +25,10 @@ namespace SDKExerciserService.Driver.Schedulers
 		private readonly TaskCompletionSource<bool> _finishedAll;
 		private Timer _tickTimer;
 		private bool _disposed;
+		private int _activeUsers;
+		private volatile bool _allStarted;
 
-		public DynScheduler(
+		public SessionScheduler(
 			TimeSpan betweenNewTasks,
 			int maxSessions = int.MaxValue,
 			TimeSpan? executionTime = null
@@ -121,11 +127,11 @@ namespace SDKExerciserService.Driver.Schedulers
 			var currState = iterationState;
 			// The count is incremented before the comparison, so with Iterations 3 a chain is
 			// restarted until its incremented count passes 3. Zero or a negative value restarts it
-			// until cancellation. Completion is signalled only when the last chain ends and no
-			// worker is left.
+			// until cancellation. Completion is signalled only when the last chain ends and every
+			// user has been started.
 			if ((iterations > 0 && iterations < ++currState.Iteration) || _cancellationToken.IsCancellationRequested)
 			{
-				if (StartedWorkers.IsEmpty)
+				if (Interlocked.Decrement(ref _activeUsers) == 0 && (_allStarted || _cancellationToken.IsCancellationRequested))
 				{
 					_finishedAll.TrySetResult(true);
 				}
@@ -154,28 +160,32 @@ namespace SDKExerciserService.Driver.Schedulers
 							tid,
 							workerState,
 							(id, state) => { return workerState; });
+						var worker = factory.NewWithIteration(_cancellationToken, tid);
+						Interlocked.Increment(ref _activeUsers);
 						AddWorker(
 							factory,
-							factory.NewWithIteration(_cancellationToken, tid),
+							worker,
 							workerState);
 						Thread.Sleep(RampupDelay);
 					}
 				}
-				WaitAll();
 			}
 			catch (Exception e)
 			{
-				var ex = e.HandleExceptions();
+				var ex = CommonMethods.HandleExceptions(e);
 				if (ex != null)
 				{
 					ScenarioLogger.LogError(ex.ToString(), ScenarioLogger.ErrorLevel.ERROR);
 				}
 			}
+			_allStarted = true;
+			if (Volatile.Read(ref _activeUsers) == 0) _finishedAll.TrySetResult(true);
+			WaitAll();
 		}
 
 		public void WaitAll()
 		{
-			_finishedAll.Task.Wait(_cancellationToken);
+			try { _finishedAll.Task.Wait(_cancellationToken); } catch (OperationCanceledException) { }
 			if (!_cancellationSource.IsCancellationRequested)
 				return;
 			// After cancellation, remaining workers get at most 300000 ms, which is five minutes,
@@ -198,9 +208,11 @@ namespace SDKExerciserService.Driver.Schedulers
 				// Dispose sets StartedWorkers to null, so a tick that arrives afterwards logs
 				// nothing.
 				if (StartedWorkers == null) return;
-				ScenarioLogger.LogStatus(StartedWorkers.Count, GlobalValues.ErrorCount, GlobalValues.WarningCount, GlobalValues.RequestCount, "");
+				ScenarioLogger.LogStatus(StartedWorkers.Count, GlobalValues.ErrorCount, GlobalValues.WarningCount, GlobalValues.RequestCount, GlobalValues.SessionCount, "");
 			}, null, TimeSpan.Zero, TimeSpan.FromSeconds(10));
 		}
+		public Task AsyncWaitAll() => Task.Run(() => WaitAll());
+
 		public CancellationToken GetCancellationToken()
 		{
 			return _cancellationToken;
