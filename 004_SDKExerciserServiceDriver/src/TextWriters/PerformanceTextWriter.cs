@@ -1,14 +1,13 @@
 using System.Diagnostics;
 using System.Text;
-using Newtonsoft.Json.Linq;
 using SDKExerciserService.Driver.Logging;
 
 namespace SDKExerciserService.Driver.TextWriters
 {
     /// <summary>
-    /// Attached to a user's engine connection, which writes each JSON-RPC message it sends or
-    /// receives as one line. Counts, from the last ResetStart, the elapsed time, the requests sent
-    /// (messages with a method and an id) with their bytes, and the bytes of the other messages.
+    /// Attached to a user's engine connection, which writes each message it sends ("Sent:" line)
+    /// or receives (other lines) as one line. Counts, from the last ResetStart, the elapsed time,
+    /// the requests sent with their bytes, and the bytes received.
     /// </summary>
     public class PerformanceTextWriter : System.IO.TextWriter
     {
@@ -85,15 +84,7 @@ namespace SDKExerciserService.Driver.TextWriters
         private void Count(string message)
         {
             if (message.Length == 0) return;
-            JObject json = null;
-            try
-            {
-                json = JObject.Parse(message);
-            }
-            catch
-            {
-            }
-            if (json?["method"] != null && json["id"] != null)
+            if (message.StartsWith("Sent:"))
             {
                 _requests++;
                 _bytesSent += Encoding.GetByteCount(message);

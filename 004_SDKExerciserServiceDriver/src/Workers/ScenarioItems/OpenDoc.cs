@@ -38,6 +38,10 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                 State.Doc = await State.App.OpenAppAsync(State.ApplicationGuid, noData: false).EnqueueTask(State).ConfigureAwait(false);
             }
 
+            // Changed objects of the session are fetched anew.
+            var state = State;
+            State.Doc.ObjectsChanged += (sender, args) => SheetObjects.OnObjectsChanged(state, args);
+
             // Skips follow-up requests when cancelled, since State.Doc may not be usable.
             if (!State.CancellationToken.IsCancellationRequested)
             {
