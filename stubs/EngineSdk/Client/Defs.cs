@@ -21,7 +21,12 @@ namespace Qlik.Sense.Client.Visualizations
     }
 
     /// <summary>A number format, kept as the engine's JSON.</summary>
-    public class FieldAttributes : AbstractStructure { }
+    public class FieldAttributes : AbstractStructure
+    {
+        public string Fmt { get => G<string>("qFmt"); set => S("qFmt", value); }
+        public string Dec { get => G<string>("qDec"); set => S("qDec", value); }
+        public string Thou { get => G<string>("qThou"); set => S("qThou", value); }
+    }
 
     public class HyperCubeMeasureqDef : AbstractStructure
     {
