@@ -43,7 +43,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
         public override async Task ExecuteAction(int itemNumber)
         {
             var actionId = DoNotifyStartAction(itemNumber, Name, "Connector");
-            var connection = new Connection()
+            var connection = new Qlik.Engine.Connection()
             {
                 ConnectionString = this.ConnectionString,
                 Name = this.Name,
@@ -70,7 +70,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                           {
                               // Engine error code 2000 is treated here as "name already exists",
                               // so re-running a scenario against the same app does not abort.
-                              if (engineMethodException.InvocationError.Code == 2000)
+                              if ((int)engineMethodException.InvocationError.Code == 2000)
                               {
                                   ScenarioLogger.LogError("Connector with name " + Name + " already exists, connector not created", ScenarioLogger.ErrorLevel.WARNING);
                                   return;
