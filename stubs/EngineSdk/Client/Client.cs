@@ -117,7 +117,6 @@ namespace Qlik.Sense.Client
     public class NxCurrentSelectionItem : AbstractStructure
     {
         public string Field => G<string>("qField");
-        public int SelectedCount => G<int>("qSelectedCount");
         public string Selected => G<string>("qSelected");
     }
 
@@ -260,27 +259,17 @@ namespace Qlik.Sense.Client
 
     public class SearchPage : AbstractStructure
     {
-        public int Offset { get => G<int>("qOffset"); set => S("qOffset", value); }
         public int Count { get => G<int>("qCount"); set => S("qCount", value); }
         public IEnumerable<SearchGroupOptions> GroupOptions { get => G<IEnumerable<SearchGroupOptions>>("qGroupOptions"); set => S("qGroupOptions", value); }
         public IEnumerable<SearchGroupItemOptions> GroupItemOptions { get => G<IEnumerable<SearchGroupItemOptions>>("qGroupItemOptions"); set => S("qGroupItemOptions", value); }
     }
 
-    public class SearchGroup : AbstractStructure
-    {
-        public int Id => G<int>("qId");
-        public IEnumerable<AbstractStructure> Items => G<IEnumerable<AbstractStructure>>("qItems");
-    }
+    public class SearchGroup : AbstractStructure { }
 
     public class SearchResult : AbstractStructure
     {
         public IEnumerable<SearchGroup> SearchGroupArray => G<IEnumerable<SearchGroup>>("qSearchGroupArray");
-        public int TotalNumberOfGroups => G<int>("qTotalNumberOfGroups");
     }
 
-    public class SearchSuggestionResult : AbstractStructure
-    {
-        public IEnumerable<AbstractStructure> Suggestions => G<IEnumerable<AbstractStructure>>("qSuggestions");
-        public IEnumerable<string> FieldNames => G<IEnumerable<string>>("qFieldNames");
-    }
+    public class SearchSuggestionResult : AbstractStructure { }
 }

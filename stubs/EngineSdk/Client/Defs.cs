@@ -17,7 +17,6 @@ namespace Qlik.Sense.Client.Visualizations
         public NxInlineDimensionDef Def { get => G<NxInlineDimensionDef>("qDef"); set => S("qDef", value); }
         public string LibraryId { get => G<string>("qLibraryId"); set => S("qLibraryId", value); }
         public OtherTotalSpecProp OtherTotalSpec { get => G<OtherTotalSpecProp>("qOtherTotalSpec"); set => S("qOtherTotalSpec", value); }
-        public bool NullSuppression { get => G<bool>("qNullSuppression"); set => S("qNullSuppression", value); }
     }
 
     /// <summary>A number format, kept as the engine's JSON.</summary>
@@ -47,11 +46,7 @@ namespace Qlik.Sense.Client.Visualizations
         public bool AutoSort { get => G<bool>("autoSort"); set => S("autoSort", value); }
     }
 
-    public class HyperCubeAttrExprDef : AbstractStructure
-    {
-        public string Expression { get => G<string>("qExpression"); set => S("qExpression", value); }
-        public string LibraryId { get => G<string>("qLibraryId"); set => S("qLibraryId", value); }
-    }
+    public class HyperCubeAttrExprDef : AbstractStructure { }
 
     public interface IHyperCubeMeasureDef
     {

@@ -52,12 +52,7 @@ namespace Qlik.Sense.Client.Visualizations
         public IEnumerable<NxPageTreeNode> TreeNodes { get => G<IEnumerable<NxPageTreeNode>>("qTreeNodes"); set => S("qTreeNodes", value); }
     }
 
-    public class NxTreeNode : AbstractStructure
-    {
-        public string Text => G<string>("qText");
-        public int ElemNo => G<int>("qElemNo");
-        public IEnumerable<NxTreeNode> SubNodes => G<IEnumerable<NxTreeNode>>("qSubNodes");
-    }
+    public class NxTreeNode : AbstractStructure { }
 
     public interface INxLayoutErrors { int ErrorCode { get; } }
 
@@ -88,14 +83,12 @@ namespace Qlik.Sense.Client.Visualizations
 
     public class HyperCubeDimensionq : AbstractStructure
     {
-        public string FallbackTitle => G<string>("qFallbackTitle");
         public int Cardinal => G<int>("qCardinal");
         public NxValidationError Error => G<NxValidationError>("qError");
     }
 
     public class HyperCubeMeasureq : AbstractStructure
     {
-        public string FallbackTitle => G<string>("qFallbackTitle");
         public double Min => G<double>("qMin");
         public double Max => G<double>("qMax");
         public NxValidationError Error => G<NxValidationError>("qError");
@@ -108,7 +101,6 @@ namespace Qlik.Sense.Client.Visualizations
         public IEnumerable<HyperCubeMeasureq> MeasureInfo => G<IEnumerable<HyperCubeMeasureq>>("qMeasureInfo");
         public NxValidationError Error => G<NxValidationError>("qError");
         public NxHypercubeMode Mode => G<NxHypercubeMode>("qMode");
-        public IEnumerable<NxDataPage> DataPages => G<IEnumerable<NxDataPage>>("qDataPages");
         public IEnumerable<NxPivotPage> PivotDataPages => G<IEnumerable<NxPivotPage>>("qPivotDataPages");
     }
 
@@ -119,11 +111,9 @@ namespace Qlik.Sense.Client.Visualizations
 
     public class ListObject : AbstractStructure
     {
-        public Size Size => G<Size>("qSize");
         public HyperCubeDimensionq DimensionInfo => G<HyperCubeDimensionq>("qDimensionInfo");
         public IEnumerable<NxListObjectExpression> Expressions => G<IEnumerable<NxListObjectExpression>>("qExpressions");
         public NxValidationError Error => G<NxValidationError>("qError");
-        public IEnumerable<NxDataPage> DataPages => G<IEnumerable<NxDataPage>>("qDataPages");
     }
 
     public interface INxPivotDimensionCell
@@ -135,8 +125,6 @@ namespace Qlik.Sense.Client.Visualizations
 
     public class NxPivotDimensionCell : AbstractStructure, INxPivotDimensionCell
     {
-        public string Text => G<string>("qText");
-        public int ElemNo => G<int>("qElemNo");
         public bool CanExpand => G<bool>("qCanExpand");
         public bool CanCollapse => G<bool>("qCanCollapse");
         public NxDimCellType Type => G<NxDimCellType>("qType");
@@ -153,7 +141,6 @@ namespace Qlik.Sense.Client.Visualizations
     {
         public IEnumerable<NxPivotDimensionCell> Left => G<IEnumerable<NxPivotDimensionCell>>("qLeft");
         public IEnumerable<NxPivotDimensionCell> Top => G<IEnumerable<NxPivotDimensionCell>>("qTop");
-        public Rect Area => G<Rect>("qArea");
     }
 
     public interface INxSelectionCell

@@ -23,6 +23,7 @@ namespace Qlik.Engine
             Model = model;
             Connection = connection;
             lock (model) model.Sessions.Add(this);
+            connection.Opened(this);
         }
 
         private bool Matches(int[] row, int skipField = -1) => _selections.All(s => s.Key == skipField || s.Value.Contains(row[s.Key]));

@@ -242,6 +242,13 @@ namespace Qlik.Engine.Communication
             return handle;
         }
 
+        private readonly List<App> _apps = new List<App>();
+
+        internal void Opened(App app)
+        {
+            lock (_apps) _apps.Add(app);
+        }
+
         internal int[] HandlesOf(App app)
         {
             lock (Handles) return Handles.Where(h => h.Value.App == app).Select(h => h.Key).ToArray();
@@ -295,8 +302,15 @@ namespace Qlik.Engine.Communication
             CommunicationErrorEvent?.Invoke(this, new CommunicationErrorEventArgs(error));
         }
 
+        /// <summary>Ends the session: its apps and object handles are released.</summary>
         internal void Close()
         {
+            lock (_apps)
+            {
+                foreach (var app in _apps) lock (app.Model) app.Model.Sessions.Remove(app);
+                _apps.Clear();
+            }
+            lock (Handles) Handles.Clear();
             _connected = false;
             _failure = new ObjectDisposedException("QlikConnection", "The session was closed");
         }

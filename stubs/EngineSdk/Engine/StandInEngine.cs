@@ -86,20 +86,32 @@ namespace Qlik.Engine
                 if (model.File != null) File.Delete(model.File);
             }
             // Sessions that have the app open lose it, as the engine closes them.
-            foreach (var app in model.Sessions.ToList().Where(a => a.Connection != by))
+            List<App> sessions;
+            lock (model) sessions = model.Sessions.Where(a => a.Connection != by).ToList();
+            foreach (var app in sessions)
                 app.Connection.Fail(new CommunicationErrorException("The app <" + id + "> was deleted", null));
             return true;
         }
+
+        private static readonly Lazy<List<string>> LocalNames = new Lazy<List<string>>(() =>
+        {
+            var names = new List<string> { "localhost", Environment.MachineName, Dns.GetHostName() };
+            try
+            {
+                names.Add(Dns.GetHostEntry(Dns.GetHostName()).HostName);
+                names.AddRange(Dns.GetHostAddresses(Dns.GetHostName()).Select(a => a.ToString()));
+            }
+            catch (Exception) { }
+            return names;
+        });
 
         /// <summary>Only this machine is served: localhost, its loopback addresses and its own names.</summary>
         internal static bool IsLocal(string host)
         {
             if (string.IsNullOrEmpty(host)) return false;
             host = host.Trim('[', ']');
-            if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || (IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip))) return true;
-            var names = new List<string> { Environment.MachineName, Dns.GetHostName() };
-            try { names.Add(Dns.GetHostEntry(Dns.GetHostName()).HostName); } catch (Exception) { }
-            return names.Any(n => n.Equals(host, StringComparison.OrdinalIgnoreCase) || n.Split('.')[0].Equals(host, StringComparison.OrdinalIgnoreCase));
+            if (IPAddress.TryParse(host, out var ip)) return IPAddress.IsLoopback(ip) || LocalNames.Value.Contains(ip.ToString());
+            return LocalNames.Value.Any(n => n.Equals(host, StringComparison.OrdinalIgnoreCase) || n.Split('.')[0].Equals(host, StringComparison.OrdinalIgnoreCase));
         }
     }
 

@@ -48,7 +48,6 @@ namespace Qlik.Engine
     /// <summary>A data connection (connector) of an app.</summary>
     public class Connection : AbstractStructure
     {
-        public string Id { get => G<string>("qId"); set => S("qId", value); }
         public string Name { get => G<string>("qName"); set => S("qName", value); }
         public string ConnectionString { get => G<string>("qConnectionString"); set => S("qConnectionString", value); }
         public string Type { get => G<string>("qType"); set => S("qType", value); }
@@ -80,7 +79,6 @@ namespace Qlik.Engine
     {
         public NxInlineDimensionDef Def { get => G<NxInlineDimensionDef>("qDef"); set => S("qDef", value); }
         public string LibraryId { get => G<string>("qLibraryId"); set => S("qLibraryId", value); }
-        public IEnumerable<NxPage> InitialDataFetch { get => G<IEnumerable<NxPage>>("qInitialDataFetch"); set => S("qInitialDataFetch", value); }
     }
 
     public interface INxLibraryDimension
@@ -113,7 +111,6 @@ namespace Qlik.Engine
     public class NxCell : AbstractStructure
     {
         public string Text => G<string>("qText");
-        public double Num => G<double>("qNum");
         public int ElemNumber => G<int>("qElemNumber");
         public StateEnumType State => G<StateEnumType>("qState");
     }
@@ -123,7 +120,6 @@ namespace Qlik.Engine
     public class NxDataPage : AbstractStructure
     {
         public IEnumerable<NxCellRows> Matrix => G<IEnumerable<NxCellRows>>("qMatrix");
-        public Rect Area => G<Rect>("qArea");
     }
 
     public interface INxStackedPivotCell
@@ -138,7 +134,6 @@ namespace Qlik.Engine
     {
         public string Text => G<string>("qText");
         public int ElemNo => G<int>("qElemNo");
-        public double Value => G<double>("qValue");
         public NxDimCellType Type => G<NxDimCellType>("qType");
         public IEnumerable<NxStackedPivotCell> SubNodes => G<IEnumerable<NxStackedPivotCell>>("qSubNodes");
         IEnumerable<INxStackedPivotCell> INxStackedPivotCell.SubNodes => SubNodes;
@@ -147,13 +142,9 @@ namespace Qlik.Engine
     public class NxStackPage : AbstractStructure
     {
         public IEnumerable<NxStackedPivotCell> Data => G<IEnumerable<NxStackedPivotCell>>("qData");
-        public Rect Area => G<Rect>("qArea");
     }
 
-    public class ValueExpr : AbstractStructure
-    {
-        public string V { get => G<string>("qv"); set => S("qv", value); }
-    }
+    public class ValueExpr : AbstractStructure { }
 
     public interface ISortCriteria
     {
@@ -227,23 +218,8 @@ namespace Qlik.Engine
         public App Return { get; set; }
     }
 
-    public class LocaleInfo : AbstractStructure
-    {
-        public string DecimalSep => G<string>("qDecimalSep");
-        public string ThousandSep => G<string>("qThousandSep");
-        public string Collation => G<string>("qCollation");
-    }
-
-    public class AppLayout : AbstractStructure
-    {
-        public string Title => G<string>("qTitle");
-        public string FileName => G<string>("qFileName");
-        public string LastReloadTime => G<string>("qLastReloadTime");
-        public bool HasScript => G<bool>("qHasScript");
-        public bool HasData => G<bool>("qHasData");
-        public bool Published => G<bool>("published");
-        public LocaleInfo LocaleInfo => G<LocaleInfo>("qLocaleInfo");
-    }
+    public class LocaleInfo : AbstractStructure { }
+    public class AppLayout : AbstractStructure { }
 
     public class AppProperties : AbstractStructure
     {
