@@ -37,7 +37,7 @@ namespace Tests.Driver
         [InlineData(@"{""action"":""Select"",""name"":"" ""}")]
         [InlineData(@"{""action"":""select"",""name"":""lb""}")]
         [InlineData(@"{""action"":""Nonsense"",""disabled"":true}")]
-        [InlineData(@"{""action"":""SetScript""}")]
+        [InlineData(@"{""action"":""SetScript"",""script"":"" ""}")]
         [InlineData(@"{""action"":""CreateConnector""}")]
         public void InvalidScenarioEntriesAreRejected(string json)
         {
@@ -89,7 +89,10 @@ namespace Tests.Driver
             File.WriteAllLines(file, new[] { "x", "", "y" });
             WorkerMethods.SetUserList(file);
             File.Delete(file);
-            Assert.Equal(new[] { "x", "y" }, Enumerable.Range(0, 2).Select(_ => WorkerMethods.GetNewUsername("", Config.UsernameCreationEnum.FromFile, 1, 1)));
+            // The rotation goes on from where the last list left it.
+            var names = Enumerable.Range(0, 3).Select(_ => WorkerMethods.GetNewUsername("", Config.UsernameCreationEnum.FromFile, 1, 1)).ToArray();
+            Assert.Equal(new[] { "x", "y" }, names.Take(2).OrderBy(n => n));
+            Assert.Equal(names[0], names[2]);
             Assert.Throws<FileNotFoundException>(() => WorkerMethods.SetUserList(file));
             WorkerMethods.SetUserList(new string[0]);
             Assert.Throws<IndexOutOfRangeException>(() => WorkerMethods.GetNewUsername("", Config.UsernameCreationEnum.FromList, 1, 1));

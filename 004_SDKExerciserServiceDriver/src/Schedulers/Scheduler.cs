@@ -131,11 +131,12 @@ namespace SDKExerciserService.Driver.Schedulers
         }
 
         /// <summary>
-        /// A scheduler that runs at most maxConcurrency of its tasks at once on the thread pool.
+        /// The thread pool's scheduler, which the sessions' awaits continue on, so it is not
+        /// limited: a session scheduler's own task blocks one of its threads while users run.
         /// </summary>
         public static TaskScheduler CreateIoCompletionScheduler(int maxConcurrency)
         {
-            return new ConcurrentExclusiveSchedulerPair(TaskScheduler.Default, maxConcurrency).ConcurrentScheduler;
+            return TaskScheduler.Default;
         }
 
         public static TaskFactory CreateTaskFactoryWithScheduler(TaskScheduler scheduler, CancellationToken cancellationToken,
