@@ -349,21 +349,30 @@ namespace Qlik.Engine
             }
         }
 
+        /// <summary>The objects as list items: qInfo, qMeta (their meta with title and description) and qData.</summary>
         internal static JObject ItemList(IEnumerable<JObject> objects) => new JObject
         {
             ["qItems"] = new JArray(objects.Select(o => new JObject
             {
                 ["qInfo"] = o["qInfo"]?.DeepClone(),
-                ["qMeta"] = o["qMeta"]?.DeepClone() ?? new JObject(),
+                ["qMeta"] = Meta(o),
                 ["qData"] = new JObject
                 {
-                    ["title"] = o.SelectToken("qMetaDef.title") ?? o["title"] ?? "",
-                    ["description"] = o.SelectToken("qMetaDef.description") ?? "",
+                    ["title"] = Meta(o)["title"],
+                    ["description"] = Meta(o)["description"],
                     ["rank"] = o["rank"], ["cells"] = o["cells"]?.DeepClone(),
                     ["labels"] = o.SelectToken("qDim.qFieldLabels")?.DeepClone()
                 }
             }))
         };
+
+        private static JObject Meta(JObject o)
+        {
+            var meta = (JObject)o["qMeta"]?.DeepClone() ?? new JObject();
+            meta["title"] = o.SelectToken("qMetaDef.title") ?? o["title"] ?? "";
+            meta["description"] = o.SelectToken("qMetaDef.description") ?? "";
+            return meta;
+        }
 
         /// <summary>Per field, the values that match any of the terms (in the current selections' context, only those not excluded).</summary>
         internal List<KeyValuePair<int, List<int>>> Search(IEnumerable<string> terms, bool currentSelections, IEnumerable<string> fields)
