@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using SDKExerciserService.Driver.ArrivalPattern;
 using SDKExerciserService.Driver.Common;
 using SDKExerciserService.Driver.Exceptions;
+using SDKExerciserService.Driver.Logging;
 using SDKExerciserService.Driver.Schedulers;
 using SDKExerciserService.Driver.Workers;
 using SDKExerciserService.Driver.Workers.ScenarioItems;
@@ -162,6 +163,43 @@ namespace Tests.Driver
             Assert.Equal(Config.SchedulerEnum.SessionScheduler, config.Scheduler);
             Assert.EndsWith(Path.DirectorySeparatorChar.ToString(), config.LogDir);
             Assert.True(Directory.Exists(config.LogDir));
+        }
+
+        [Fact]
+        public void DocumentationDescribesActionsWorkersAndParametersInTheirTexts()
+        {
+            var actions = DocumentationCreation.GenerateScenarioItemsDoc();
+            Assert.Contains("ChangeSheet" + Environment.NewLine + "-----------", actions);
+            Assert.Contains("Name[String]: Sheet Name", actions);
+            Assert.Contains("GetAppStructureWorker", DocumentationCreation.GenerateWorkersDoc());
+            Assert.Contains("LogDir[String]: Logging Directory", DocumentationCreation.GenerateParametersDescription());
+        }
+
+        [Fact]
+        public void NotificationsAreLoggedThroughTheDriversLayoutsAndFileAppender()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "drv-" + Guid.NewGuid().ToString("N") + ".log");
+            // As an XML configuration sets them up: the pattern is parsed when the options are activated.
+            var layout = new ScenarioPatternLayout { ConversionPattern = "%level;%virtualuser;%action;%responsetime;%responsetimefrac;%error%newline" };
+            layout.ActivateOptions();
+            var appender = new AsynchronousFileAppender { File = file, Layout = layout };
+            appender.ActivateOptions();
+            var root = ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository(typeof(Config).Assembly)).Root;
+            root.AddAppender(appender);
+            Notify.Notifier = new LogNotifier();
+            Notify.ScenarioMessage("notified", "s", "app", "Act #1", 1, message: "End", responseTime: 12.7, error: "a\nb");
+            Notify.Status("Linear", 3, 4, 5, 6);
+            var events = DriverLog.WaitFor(e => e.Any(x => DriverLog.Prop(x, "Scheduler") == "Linear") && e.Any(x => DriverLog.Prop(x, "VirtualUser") == "notified"));
+            root.RemoveAppender(appender);
+            appender.Close();
+
+            Assert.Contains("SCENARIO;notified;Act #1;12;12.7;a\\nb", File.ReadAllText(file));
+            File.Delete(file);
+            var status = new StringWriter();
+            var statusLayout = new StatusPatternLayout { ConversionPattern = "%scheduler Workers:%workers Errors:%errors Warnings:%warnings Requests:%requestscount" };
+            statusLayout.ActivateOptions();
+            statusLayout.Format(status, events.First(x => DriverLog.Prop(x, "Scheduler") == "Linear"));
+            Assert.Equal("Linear Workers:3 Errors:4 Warnings:5 Requests:6", status.ToString());
         }
     }
 }
