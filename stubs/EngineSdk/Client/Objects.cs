@@ -158,7 +158,7 @@ namespace Qlik.Sense.Client.Visualizations
             {
                 var left = cell.Type == NxSelectionCellType.NxLeftCell;
                 int field;
-                var node = left ? App.PivotCell(def, Id, true, cell.Row, cell.Col, out field, out _) : App.PivotCell(def, Id, false, cell.Col, cell.Row, out field, out _);
+                var node = App.PivotCell(def, Id, left, cell.Row, cell.Col, out field, out _);
                 if (node == null || field < 0) { ok = false; continue; }
                 App.Select(field, new[] { (int)node["qElemNo"] }, true);
             }

@@ -72,14 +72,20 @@ namespace Qlik.Engine
                 _sessionObjects[id] = json;
                 return id;
             }
+            json["qMeta"] = NewMeta();
+            Model.Objects.Add(json);
+            return id;
+        }
+
+        /// <summary>What an object created or duplicated in this session carries: unpublished and owned by the session's user.</summary>
+        private JObject NewMeta()
+        {
             var user = Connection.Location.User.Split('\\');
-            json["qMeta"] = new JObject
+            return new JObject
             {
                 ["published"] = false, ["privileges"] = new JArray("read", "update", "delete", "publish"),
                 ["owner"] = new JObject { ["userDirectory"] = user.Length > 1 ? user[0] : "", ["userId"] = user.Last() }
             };
-            Model.Objects.Add(json);
-            return id;
         }
 
         internal void Store(string id, JObject properties)
@@ -97,7 +103,7 @@ namespace Qlik.Engine
             var copy = (JObject)source.DeepClone();
             var newId = Guid.NewGuid().ToString();
             copy["qInfo"]["qId"] = newId;
-            if (copy["qMeta"] is JObject meta) meta["published"] = false;
+            copy["qMeta"] = NewMeta();
             var children = Model.Objects.OfType<JObject>().Where(o => (string)o["qParentId"] == id).ToList();
             Model.Objects.Add(copy);
             foreach (var child in children)

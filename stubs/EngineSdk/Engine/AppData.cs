@@ -249,7 +249,6 @@ namespace Qlik.Engine
             List<List<int[]>> leftLeaves = new List<List<int[]>>(), topLeaves = new List<List<int[]>>();
             var leftCells = Tree(left, measures, rows, 0, Expanded(def, id, "L"), "", leftLeaves, true);
             var topCells = Tree(top, measures, rows, 0, Expanded(def, id, "T"), "", topLeaves, true);
-            if (top.Count == 0) topLeaves.Add(rows);
             var data = new JArray(leftLeaves.Select(l => new JArray(topLeaves.SelectMany(t =>
             {
                 var cellRows = l.Intersect(t).ToList();
@@ -262,14 +261,26 @@ namespace Qlik.Engine
             };
         }
 
-        /// <summary>The pivot cell spanning grid position (along, level) on one side, and its field.</summary>
-        internal JObject PivotCell(JToken def, string id, bool leftSide, int along, int level, out int field, out string key)
+        /// <summary>
+        /// The pivot cell at (row, col) and its field: on the left, rows count every node in order
+        /// (a node, then its subnodes) and col is its level; on the top, row is the level and col
+        /// the column of the leaves it spans.
+        /// </summary>
+        internal JObject PivotCell(JToken def, string id, bool leftSide, int row, int col, out int field, out string key)
         {
             PivotDims(def, out var left, out var top);
             var dims = leftSide ? left : top;
             var nodes = (JArray)Pivot(def, id)[leftSide ? "qLeft" : "qTop"];
+            var level = leftSide ? col : row;
             field = level >= 0 && level < dims.Count ? dims[level] : -1;
             key = "";
+            if (leftSide)
+            {
+                var index = 0;
+                var found = InOrder(nodes, 0, row, "", ref index, ref key, out var depth);
+                return depth == level ? found : null;
+            }
+            var along = col;
             int Span(JToken n) => Math.Max(1, ((JArray)n["qSubNodes"]).Sum(Span));
             for (var depth = 0; nodes != null; depth++)
             {
@@ -288,9 +299,27 @@ namespace Qlik.Engine
             return null;
         }
 
+        private static JObject InOrder(JArray nodes, int depth, int row, string prefix, ref int index, ref string key, out int foundDepth)
+        {
+            foundDepth = -1;
+            foreach (var node in nodes)
+            {
+                var nodeKey = prefix + "/" + (int)node["qElemNo"];
+                if (index++ == row)
+                {
+                    key = nodeKey;
+                    foundDepth = depth;
+                    return (JObject)node;
+                }
+                var found = InOrder((JArray)node["qSubNodes"], depth + 1, row, nodeKey, ref index, ref key, out foundDepth);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
         internal bool ExpandOrCollapse(string path, string id, bool leftSide, int row, int col, bool all, bool expand)
         {
-            var def = Props(id).SelectToken(PathToken(path));
+            var def = Props(id).SelectToken(PathToken(path)) ?? throw Error.NotFound("Property path", path);
             if (!_expanded.TryGetValue(id, out var set)) _expanded[id] = set = new HashSet<string>();
             var side = leftSide ? "L" : "T";
             if (all)
@@ -299,7 +328,7 @@ namespace Qlik.Engine
                 if (expand) set.Add(side + "*");
                 return true;
             }
-            var cell = leftSide ? PivotCell(def, id, true, row, col, out _, out var key) : PivotCell(def, id, false, col, row, out _, out key);
+            var cell = PivotCell(def, id, leftSide, row, col, out _, out var key);
             if (cell == null) return false;
             if (expand) set.Add(side + key); else set.Remove(side + key);
             return true;
