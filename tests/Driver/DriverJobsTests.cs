@@ -209,5 +209,18 @@ namespace Tests.Driver
             Assert.True(wait.Wait(TimeSpan.FromSeconds(30)));
             Assert.True(scheduler.GetCancellationToken().IsCancellationRequested);
         }
+
+        [Theory]
+        [InlineData(true, 2)]
+        [InlineData(false, 1)]
+        public void TheSessionSchedulerKeepsTheUserAcrossIterationsUnlessToldOtherwise(bool newUserForEachIteration, int users)
+        {
+            var config = NewConfig(Config.WorkerEnum.ScenarioWorker, EveryAction[0]);
+            config.NewUserForEachIteration = newUserForEachIteration;
+            Run(config, Config.SchedulerEnum.SessionScheduler);
+            var ends = DriverLog.Ends(WaitFor(e => DriverLog.Ends(e, "ChangeSheet #").Length == 2), "ChangeSheet #");
+            Assert.Equal(2, ends.Length);
+            Assert.Equal(users, ends.Select(e => DriverLog.Prop(e, "VirtualUser")).Distinct().Count());
+        }
     }
 }

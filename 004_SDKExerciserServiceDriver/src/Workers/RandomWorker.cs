@@ -44,10 +44,10 @@ namespace SDKExerciserService.Driver.Workers
 
         public Task NewWithIteration(CancellationToken token, int threadid)
         {
-            return Execute(token, 1);
+            return Execute(token, 1, true);
         }
 
-        private async Task Execute(CancellationToken cancellationToken, int iterations)
+        private async Task Execute(CancellationToken cancellationToken, int iterations, bool restarted = false)
         {
             var scenarioContext = new ScenarioContext(Config, cancellationToken);
             // Shared across iterations so each sheet's object list is fetched only once per
@@ -77,7 +77,7 @@ namespace SDKExerciserService.Driver.Workers
                     succeeded = await CreateAndRunRandomScenario(scenarioContext, sheetObjects);
 
                     // Don't wait if the last iteration has been executed
-                    if (i + 1 >= iterations && iterations >= 0)
+                    if (i + 1 >= iterations && iterations >= 0 && !restarted)
                         continue;
 
                     // A failed iteration asks the waiter for its failure wait; cancellation ends

@@ -62,10 +62,11 @@ namespace SDKExerciserService.Driver.Workers
         {
             ThrowIfInvalidScenario();
 
-            return Execute(cancellationToken, 1, threadid);
+            // The session scheduler keeps the user of the thread id from one iteration to the next.
+            return Execute(cancellationToken, 1, threadid, ((Schedulers.SessionScheduler)Schedulers.Scheduler.WorkScheduler).GetWorkerIterationState(threadid));
         }
 
-        private async Task Execute(CancellationToken cancellationToken, int iterations, int threadId)
+        private async Task Execute(CancellationToken cancellationToken, int iterations, int threadId, WorkerIterationState iterationState = null)
         {
             if (cancellationToken.IsCancellationRequested)
                 return;
@@ -96,7 +97,14 @@ namespace SDKExerciserService.Driver.Workers
                         // this session.
                         scenario.State = await WorkerMethods.NewStateAsync(config: Config, sessionNumber: sessionNumber,
                             threadId: threadId,
-                            cancellationToken: cancellationToken, currentState: scenario.State);
+                            cancellationToken: cancellationToken, currentState: scenario.State,
+                            username: Config.NewUserForEachIteration ? "" : iterationState?.UserName,
+                            appSessionName: Config.NewUserForEachIteration ? "" : iterationState?.AppSessionName);
+                        if (iterationState != null)
+                        {
+                            iterationState.UserName = scenario.State.UserName;
+                            iterationState.AppSessionName = scenario.State.AppSessionName;
+                        }
 
                         var appIdentifier = await WorkerMethods.GetAppIdentifierAsync(Config,
                             cancellationToken, scenario.State, itemNumber);
@@ -118,7 +126,7 @@ namespace SDKExerciserService.Driver.Workers
                             await scenario.Execute(itemNumber);
 
                             // No need to wait after last iteration
-                            if (i + 1 < iterations || iterations < 0)
+                            if (i + 1 < iterations || iterations < 0 || iterationState != null)
                                 await Task.Delay(waiter.TimeToWaitAfterIteration(false), cancellationToken);
                         }
                     }
