@@ -53,7 +53,6 @@ namespace Qlik.Engine
         internal bool Personal;
 
         public static ILocation FromUri(Uri uri) => new Location { ServerUri = uri };
-        public static ILocation FromUri(string uri) => FromUri(new Uri(uri));
 
         public string VirtualProxyPath { get; set; } = string.Empty;
 
