@@ -2,6 +2,7 @@
 // app identifiers), written from the driver's calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Qlik.Sense.Client.Visualizations;
 
 namespace Qlik.Engine
@@ -59,7 +60,7 @@ namespace Qlik.Engine
     {
         public NxInfo Info { get => G<NxInfo>("qInfo"); set => S("qInfo", value); }
         public string ExtendsId { get => G<string>("qExtendsId"); set => S("qExtendsId", value); }
-        public IEnumerable<string> GetAllProperties() => Newtonsoft.Json.Linq.Extensions.Values<string>(J.Properties(), "Name");
+        public IEnumerable<string> GetAllProperties() => J.Properties().Select(p => p.Name).ToList();
     }
 
     public class GenericObjectEntry : AbstractStructure
