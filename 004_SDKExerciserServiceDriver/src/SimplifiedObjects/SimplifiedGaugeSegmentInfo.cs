@@ -37,7 +37,7 @@ namespace SDKExerciserService.Driver.SimplifiedObjects
         {
             // Throws if Colors is null, which happens when the source had no colors or the
             // parameterless constructor was used.
-            var colors = Colors.Select(color => new GaugeSegmentInfoColors {Color = color});
+            var colors = Colors?.Select(color => new GaugeSegmentInfoColors {Color = color});
             return new GaugeSegmentInfo
             {
                 Colors = colors,

@@ -38,7 +38,7 @@ namespace SDKExerciserService.Driver.SimplifiedObjects
                 Color = Color,
                 Label = Label,
                 Show = Show,
-                RefLineExpr = LineExpression.ToReferenceLineExpression()
+                RefLineExpr = LineExpression?.ToReferenceLineExpression()
             };
         }
     }
