@@ -63,7 +63,7 @@ namespace SDKExerciserService.Driver.Workers
             ThrowIfInvalidScenario();
 
             // The session scheduler keeps the user of the thread id from one iteration to the next.
-            return Execute(cancellationToken, 1, threadid, ((Schedulers.SessionScheduler)Schedulers.Scheduler.WorkScheduler).GetWorkerIterationState(threadid));
+            return Execute(cancellationToken, 1, threadid, (Schedulers.Scheduler.WorkScheduler as Schedulers.SessionScheduler)?.GetWorkerIterationState(threadid));
         }
 
         private async Task Execute(CancellationToken cancellationToken, int iterations, int threadId, WorkerIterationState iterationState = null)
