@@ -5,6 +5,7 @@ using Qlik.Engine;
 using Qlik.Sense.Client;
 
 using SDKExerciserService.Driver.Common;
+using SDKExerciserService.Driver.Logging;
 using SDKExerciserService.Driver.Extensions;
 
 namespace SDKExerciserService.Driver.Workers.ScenarioItems
@@ -23,7 +24,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
         public override async Task ExecuteAction(int itemNumber)
         {
             string logData = "\"vu\":\"" + State.VirtualUserId + "\"";
-            var actionId = DoNotifyStartAction(itemNumber,logData:logData);
+            var actionId = DoNotifyStartAction(itemNumber,details: logData);
             if (SessionAppFromTemplate)
             {
                 var sessionApp = await State.App.CreateSessionAppFromAppAsync(State.ApplicationGuid).EnqueueTask(State).ConfigureAwait(false);
@@ -37,6 +38,10 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                 State.Doc = await State.App.OpenAppAsync(State.ApplicationGuid, noData: false).EnqueueTask(State).ConfigureAwait(false);
             }
 
+            // Changed objects of the session are fetched anew.
+            var state = State;
+            State.Doc.ObjectsChanged += (sender, args) => SheetObjects.OnObjectsChanged(state, args);
+
             // Skips follow-up requests when cancelled, since State.Doc may not be usable.
             if (!State.CancellationToken.IsCancellationRequested)
             {
@@ -48,7 +53,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             }
             await State.WaitAll();
             logData = "\"vu\":\"" + State.VirtualUserId + "\";\"au\":\"" + State.UserName + "\";\"ProxySessionName\":\"\";\"EngineSessionName\":\"" + State.AppSessionName + "\";\"ApplicationGuid\":\"" + State.ApplicationGuid + "\"";
-            DoNotifyEndAction(itemNumber, actionId, logData: logData);
+            DoNotifyEndAction(itemNumber, actionId, details: logData);
         }
 
         private async Task LogQvVersion()
