@@ -126,7 +126,7 @@ namespace ClickScenarioEditor
 			var pipename = Guid.NewGuid().ToString();
 			// Always starts SDKExerciserConsole.exe, whatever GetConsoleExecutableName returns for
 			// this driver.
-			var executableLocation = Path.GetDirectoryName(SdkExerciserDriverAssembly.Location) + "\\SDKExerciserConsole.exe";
+			var executableLocation = Path.Combine(Path.GetDirectoryName(SdkExerciserDriverAssembly.Location), "SDKExerciserConsole.exe");
 			var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Scenario");
 
 			// pipecmd=2 is passed as the console's request code; the pipe name tells it which pipe
@@ -158,8 +158,9 @@ namespace ClickScenarioEditor
 			var processTask = Task.Run(() =>
 			{
 				var namedPipe = new NamedPipeClient();
-				// The process id is handed to the pipe client along with the name.
-				if (!namedPipe.TryCreateAndConnectNamedPipe(pipename, process.Id))
+				// The process id and the console's file version (which selects the framing) are
+				// handed to the pipe client along with the name.
+				if (!namedPipe.TryCreateAndConnectNamedPipe(pipename, process.Id, System.Diagnostics.FileVersionInfo.GetVersionInfo(executableLocation)))
 				{
 					throw new InvokeException($"Failed to connect named pipe to {process.StartInfo.FileName} pid<{process.Id}>");
 				}

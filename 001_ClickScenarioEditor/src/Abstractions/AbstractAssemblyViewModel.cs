@@ -52,6 +52,8 @@ namespace ClickScenarioEditor.Abstractions
 			get { return _object; }
 			set
 			{
+				// Views write back the value they were bound to; that is no change.
+				if (Equals(_object, value)) return;
 				_object = value;
 				OnPropertyChanged();
 			}

@@ -2,13 +2,12 @@ using System;
 using System.ComponentModel;
 using ClickScenarioEditor.Abstractions;
 using Newtonsoft.Json.Linq;
-using IxriZo.SdkExerciser;
 
 namespace ClickScenarioEditor.ViewModels
 {
     public class AssemblyBoolViewModel : AbstractAssemblyViewModel
     {
-        public AssemblyBoolViewModel (string key, dynamic obj, Type type, SdkExerciserAssembly assembly,
+        public AssemblyBoolViewModel (string key, object obj, Type type, SdkExerciserAssembly assembly,
             PropertyChangedEventHandler changedEventHandler, string description)
             : base (key, obj, type, assembly, changedEventHandler, description)
         {

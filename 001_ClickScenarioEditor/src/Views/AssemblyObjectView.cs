@@ -10,7 +10,6 @@ using ClickScenarioEditor.Common;
 using ClickScenarioEditor.Dialogs;
 using ClickScenarioEditor.Helpers;
 using ClickScenarioEditor.Settings;
-using ClickScenarioEditor.Validators;
 using ClickScenarioEditor.ViewModels;
 using ModuleComponents;
 using ModuleComponents.Converters;

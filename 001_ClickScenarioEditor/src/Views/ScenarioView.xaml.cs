@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ClickScenarioEditor.ExerciserModules;
 using ClickScenarioEditor.Interactions;
 using ClickScenarioEditor.Properties;
 using ClickScenarioEditor.Settings;
