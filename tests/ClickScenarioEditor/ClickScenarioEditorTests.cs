@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using ClickScenarioEditor;
+using ClickScenarioEditor.ViewModels;
+using Newtonsoft.Json.Linq;
+using Prism.Events;
+using SDKExerciserService.Driver.Workers;
+using SDKExerciserService.Driver.Workers.ScenarioItems;
+using Xunit;
+
+namespace ClickScenarioEditorTests
+{
+    public class ClickScenarioEditorTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        private static readonly string DriverPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SDKExerciserService.Driver.dll");
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        private const string ScenarioFile = @"{
+  ""Server"": ""localhost"", ""App"": ""Sales"", ""ConnectionType"": ""NTLM"", ""Iterations"": 3,
+  ""scenario"": [
+    { ""action"": ""ChangeSheet"", ""Name"": ""sheet1"", ""label"": ""first sheet"" },
+    { ""action"": ""Select"", ""Name"": ""obj1"", ""Type"": ""Values"", ""Values"": [1, 2] },
+    { ""action"": ""TimerDelay"", ""Distribution"": ""Constant"", ""Param1"": 2.0, ""Disabled"": true },
+    { ""action"": ""ClearAll"" },
+    { ""action"": ""NoSuchAction"", ""Foo"": 1, ""Disabled"": true }
+  ]
+}";
+
+        private static ScenarioViewModel Open(string path)
+        {
+            var assembly = new SdkExerciserAssembly(DriverPath);
+            var file = new FileInfo(path);
+            return new ScenarioViewModel(assembly, new EventAggregator(), assembly.ParseConfig(file), file);
+        }
+
+        // What ScenarioView's Save writes: the settings, with the items under "scenario".
+        private static JObject Combine(ScenarioViewModel viewModel)
+        {
+            var json = (JObject)viewModel.Settings.AsJToken(true);
+            json["scenario"] = new JArray(viewModel.ScenarioItems.Select(i => i.AsJToken(true)));
+            return json;
+        }
+
+        private static T Child<T>(AssemblyObjectViewModel item, string key) where T : class =>
+            item.Children.Single(c => c.Key == key) as T;
+
+        private static object Prop(object item, string name) => item.GetType().GetProperty(name).GetValue(item);
+
+        [Fact]
+        public void OpenEditSaveGivesTheDriverTheEditedActionsAndOpensAgainTheSame()
+        {
+            var path = Path.Combine(_dir, "scenario.json");
+            File.WriteAllText(path, ScenarioFile);
+            var vm = Open(path);
+            Assert.True(vm.Saved);
+            Assert.Equal(new[] { "ChangeSheet", "Select", "TimerDelay", "ClearAll", "NoSuchAction" }, vm.ScenarioItems.Select(i => i.Key));
+            Assert.IsType<UnsupportedActionViewModel>(vm.ScenarioItems[4]);
+            Assert.True(vm.ScenarioItems[2].IsDisabled);
+            var types = vm.ExerciserAssembly.ScenarioItemList.ToDictionary(i => i.GetType().Name, i => i.GetType());
+
+            // Edit: sheet id, bool setting, enum, array element, insert, add, disable, remove.
+            var changeSheet = vm.ScenarioItems[0];
+            Child<AssemblyIdItemViewModel>(changeSheet, "Name").Value = "sheet2";
+            Child<AssemblyBoolViewModel>(vm.Settings, "SSL").Object = true;
+            var select = vm.ScenarioItems[1];
+            var selectType = Child<AssemblyEnumViewModel>(select, "Type");
+            selectType.Value = (Enum)Enum.Parse(selectType.Type, "RandomFromAll");
+            var values = Child<AssemblyArrayViewModel>(select, "Values");
+            values.AddChild(3, typeof(int), values.ChangedEventHandler);
+            var delay = vm.CreateScenarioItem("TimerDelay", Activator.CreateInstance(types["TimerDelay"]));
+            Child<AssemblyItemViewModel>(delay, "Param1").Value = "7.5";
+            vm.InsertScenarioItem(1, delay);
+            var added = vm.AddScenarioItem("Select", Activator.CreateInstance(types["Select"]));
+            Child<AssemblyIdItemViewModel>(added, "Name").Value = "obj2";
+            vm.ScenarioItems[4].IsDisabled = true;
+            Assert.True(vm.RemoveScenarioItem(vm.ScenarioItems[3]));
+            Assert.False(vm.Saved);
+
+            var saved = Path.Combine(_dir, "saved.json");
+            File.WriteAllText(saved, Combine(vm).ToString());
+
+            // The driver reads it back: the unknown disabled action is skipped.
+            var config = Config.ParseConfigFile(new FileInfo(saved));
+            Assert.True(config.SSL);
+            Assert.Equal(3, config.Iterations);
+            Assert.Equal(Config.ConnectionTypes.NTLM, config.ConnectionType);
+            var items = Scenario.DeserializeScenarioItems(config.Scenario).ToList();
+            Assert.Equal(new[] { "ChangeSheet", "TimerDelay", "Select", "ClearAll", "Select" }, items.Select(i => i.GetType().Name));
+            Assert.Equal("sheet2", Prop(items[0], "Name"));
+            Assert.Equal("first sheet", items[0].Label);
+            Assert.Equal(7.5, ((TimerDelay)items[1]).Param1);
+            Assert.Equal(SelectRandom.SelectionType.RandomFromAll, ((Select)items[2]).Type);
+            Assert.Equal(new[] { 1, 2, 3 }, ((Select)items[2]).Values);
+            Assert.Equal(new[] { false, false, false, true, false }, items.Select(i => i.Disabled));
+            Assert.Equal("obj2", ((Select)items[4]).Name);
+
+            // Open shows the same items again, unknown action included.
+            var reopened = Open(saved);
+            Assert.Equal(vm.ScenarioItems.Select(i => i.Key), reopened.ScenarioItems.Select(i => i.Key));
+            Assert.True(JToken.DeepEquals(Combine(vm)["scenario"], Combine(reopened)["scenario"]));
+        }
+
+        [Fact]
+        public void AppStructureFillsTheIdPickersFromTheSheetChangedToBefore()
+        {
+            var path = Path.Combine(_dir, "scenario.json");
+            File.WriteAllText(path, ScenarioFile);
+            var vm = Open(path);
+            var sheetIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[0], "Name");
+            var objectIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[1], "Name");
+
+            vm.ExerciserAssembly.ParseAppStructureResults(@"{ ""sheets"": {
+                ""sheet1"": { ""Title"": ""One"", ""Children"": [ { ""Id"": ""obj1"", ""Visualization"": ""table"" } ] },
+                ""sheet2"": { ""Title"": ""Two"", ""Children"": [ { ""Id"": ""obj2"", ""Visualization"": ""barchart"", ""ExtendsId"": ""m1"" } ] } },
+              ""library"": { ""m1"": { ""type"": ""masterobject"", ""children"": [ { ""Id"": ""x"", ""Visualization"": ""piechart"", ""title"": ""Master"" } ] } } }");
+
+            Assert.True(vm.HasStructure);
+            Assert.Equal(new[] { "sheet1", "sheet2" }, sheetIds.Ids.Cast<ClickScenarioEditor.AppConnector.Sheet>().Select(s => s.Id));
+            Assert.Equal(new[] { "obj1 [table] ()" }, objectIds.Ids.Select(o => o.ToString()));
+            sheetIds.Value = "sheet2";
+            Assert.Equal(new[] { "obj2 [piechart] (Master)" }, objectIds.Ids.Select(o => o.ToString()));
+            Assert.Throws<System.ComponentModel.WarningException>(() => vm.ExerciserAssembly.ParseAppStructureResults("ERROR: no app"));
+        }
+    }
+}
