@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using ClickScenarioEditor;
+using ClickScenarioEditor.Helpers;
 using ClickScenarioEditor.ViewModels;
 using Newtonsoft.Json.Linq;
 using Prism.Events;
@@ -29,9 +30,9 @@ namespace ClickScenarioEditorTests
   ]
 }";
 
-        private static ScenarioViewModel Open(string path)
+        private static ScenarioViewModel Open(string path, string driverPath = null)
         {
-            var assembly = new SdkExerciserAssembly(DriverPath);
+            var assembly = new SdkExerciserAssembly(driverPath ?? DriverPath);
             var file = new FileInfo(path);
             return new ScenarioViewModel(assembly, new EventAggregator(), assembly.ParseConfig(file), file);
         }
@@ -103,20 +104,54 @@ namespace ClickScenarioEditorTests
             Assert.True(JToken.DeepEquals(Combine(vm)["scenario"], Combine(reopened)["scenario"]));
         }
 
-        [Fact]
-        public void AppStructureFillsTheIdPickersFromTheSheetChangedToBefore()
+        // Until SDKExerciserConsole (014) is built, a console compiled here plays its part for
+        // pipecmd=2: the handshake 008's NamedPipeClient expects, one config line in, the app
+        // structure out; it writes its arguments and the config it got to got.txt.
+        private const string ConsoleSource = @"
+[assembly: System.Reflection.AssemblyFileVersion(""2.2.0.0"")]
+class P
+{
+    static void Main(string[] args)
+    {
+        var name = System.Array.Find(args, a => a.StartsWith(""pipename="")).Substring(9);
+        using (var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut))
         {
+            pipe.WaitForConnection();
+            var writer = new System.IO.StreamWriter(pipe);
+            writer.WriteLine(""SDKExerciser:"" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            writer.Flush();
+            var config = new System.IO.StreamReader(pipe).ReadLine();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, ""got.txt""), string.Join("" "", args) + ""\n"" + config);
+            writer.Write(@""{ """"sheets"""": {
+                """"sheet1"""": { """"Title"""": """"One"""", """"Children"""": [ { """"Id"""": """"obj1"""", """"Visualization"""": """"table"""" } ] },
+                """"sheet2"""": { """"Title"""": """"Two"""", """"Children"""": [ { """"Id"""": """"obj2"""", """"Visualization"""": """"barchart"""", """"ExtendsId"""": """"m1"""" } ] } },
+              """"library"""": { """"m1"""": { """"type"""": """"masterobject"""", """"children"""": [ { """"Id"""": """"x"""", """"Visualization"""": """"piechart"""", """"title"""": """"Master"""" } ] } } }"");
+            writer.Flush();
+        }
+    }
+}";
+
+        [Fact]
+        public async System.Threading.Tasks.Task ConnectFillsTheIdPickersFromTheSheetChangedToBefore()
+        {
+            // A driver version folder: the driver with the console beside it.
+            var driver = Path.Combine(_dir, "SDKExerciserService.Driver.dll");
+            File.Copy(DriverPath, driver);
+            var parameters = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Core.dll" }, Path.Combine(_dir, "SDKExerciserConsole.exe")) { GenerateExecutable = true };
+            Assert.False(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(parameters, ConsoleSource).Errors.HasErrors);
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scenario"));
             var path = Path.Combine(_dir, "scenario.json");
             File.WriteAllText(path, ScenarioFile);
-            var vm = Open(path);
+            var vm = Open(path, driver);
             var sheetIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[0], "Name");
             var objectIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[1], "Name");
 
-            vm.ExerciserAssembly.ParseAppStructureResults(@"{ ""sheets"": {
-                ""sheet1"": { ""Title"": ""One"", ""Children"": [ { ""Id"": ""obj1"", ""Visualization"": ""table"" } ] },
-                ""sheet2"": { ""Title"": ""Two"", ""Children"": [ { ""Id"": ""obj2"", ""Visualization"": ""barchart"", ""ExtendsId"": ""m1"" } ] } },
-              ""library"": { ""m1"": { ""type"": ""masterobject"", ""children"": [ { ""Id"": ""x"", ""Visualization"": ""piechart"", ""title"": ""Master"" } ] } } }");
+            // What ScenarioView's Connect sends: the settings without the scenario.
+            await vm.ExerciserAssembly.DoGetAppStructure(((JProperty)vm.Settings.AsJToken()).Value.ToString());
 
+            var got = File.ReadAllLines(Path.Combine(_dir, "got.txt"));
+            Assert.Matches("^pipecmd=2 pipename=[0-9a-f-]{36}$", got[0]);
+            Assert.Equal("Sales", (string)JObject.Parse(got[1])["App"]);
             Assert.True(vm.HasStructure);
             Assert.Equal(new[] { "sheet1", "sheet2" }, sheetIds.Ids.Cast<ClickScenarioEditor.AppConnector.Sheet>().Select(s => s.Id));
             Assert.Equal(new[] { "obj1 [table] ()" }, objectIds.Ids.Select(o => o.ToString()));
