@@ -12,10 +12,15 @@ using Xunit;
 
 namespace Tests.SDKExerciserConsoleTests
 {
+    /// <summary>Run alone: the TestScheduler it starts serves the well-known sentinel pipe, as 013's tests' do.</summary>
+    [CollectionDefinition("SDKExerciserConsole", DisableParallelization = true)]
+    public class ConsoleCollection { }
+
     /// <summary>
     /// Runs SDKExerciserConsole.exe (copied beside the tests) under mono against the engine stand-in's
     /// sample app, as 002's Executor, 001's scenario editor and 013's SDKExerciserTask start it.
     /// </summary>
+    [Collection("SDKExerciserConsole")]
     public class ConsoleTests : IDisposable
     {
         private static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(ConsoleTests).Assembly.CodeBase).LocalPath);
