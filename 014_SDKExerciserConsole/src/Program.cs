@@ -111,6 +111,7 @@ namespace SDKExerciserConsole
             {
                 // The last status line carries the run's totals.
                 log.Status("", GlobalValues.WorkerCount, GlobalValues.ErrorCount, GlobalValues.WarningCount, GlobalValues.RequestCount, GlobalValues.SessionCount);
+                // ScenarioLogger writes from the thread pool; its last entries reach the appenders first.
                 Thread.Sleep(500);
                 LogManager.Shutdown();
             }
