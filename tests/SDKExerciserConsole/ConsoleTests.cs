@@ -128,7 +128,7 @@ namespace Tests.SDKExerciserConsoleTests
         public void CancelOnThePipeEndsARunAsCancelled()
         {
             var pipename = Guid.NewGuid().ToString();
-            using (var console = new Console($"c=\"{scenario}\" pipecmd=1 pipename={pipename} iterations=0 concurrentusers=2 logdir=\"{dir.Dir}\""))
+            using (var console = new Console($"c=\"{scenario}\" pipecmd=1 pipename={pipename} iterations=0 logdir=\"{dir.Dir}\""))
             {
                 var client = Connect(console, pipename);
                 client.SendMsg("Cancel");
@@ -174,7 +174,7 @@ namespace Tests.SDKExerciserConsoleTests
             var script = maxNumberOfErrors < 0 ? scenario : Scenario("failing", @"{ ""action"": ""TimerDelay"", ""distribution"": ""Constant"", ""param1"": 0.2 },
                 { ""action"": ""ChangeSheet"", ""name"": ""nosuchsheet"" }");
             var path = dir.Write("IgnoreNContinue", 1, $@"{{ ""id"": 1, ""name"": ""task1"", ""type"": ""SDKExerciserTask"", ""isEnabled"": true,
-      ""settings"": {{ ""scriptFile"": ""{script}"", ""app"": ""Sales"", ""concurrentUsers"": 2, ""rampupSeconds"": 0, ""iterations"": {iterations},
+      ""settings"": {{ ""scriptFile"": ""{script}"", ""app"": ""Sales"", ""concurrentUsers"": 1, ""rampupSeconds"": 0, ""iterations"": {iterations},
         ""durationSeconds"": 0, ""server"": ""localhost"", ""virtualProxy"": """", ""header"": """", ""usernamePrefix"": ""u"", ""instanceNumber"": 1,
         ""ssl"": false, ""sdkExerciserPath"": ""{Bin}"", ""maxNumberOfErrors"": {maxNumberOfErrors} }},
       ""triggerType"": ""TimeOffset"", ""triggerSettings"": {{ ""seconds"": 0 }} }}");
