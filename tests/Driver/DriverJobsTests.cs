@@ -87,6 +87,7 @@ namespace Tests.Driver
             @"{""action"":""ClearAll""}",
             @"{""action"":""TimerDelay"",""distribution"":""Constant"",""param1"":0.01}",
             @"{""action"":""CreateChart"",""objectType"":""barchart"",""dimensions"":[{""fields"":[""Year""]}],""measures"":[{""measure"":""Sum(Sales)"",""sort"":{},""numFormat"":{}}],""settings"":{}}",
+            @"{""action"":""CreateChart"",""objectType"":""table"",""dimensions"":[{""fields"":[""Year""]}],""measures"":[{""measure"":""Sum(Sales)"",""sort"":{},""numFormat"":{}}],""settings"":{}}",
             @"{""action"":""CreateBookmark"",""title"":""Mine {session}""}",
             @"{""action"":""ApplyBookmark"",""title"":""North""}",
             @"{""action"":""CloneObject"",""name"":""bar-1""}",
@@ -106,7 +107,7 @@ namespace Tests.Driver
         {
             Run(NewConfig(Config.WorkerEnum.ScenarioWorker, EveryAction), scheduler);
 
-            var actions = new[] { "OpenApp", "ChangeSheet", "Select", "ClearAll", "TimerDelayItem", "CreateBarchart", "CreateBookmark", "ApplyBookmark", "CloneObject", "DestroyObject", "GlobalSearch", "PivotTableAction", "Reload", "Save" };
+            var actions = new[] { "OpenApp", "ChangeSheet", "Select", "ClearAll", "TimerDelayItem", "CreateBarchart", "CreateTable", "CreateBookmark", "ApplyBookmark", "CloneObject", "DestroyObject", "GlobalSearch", "PivotTableAction", "Reload", "Save" };
             var expected = actions.Select(a => a == "ChangeSheet" || a == "Select" ? 4 : 2).ToArray();
             var events = WaitFor(e => actions.Select(a => DriverLog.Ends(e, a + (a == "TimerDelayItem" ? "" : " #")).Length).SequenceEqual(expected));
             Assert.Equal("", DriverLog.Errors(events));

@@ -1,11 +1,10 @@
 using System.Reflection;
-using System.Threading.Tasks;
 using log4net;
 
 namespace SDKExerciserService.Driver.Logging
 {
     /// <summary>
-    /// Writes regression lines on the thread pool, so the order between calls is not guaranteed.
+    /// Writes regression lines in the order of the calls: the regression log is read in file order.
     /// </summary>
     public static class RegressionLogger
     {
@@ -19,19 +18,13 @@ namespace SDKExerciserService.Driver.Logging
                 return;
             }
 
-            Task.Run(() =>
-                {
-                    _log.Regression(content);
-                });
+            _log.Regression(content);
         }
 
         public static void LogAction(int itemNumber, string action, string details)
         {
-            Task.Run(() =>
-                   {
-                       // Produces, for example, "SCENARIODATA;3;click;x" for item 3.
-                       _log.Regression(string.Format("SCENARIODATA;{0};{1};{2}", itemNumber, action, details));
-                   });
+            // Produces, for example, "SCENARIODATA;3;click;x" for item 3.
+            _log.Regression(string.Format("SCENARIODATA;{0};{1};{2}", itemNumber, action, details));
         }
     }
 }

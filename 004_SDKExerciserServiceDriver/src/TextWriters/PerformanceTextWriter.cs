@@ -33,6 +33,8 @@ namespace SDKExerciserService.Driver.TextWriters
         public int ItemNumber { get; private set; }
         public string Action { get; private set; }
         public string ObjectId { get; private set; }
+        /// <summary>Each message also goes to the regression log: "SENT" + a request, a received message as it is.</summary>
+        public bool WriteRegression { get; set; }
 
         public override Encoding Encoding => Encoding.UTF8;
 
@@ -84,6 +86,8 @@ namespace SDKExerciserService.Driver.TextWriters
         private void Count(string message)
         {
             if (message.Length == 0) return;
+            if (WriteRegression)
+                RegressionLogger.Log((message.StartsWith("Sent:") ? "SENT" : "") + message.Substring(message.IndexOf('\t') + 1));
             if (message.StartsWith("Sent:"))
             {
                 _requests++;

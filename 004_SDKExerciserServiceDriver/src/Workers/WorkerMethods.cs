@@ -290,6 +290,7 @@ namespace SDKExerciserService.Driver.Workers
             state.VirtualUserId = $"{sessionNumber}-{threadId}";
             state.Random = seededRandom;
             state.SessionNumber = sessionNumber;
+            state.WriteRegression = config.WriteRegression;
 
             return state;
         }

@@ -239,9 +239,19 @@ namespace Qlik.Sense.Client.Visualizations.Components
 
     public class TableHyperCubeDef : HyperCubeDef
     {
+        public new IEnumerable<TableHyperCubeDimensionDef> Dimensions { get => G<IEnumerable<TableHyperCubeDimensionDef>>("qDimensions"); set => S("qDimensions", value); }
+        public new IEnumerable<TableHyperCubeMeasureDef> Measures { get => G<IEnumerable<TableHyperCubeMeasureDef>>("qMeasures"); set => S("qMeasures", value); }
         public IEnumerable<int> ColumnOrder { get => G<IEnumerable<int>>("qColumnOrder"); set => S("qColumnOrder", value); }
     }
 
-    public class TableHyperCubeDimensionDef : HyperCubeDimensionDef { }
-    public class TableHyperCubeMeasureDef : HyperCubeMeasureDef { }
+    /// <summary>The same JSON as a plain definition; the driver casts a plain one to it.</summary>
+    public class TableHyperCubeDimensionDef : AbstractStructure
+    {
+        public static explicit operator TableHyperCubeDimensionDef(HyperCubeDimensionDef def) => new TableHyperCubeDimensionDef { J = def.J };
+    }
+
+    public class TableHyperCubeMeasureDef : AbstractStructure
+    {
+        public static explicit operator TableHyperCubeMeasureDef(HyperCubeMeasureDef def) => new TableHyperCubeMeasureDef { J = def.J };
+    }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the engine SDK: locations, sessions, the connection and the hub. The connection
 // serves this machine only; any other server name fails with a CommunicationErrorException. Each
 // call is written to the attached performance writer as one "Sent:" line and one "Received:" line
-// (JSON-RPC text), and push messages and communication errors are raised as events.
+// (JSON-RPC text; layouts under "qLayout", the sheet list as the layout of a SheetList object), and push messages and communication errors are raised as events.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -276,6 +276,8 @@ namespace Qlik.Engine.Communication
                 case GenericObject o: return new JObject { ["qReturn"] = new JObject { ["qType"] = "GenericObject", ["qHandle"] = o.Handle, ["qGenericId"] = o.Id } };
                 case App a: return new JObject { ["qReturn"] = new JObject { ["qType"] = "Doc", ["qGenericId"] = a.Model.Id } };
                 case SessionAppFromAppResult s: return new JObject { ["qSessionAppId"] = s.SessionAppId };
+                case GenericObjectLayout l: return new JObject { ["qLayout"] = l.J };
+                case SheetObjectViewList l: return new JObject { ["qLayout"] = new JObject { ["qInfo"] = new JObject { ["qType"] = "SheetList" }, ["qAppObjectList"] = l.J } };
                 default: return Json.To(result);
             }
         }

@@ -39,6 +39,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                 State.PerformanceTextWriter.AppName = State.ApplicationName;
                 State.PerformanceTextWriter.VirtualUser = State.VirtualUserId;
             }
+            State.PerformanceTextWriter.WriteRegression = State.WriteRegression;
 
             const string objectType = "WebSocket";
 

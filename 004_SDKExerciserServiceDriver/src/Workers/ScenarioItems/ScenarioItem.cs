@@ -137,6 +137,8 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                     // end cover only this action.
                     State.PerformanceTextWriter?.ResetStart();
                     State.PerformanceTextWriter?.UpdateAction(itemNumber, Action, objectId);
+                    if (State.WriteRegression)
+                        RegressionLogger.LogAction(itemNumber, Action, objectId);
                     break;
                 case "End":
                     if (State.PerformanceTextWriter != null)

@@ -45,6 +45,8 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
         public LocaleInfo LocaleInfo { get; set; }
         public string AuthenticatedUser { get; private set; }
         public PerformanceTextWriter PerformanceTextWriter { get; set; }
+        /// <summary>Config.WriteRegression: the session's actions and traffic go to the regression log.</summary>
+        public bool WriteRegression { get; set; }
 
         /// <summary>Objects of the current sheet (and their filter pane listboxes) by id.</summary>
         public ConcurrentDictionary<string, IGenericObject> SheetObjects { get; } = new ConcurrentDictionary<string, IGenericObject>();
