@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using RegressionAnalyzerConsole.Model;
@@ -61,6 +63,49 @@ namespace Tests.RegressionLogTests
             // the reply on another handle (id 7); the later GetLayout on that handle has no more data.
             Assert.Equal("A", (string)tables[0].Data.Single().SelectToken("qDataPages[0].qMatrix[0][0].qText"));
             Assert.Empty(tables[1].Data);
+        }
+
+        /// <summary>SDKExerciserConsole (beside the tests) with WriteRegression on, against the engine stand-in's sample app.</summary>
+        [Fact]
+        public void AConsoleRunWithWriteRegressionWritesALogThatReadsBackStepByStep()
+        {
+            var bin = Path.GetDirectoryName(new Uri(typeof(RegressionLogTests).Assembly.CodeBase).LocalPath);
+            var dir = Directory.CreateDirectory(file + ".d").FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "run.json"), @"{ ""app"": ""Sales"", ""rampupDelay"": 0, ""scenario"": [
+                    { ""action"": ""ChangeSheet"", ""name"": ""overview"" }, { ""action"": ""Select"", ""name"": ""lb-region"", ""type"": ""Values"", ""values"": [0] },
+                    { ""action"": ""ChangeSheet"", ""name"": ""details"" } ] }");
+                var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "SDKExerciserConsole.exe")}\" config=\"{Path.Combine(dir, "run.json")}\" server=localhost " +
+                    $"iterations=1 concurrentusers=1 writeregression=true logDir=\"{dir}{Path.DirectorySeparatorChar}\"") { UseShellExecute = false };
+                start.EnvironmentVariables["ENGINE_SDK_APPS"] = Path.Combine(bin, "apps");
+                using (var console = Process.Start(start))
+                {
+                    Assert.True(console.WaitForExit(60000));
+                    Assert.Equal(0, console.ExitCode);
+                }
+
+                var log = new RegressionLog(Directory.GetFiles(dir, "run_*_Regression.txt").Single());
+                log.ProcessObjects();
+                Assert.Equal(new[] { "2 ConnectWebSocket ", "3 OpenApp ", "4 ChangeSheet Overview", "5 Select lb-region", "6 ChangeSheet Details" },
+                    log.OfType<ScenarioEventEntry>().Select(e => $"{e.Id} {e.Action} {e.Details}"));
+                // Within each step every request has its reply, by id.
+                var steps = log.Aggregate(new[] { new { Sent = new List<string>(), Received = new List<string>() } }.ToList(), (list, entry) =>
+                {
+                    if (entry is ScenarioEventEntry) list.Add(new { Sent = new List<string>(), Received = new List<string>() });
+                    else if (entry is RegressionLogEntry e) (e.TransmissionType == RegressionLogEntry.TransmissionTypes.Sent ? list.Last().Sent : list.Last().Received).Add(e.GetValue("id"));
+                    return list;
+                }).Skip(1).ToList();
+                Assert.All(steps, step => Assert.Equal(step.Sent.OrderBy(id => id), step.Received.OrderBy(id => id)));
+                Assert.All(steps, step => Assert.NotEmpty(step.Sent));
+                // A layout reply gets the data fetched on its object's handle.
+                var table = log.OfType<RegressionLogEntry>().First(e => e.Name == "table");
+                Assert.Equal("North", (string)table.Data.Single().SelectToken("[0].qMatrix[0][0].qText"));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Theory]
