@@ -28,18 +28,21 @@ namespace SDKExerciserConsole
     {
         private static volatile bool _cancelled;
 
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Environment.Exit((int)ExitCode.UnhandledException);
+            ExitCode exitCode;
             try
             {
-                return (int)Run(args);
+                exitCode = Run(args);
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine(e);
-                return (int)ExitCode.UnhandledException;
+                exitCode = ExitCode.UnhandledException;
             }
+            // Exit at once: after a run, returning from Main can keep Mono waiting for many seconds.
+            Environment.Exit((int)exitCode);
         }
 
         private static ExitCode Run(string[] args)
