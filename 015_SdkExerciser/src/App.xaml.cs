@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
+using ClickScenarioEditor;
 using Executor;
 using log4net.Config;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Regions;
+using TestScheduleEditor;
 using Tools;
 using Unity;
 
@@ -35,6 +37,8 @@ namespace IxriZo.SdkExerciser
             MainWindow = container.Resolve<MainWindow>();
             MainWindow.Show();
 
+            _modules.Add(container.Resolve<ClickScenarioModuleInit>());
+            _modules.Add(container.Resolve<TestScheduleModuleInit>());
             _modules.Add(container.Resolve<ExecutorModuleInit>());
             _modules.Add(container.Resolve<ToolsInit>());
 
