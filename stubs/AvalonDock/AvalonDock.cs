@@ -1,8 +1,8 @@
 // Stand-in for AvalonDock (Xceed.Wpf.AvalonDock): the package is not served here, so this holds only
 // what the views call and what a shell needs to host documents. The DockingManager is a TabControl: each
 // LayoutDocument added to its DocumentPane shows its Content as a tab titled with its Title, and that
-// content's logical parent is the DockingManager. Closing a document asks Closing first (which may
-// cancel), then removes the tab and raises Closed.
+// content's logical parent is the DockingManager; the tab shows its IconSource and ToolTip and a close
+// button. Closing a document asks Closing first (which may cancel), then removes the tab and raises Closed.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,6 +25,8 @@ namespace Xceed.Wpf.AvalonDock.Layout
         private string _title;
         private object _content;
         private bool _isActive;
+        private object _toolTip;
+        private ImageSource _iconSource;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -43,6 +45,20 @@ namespace Xceed.Wpf.AvalonDock.Layout
         {
             get { return _content; }
             set { _content = value; OnPropertyChanged(nameof(Content)); }
+        }
+
+        /// <summary>Shown when the pointer rests on the document's tab.</summary>
+        public object ToolTip
+        {
+            get { return _toolTip; }
+            set { _toolTip = value; OnPropertyChanged(nameof(ToolTip)); }
+        }
+
+        /// <summary>Shown before the title on the document's tab.</summary>
+        public ImageSource IconSource
+        {
+            get { return _iconSource; }
+            set { _iconSource = value; OnPropertyChanged(nameof(IconSource)); }
         }
 
         public bool IsActive
@@ -141,8 +157,22 @@ namespace Xceed.Wpf.AvalonDock
             var doc = (LayoutDocument)sender;
             if (e.PropertyName == nameof(LayoutContent.IsActive) && doc.IsActive)
                 SelectedItem = doc.Content;
-            else if (e.PropertyName == nameof(LayoutContent.Title) && ItemContainerGenerator.ContainerFromItem(doc.Content) is TabItem tab)
-                tab.Header = doc.Title;
+            else if (e.PropertyName != nameof(LayoutContent.IsActive) && ItemContainerGenerator.ContainerFromItem(doc.Content) is TabItem tab)
+                ShowHeader(tab, doc);
+        }
+
+        /// <summary>The tab shows the document's icon, title and a close button, and its tooltip.</summary>
+        private static void ShowHeader(TabItem tab, LayoutDocument doc)
+        {
+            var header = new StackPanel { Orientation = Orientation.Horizontal };
+            if (doc.IconSource != null)
+                header.Children.Add(new Image { Source = doc.IconSource, Width = 16, Height = 16, Margin = new Thickness(0, 0, 4, 0) });
+            header.Children.Add(new TextBlock { Text = doc.Title, VerticalAlignment = VerticalAlignment.Center });
+            var close = new Button { Content = "\u00D7", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(3, 0, 3, 0), BorderThickness = new Thickness(0), Background = Brushes.Transparent };
+            close.Click += (s, e) => doc.Close();
+            header.Children.Add(close);
+            tab.Header = header;
+            tab.ToolTip = doc.ToolTip;
         }
 
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
@@ -150,7 +180,7 @@ namespace Xceed.Wpf.AvalonDock
             base.PrepareContainerForItemOverride(element, item);
             var doc = DocumentPane.Children.FirstOrDefault(d => d.Content == item);
             if (doc != null && element is TabItem tab)
-                tab.Header = doc.Title;
+                ShowHeader(tab, doc);
         }
 
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
