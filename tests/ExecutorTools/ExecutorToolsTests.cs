@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -13,48 +12,24 @@ using Xunit;
 
 namespace ExecutorTools
 {
+    [Xunit.Collection("SDKExerciserConsole")]
     public class ExecutorTests
     {
-        // Until SDKExerciserConsole (014) is built, a small console compiled here plays its part:
-        // it prints its arguments, serves the pipe named on its command line with the handshake
-        // 008's NamedPipeClient expects, and ends when a command arrives.
-        const string ConsoleSource = @"
-[assembly: System.Reflection.AssemblyFileVersion(""2.2.0.0"")]
-class P
-{
-    static int Main(string[] args)
-    {
-        System.Console.WriteLine(""ARGS "" + string.Join(""|"", args));
-        var name = System.Array.Find(args, a => a.StartsWith(""pipename="")).Substring(9);
-        using (var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut))
-        {
-            pipe.WaitForConnection();
-            var writer = new System.IO.StreamWriter(pipe);
-            writer.WriteLine(""SDKExerciser:"" + System.Diagnostics.Process.GetCurrentProcess().Id);
-            writer.Flush();
-            System.Console.WriteLine(""GOT "" + new System.IO.StreamReader(pipe).ReadLine());
-        }
-        return 0;
-    }
-}";
-
         static ExecutorViewModel NewExecutor(out string script)
         {
+            // The real console (014) lies beside the tests with the driver it runs.
+            var driver = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SDKExerciserService.Driver.dll");
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "executor-" + Guid.NewGuid())).FullName;
-            var driver = Path.Combine(dir, "SDKExerciserService.Driver.dll");
-            File.WriteAllText(driver, "");
-            var parameters = new CompilerParameters(new[] { "System.dll", "System.Core.dll" }, Path.Combine(dir, "SDKExerciserConsole.exe")) { GenerateExecutable = true };
-            var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(parameters, ConsoleSource);
-            Assert.False(result.Errors.HasErrors);
             script = Path.Combine(dir, "my scenario.json");
-            File.WriteAllText(script, "{ \"Server\": \"localhost\", \"ConcurrentUsers\": 2 }");
+            File.WriteAllText(script, "{ \"server\": \"localhost\", \"app\": \"Sales\", \"concurrentUsers\": 2, \"rampupDelay\": 0, " +
+                "\"scenario\": [ { \"action\": \"TimerDelay\", \"distribution\": \"Constant\", \"param1\": 0.1 } ] }");
 
             // The executor lists the versions under SDKExerciser; the one used is handed over as DoExecute does.
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SDKExerciser"));
             return new ExecutorViewModel
             {
                 ConfigFile = script,
-                Arguments = "iterations=1",
+                Arguments = "iterations=0",
                 SdkExerciserExecutable = new ExerciserDescription("test", new FileInfo(driver))
             };
         }
@@ -75,14 +50,15 @@ class P
 
             executor.DoExecute();
             Assert.True(executor.Executing);
-            WaitFor(() => executor.Output.Contains("ARGS"));
+            var process = (System.Diagnostics.Process)typeof(ExecutorViewModel).GetField("_process", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(executor);
             var logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Results", DateTime.Now.ToString("yyyy-MM-dd"));
-            Assert.Matches("ARGS c=" + Regex.Escape(script) + @"\|pipecmd=1\|pipename=[0-9a-f-]{36}\|logdir=" + Regex.Escape(logDir) + @"\|iterations=1", executor.Output);
+            Assert.Matches("^c=\"" + Regex.Escape(script) + "\" pipecmd=1 pipename=[0-9a-f-]{36} logdir=\"" + Regex.Escape(logDir) + "\" iterations=0$", process.StartInfo.Arguments);
+            WaitFor(() => executor.Output.Contains("Workers:2"));
             Assert.True(Directory.Exists(logDir));
 
             executor.DoStop();
-            WaitFor(() => executor.Output.Contains("GOT Cancel"));
             WaitFor(() => executor.Executing == false);
+            Assert.Equal((int)SDKExerciserService.Driver.Logging.GlobalValues.ExitCode.Cancelled & 0xFF, process.ExitCode);
         }
 
         [Fact]
