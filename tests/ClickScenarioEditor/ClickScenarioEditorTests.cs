@@ -12,6 +12,7 @@ using Xunit;
 
 namespace ClickScenarioEditorTests
 {
+    [Collection("SDKExerciserConsole")]
     public class ClickScenarioEditorTests : IDisposable
     {
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
@@ -104,59 +105,25 @@ namespace ClickScenarioEditorTests
             Assert.True(JToken.DeepEquals(Combine(vm)["scenario"], Combine(reopened)["scenario"]));
         }
 
-        // Until SDKExerciserConsole (014) is built, a console compiled here plays its part for
-        // pipecmd=2: the handshake 008's NamedPipeClient expects, one config line in, the app
-        // structure out; it writes its arguments and the config it got to got.txt.
-        private const string ConsoleSource = @"
-[assembly: System.Reflection.AssemblyFileVersion(""2.2.0.0"")]
-class P
-{
-    static void Main(string[] args)
-    {
-        var name = System.Array.Find(args, a => a.StartsWith(""pipename="")).Substring(9);
-        using (var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut))
-        {
-            pipe.WaitForConnection();
-            var writer = new System.IO.StreamWriter(pipe);
-            writer.WriteLine(""SDKExerciser:"" + System.Diagnostics.Process.GetCurrentProcess().Id);
-            writer.Flush();
-            var config = new System.IO.StreamReader(pipe).ReadLine();
-            System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, ""got.txt""), string.Join("" "", args) + ""\n"" + config);
-            writer.Write(@""{ """"sheets"""": {
-                """"sheet1"""": { """"Title"""": """"One"""", """"Children"""": [ { """"Id"""": """"obj1"""", """"Visualization"""": """"table"""" } ] },
-                """"sheet2"""": { """"Title"""": """"Two"""", """"Children"""": [ { """"Id"""": """"obj2"""", """"Visualization"""": """"barchart"""", """"ExtendsId"""": """"m1"""" } ] } },
-              """"library"""": { """"m1"""": { """"type"""": """"masterobject"""", """"children"""": [ { """"Id"""": """"x"""", """"Visualization"""": """"piechart"""", """"title"""": """"Master"""" } ] } } }"");
-            writer.Flush();
-        }
-    }
-}";
-
         [Fact]
         public async System.Threading.Tasks.Task ConnectFillsTheIdPickersFromTheSheetChangedToBefore()
         {
-            // A driver version folder: the driver with the console beside it.
-            var driver = Path.Combine(_dir, "SDKExerciserService.Driver.dll");
-            File.Copy(DriverPath, driver);
-            var parameters = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.Core.dll" }, Path.Combine(_dir, "SDKExerciserConsole.exe")) { GenerateExecutable = true };
-            Assert.False(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(parameters, ConsoleSource).Errors.HasErrors);
+            // The driver beside the tests, with the real console (014) beside it, against the engine stand-in's sample app.
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scenario"));
             var path = Path.Combine(_dir, "scenario.json");
-            File.WriteAllText(path, ScenarioFile);
-            var vm = Open(path, driver);
+            File.WriteAllText(path, ScenarioFile.Replace("sheet1", "overview").Replace("obj1", "bar-1"));
+            var vm = Open(path);
             var sheetIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[0], "Name");
             var objectIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[1], "Name");
 
             // What ScenarioView's Connect sends: the settings without the scenario.
             await vm.ExerciserAssembly.DoGetAppStructure(((JProperty)vm.Settings.AsJToken()).Value.ToString());
 
-            var got = File.ReadAllLines(Path.Combine(_dir, "got.txt"));
-            Assert.Matches("^pipecmd=2 pipename=[0-9a-f-]{36}$", got[0]);
-            Assert.Equal("Sales", (string)JObject.Parse(got[1])["App"]);
             Assert.True(vm.HasStructure);
-            Assert.Equal(new[] { "sheet1", "sheet2" }, sheetIds.Ids.Cast<ClickScenarioEditor.AppConnector.Sheet>().Select(s => s.Id));
-            Assert.Equal(new[] { "obj1 [table] ()" }, objectIds.Ids.Select(o => o.ToString()));
-            sheetIds.Value = "sheet2";
-            Assert.Equal(new[] { "obj2 [piechart] (Master)" }, objectIds.Ids.Select(o => o.ToString()));
+            Assert.Equal(new[] { "details", "overview" }, sheetIds.Ids.Cast<ClickScenarioEditor.AppConnector.Sheet>().Select(s => s.Id).OrderBy(id => id));
+            Assert.Equal(new[] { "fp-1", "bar-1", "tbl-1" }, objectIds.Ids.Select(o => o.ToString().Split(' ')[0]));
+            sheetIds.Value = "details";
+            Assert.Equal(new[] { "fp-2", "pivot-1", "line-1" }, objectIds.Ids.Select(o => o.ToString().Split(' ')[0]));
             Assert.Throws<System.ComponentModel.WarningException>(() => vm.ExerciserAssembly.ParseAppStructureResults("ERROR: no app"));
         }
     }
