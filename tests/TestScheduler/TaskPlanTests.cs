@@ -113,5 +113,13 @@ namespace Tests.TestSchedulerTests
                 "Service QlikSenseEngineService: Stopped -> Running"
             }, changes);
         }
+
+        [Theory]
+        [InlineData("Workers:2\tErrors:12\tWarnings:0", 12)]
+        [InlineData("Execution end time reached, disposing", 0)]
+        public void TheConsolesErrorCountIsReadFromItsStatusLinesOnly(string line, int errors)
+        {
+            Assert.Equal(errors, SDKExerciserTask.GetErrorCount(line));
+        }
     }
 }

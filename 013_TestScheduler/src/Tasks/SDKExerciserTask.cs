@@ -341,9 +341,7 @@ namespace TestScheduler.Tasks
         {
             var errCount = 0;
             var matchErrorCount = Regex.Match(msg, @"Errors:(\d+)\t*");
-            // Groups.Count is always 2 for this pattern, whether or not it matches. An unmatched
-            // group has an empty value, which int.Parse would reject.
-            if (matchErrorCount.Groups.Count > 1)
+            if (matchErrorCount.Success)
             {
                 errCount = int.Parse(matchErrorCount.Groups[1].Value);
             }
