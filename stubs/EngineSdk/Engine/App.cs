@@ -154,12 +154,6 @@ namespace Qlik.Engine
 
         public Task<SheetObjectViewList> GetSheetListAsync() => Do("GetSheetList", () => Json.Wrap<SheetObjectViewList>(ItemList(Model.OfType("sheet").OrderBy(s => (double?)s["rank"] ?? 0))));
         public SheetObjectViewList GetSheetList() => GetSheetListAsync().GetAwaiter().GetResult();
-        public NxFieldList GetFieldList() => Do("GetFieldList", () =>
-        {
-            var list = new JObject { ["qFieldListDef"] = new JObject() };
-            Compute(list, null, null);
-            return Json.Wrap<NxFieldList>((JObject)list["qFieldList"]);
-        }).GetAwaiter().GetResult();
 
         public Task<FieldList> GetFieldListAsync() => Do("CreateSessionObject", () => SessionObject<FieldList>("FieldList", new JObject { ["qFieldListDef"] = new JObject() }));
         public Task<DimensionList> GetDimensionListAsync() => Do("CreateSessionObject", () => SessionObject<DimensionList>("DimensionList", new JObject { ["qDimensionListDef"] = new JObject() }));

@@ -43,7 +43,6 @@ namespace Qlik.Engine
         Task AsDirectConnectionToPersonalEditionAsync();
         Task<IHub> HubAsync(ISession session = null, bool noVersionCheck = false);
         IAppIdentifier AppWithIdOrDefault(string appId);
-        string SessionCookie();
     }
 
     public class Location : ILocation
@@ -86,13 +85,10 @@ namespace Qlik.Engine
             var model = EngineHost.List().FirstOrDefault(a => a.Id == appId);
             return model == null ? null : new AppIdentifier { AppId = model.Id, AppName = model.Title };
         }
-
-        public string SessionCookie() => "X-Qlik-Session" + (string.IsNullOrEmpty(VirtualProxyPath) ? "" : "-" + VirtualProxyPath);
     }
 
     public interface IHub : IDisposable
     {
-        event EventHandler<CommunicationErrorEventArgs> CommunicationError;
         App OpenApp(string appId);
         Task<App> OpenAppAsync(string appId, bool noData = false);
         Task<IEnumerable<IAppIdentifier>> GetAppListAsync();
@@ -114,12 +110,6 @@ namespace Qlik.Engine
         }
 
         public QlikConnection Session { get; }
-
-        public event EventHandler<CommunicationErrorEventArgs> CommunicationError
-        {
-            add => Session.CommunicationErrorEvent += value;
-            remove => Session.CommunicationErrorEvent -= value;
-        }
 
         private static string Version => (string)EngineHost.Hub["productVersion"] ?? typeof(Hub).Assembly.GetName().Version.ToString();
 
@@ -180,7 +170,6 @@ namespace Qlik.Engine.Communication
         public JObject Message { get; }
     }
 
-    public delegate void PushMessageEventHandler(object sender, PushMessageEventArgs e);
 
     /// <summary>A session with the stand-in engine: every call goes through Call.</summary>
     public class QlikConnection
@@ -202,7 +191,6 @@ namespace Qlik.Engine.Communication
         public TextWriter PerformanceWriter { get; set; }
         public event EventHandler<CommunicationErrorEventArgs> CommunicationErrorEvent;
         public event EventHandler<PushMessageEventArgs> PushMessageEvent;
-        public event PushMessageEventHandler PushMessage;
 
         public Task PingAsync()
         {
@@ -293,7 +281,6 @@ namespace Qlik.Engine.Communication
         {
             var args = new PushMessageEventArgs(message);
             PushMessageEvent?.Invoke(this, args);
-            PushMessage?.Invoke(this, args);
         }
 
         /// <summary>The engine closed this session: the error event is raised and later calls fail.</summary>
