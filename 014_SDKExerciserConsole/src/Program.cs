@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,6 +16,7 @@ using SDKExerciserService.Driver.Interfaces;
 using SDKExerciserService.Driver.Logging;
 using SDKExerciserService.Driver.Schedulers;
 using SDKExerciserService.Driver.Workers;
+using SDKExerciserService.Driver.Workers.ScenarioItems;
 using ExitCode = SDKExerciserService.Driver.Logging.GlobalValues.ExitCode;
 
 namespace SDKExerciserConsole
@@ -94,6 +96,17 @@ namespace SDKExerciserConsole
                 Console.Error.WriteLine($"Invalid argument: {e.Message}");
                 return ExitCode.InvalidArguments;
             }
+            try
+            {
+                // A scenario the driver cannot parse is refused before any worker starts.
+                if (config.Worker == Config.WorkerEnum.ScenarioWorker && config.Scenario != null)
+                    Scenario.DeserializeScenarioItems(config.Scenario).ToList();
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.Message);
+                return ExitCode.ConfigParseError;
+            }
 
             GlobalContext.Properties["LogDir"] = config.LogDir ?? "";
             GlobalContext.Properties["ConfigName"] = config.ConfigName;
@@ -112,10 +125,10 @@ namespace SDKExerciserConsole
             }
             finally
             {
+                // ScenarioLogger counts and writes from the thread pool; its last entries land first.
+                Thread.Sleep(500);
                 // The last status line carries the run's totals.
                 log.Status("", GlobalValues.WorkerCount, GlobalValues.ErrorCount, GlobalValues.WarningCount, GlobalValues.RequestCount, GlobalValues.SessionCount);
-                // ScenarioLogger writes from the thread pool; its last entries reach the appenders first.
-                Thread.Sleep(500);
                 LogManager.Shutdown();
             }
         }

@@ -2,7 +2,9 @@
 // what the views call and what a shell needs to host documents. The DockingManager is a TabControl: each
 // LayoutDocument added to its DocumentPane shows its Content as a tab titled with its Title, and that
 // content's logical parent is the DockingManager; the tab shows its IconSource and ToolTip and a close
-// button. Closing a document asks Closing first (which may cancel), then removes the tab and raises Closed.
+// button. Closing a document asks Closing first (which may cancel), then removes the tab and raises Closed; a
+// Close while Closing is being asked (the shell removing a document its module asked to close) removes it without
+// asking again.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -27,6 +29,7 @@ namespace Xceed.Wpf.AvalonDock.Layout
         private bool _isActive;
         private object _toolTip;
         private ImageSource _iconSource;
+        private bool _closing;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -78,12 +81,17 @@ namespace Xceed.Wpf.AvalonDock.Layout
         /// <summary>Closes the document unless a Closing handler cancels.</summary>
         public void Close()
         {
-            var args = new CancelEventArgs();
-            Closing?.Invoke(this, args);
-            if (args.Cancel)
-                return;
-            Parent?.Children.Remove((LayoutDocument)this);
-            Closed?.Invoke(this, EventArgs.Empty);
+            if (!_closing)
+            {
+                var args = new CancelEventArgs();
+                _closing = true;
+                try { Closing?.Invoke(this, args); }
+                finally { _closing = false; }
+                if (args.Cancel)
+                    return;
+            }
+            if (Parent?.Children.Remove((LayoutDocument)this) == true)
+                Closed?.Invoke(this, EventArgs.Empty);
         }
 
         protected void OnPropertyChanged(string name)

@@ -115,14 +115,21 @@ namespace ClickScenarioEditorTests
             var vm = Open(path);
             var sheetIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[0], "Name");
             var objectIds = Child<AssemblyIdItemViewModel>(vm.ScenarioItems[1], "Name");
+            var sheetIdsRefreshed = false;
+            sheetIds.PropertyChanged += (s, e) => sheetIdsRefreshed |= e.PropertyName == nameof(AssemblyIdItemViewModel.Ids);
+            vm.OnLoaded();
 
             // What ScenarioView's Connect sends: the settings without the scenario.
             await vm.ExerciserAssembly.DoGetAppStructure(((JProperty)vm.Settings.AsJToken()).Value.ToString());
 
             Assert.True(vm.HasStructure);
+            // The sheet picker already in the scenario is told to read the sheets; nothing was edited.
+            Assert.True(sheetIdsRefreshed);
+            Assert.True(vm.Saved);
             Assert.Equal(new[] { "details", "overview" }, sheetIds.Ids.Cast<ClickScenarioEditor.AppConnector.Sheet>().Select(s => s.Id).OrderBy(id => id));
             Assert.Equal(new[] { "fp-1", "bar-1", "tbl-1" }, objectIds.Ids.Select(o => o.ToString().Split(' ')[0]));
             sheetIds.Value = "details";
+            Assert.False(vm.Saved);
             Assert.Equal(new[] { "fp-2", "pivot-1", "line-1" }, objectIds.Ids.Select(o => o.ToString().Split(' ')[0]));
             Assert.Throws<System.ComponentModel.WarningException>(() => vm.ExerciserAssembly.ParseAppStructureResults("ERROR: no app"));
         }

@@ -51,14 +51,22 @@ namespace ExecutorTools
             executor.DoExecute();
             Assert.True(executor.Executing);
             var process = (System.Diagnostics.Process)typeof(ExecutorViewModel).GetField("_process", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(executor);
-            var logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Results", DateTime.Now.ToString("yyyy-MM-dd"));
-            Assert.Matches("^c=\"" + Regex.Escape(script) + "\" pipecmd=1 pipename=[0-9a-f-]{36} logdir=\"" + Regex.Escape(logDir) + "\" iterations=0$", process.StartInfo.Arguments);
-            WaitFor(() => executor.Output.Contains("Workers:2"));
-            Assert.True(Directory.Exists(logDir));
+            try
+            {
+                var logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Results", DateTime.Now.ToString("yyyy-MM-dd"));
+                Assert.Matches("^c=\"" + Regex.Escape(script) + "\" pipecmd=1 pipename=[0-9a-f-]{36} logdir=\"" + Regex.Escape(logDir) + "\" iterations=0$", process.StartInfo.Arguments);
+                WaitFor(() => executor.Output.Contains("Workers:2"));
+                Assert.True(Directory.Exists(logDir));
 
-            executor.DoStop();
-            WaitFor(() => executor.Executing == false);
-            Assert.Equal((int)SDKExerciserService.Driver.Logging.GlobalValues.ExitCode.Cancelled & 0xFF, process.ExitCode);
+                executor.DoStop();
+                WaitFor(() => executor.Executing == false);
+                Assert.Equal((int)SDKExerciserService.Driver.Logging.GlobalValues.ExitCode.Cancelled & 0xFF, process.ExitCode);
+            }
+            finally
+            {
+                if (!process.HasExited)
+                    process.Kill();
+            }
         }
 
         [Fact]

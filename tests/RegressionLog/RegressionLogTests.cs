@@ -81,8 +81,16 @@ namespace Tests.RegressionLogTests
                 start.EnvironmentVariables["ENGINE_SDK_APPS"] = Path.Combine(bin, "apps");
                 using (var console = Process.Start(start))
                 {
-                    Assert.True(console.WaitForExit(60000));
-                    Assert.Equal(0, console.ExitCode);
+                    try
+                    {
+                        Assert.True(console.WaitForExit(60000));
+                        Assert.Equal(0, console.ExitCode);
+                    }
+                    finally
+                    {
+                        if (!console.HasExited)
+                            console.Kill();
+                    }
                 }
 
                 var log = new RegressionLog(Directory.GetFiles(dir, "run_*_Regression.txt").Single());

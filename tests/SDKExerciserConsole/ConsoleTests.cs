@@ -113,11 +113,13 @@ namespace Tests.SDKExerciserConsoleTests
         [InlineData("c=\"{0}\" iterations=many", GlobalValues.ExitCode.InvalidArguments, "Invalid argument")]
         [InlineData("c=\"{1}\"", GlobalValues.ExitCode.ConfigParseError, "Failed to parse config file")]
         [InlineData("c=\"{0}\" worker=ComplexityIndexWorker", GlobalValues.ExitCode.ExecutionError, "Illegal worker: ComplexityIndexWorker")]
+        [InlineData("c=\"{2}\" scheduler=LinearScheduler", GlobalValues.ExitCode.ConfigParseError, "stderr: Illegal action: Nonexistent")]
         public void BadArgumentsAndConfigsEndWithTheirExitCodes(string arguments, GlobalValues.ExitCode code, string shown)
         {
             var broken = Path.Combine(dir.Dir, "broken.json");
             File.WriteAllText(broken, @"{ ""app"": ""Sales"", ");
-            using (var console = new Console(string.Format(arguments, scenario, broken)))
+            var illegal = Scenario("illegal", @"{ ""action"": ""ChangeSheet"", ""name"": ""overview"" }, { ""action"": ""Nonexistent"" }");
+            using (var console = new Console(string.Format(arguments, scenario, broken, illegal)))
             {
                 Assert.Equal(Code(code), console.Exit());
                 Assert.Contains(shown, string.Join("\n", console.Lines));
@@ -182,11 +184,19 @@ namespace Tests.SDKExerciserConsoleTests
                 { UseShellExecute = false, RedirectStandardOutput = true } })
             {
                 scheduler.Start();
-                var output = scheduler.StandardOutput.ReadToEndAsync();
-                Assert.True(scheduler.WaitForExit(90000), output.IsCompleted ? output.Result : "");
-                Assert.Contains($"Task 1 - task1 completed: {status}", output.Result);
-                Assert.Contains("Errors:", output.Result);
-                Assert.Equal(0, scheduler.ExitCode);
+                try
+                {
+                    var output = scheduler.StandardOutput.ReadToEndAsync();
+                    Assert.True(scheduler.WaitForExit(90000), output.IsCompleted ? output.Result : "");
+                    Assert.Contains($"Task 1 - task1 completed: {status}", output.Result);
+                    Assert.Contains("Errors:", output.Result);
+                    Assert.Equal(0, scheduler.ExitCode);
+                }
+                finally
+                {
+                    if (!scheduler.HasExited)
+                        scheduler.Kill();
+                }
             }
         }
     }

@@ -47,7 +47,8 @@ namespace ClickScenarioEditor.ViewModels
             EventAggregator = eventAggregator;
             WarningNotification = new InteractionRequest<InformationInteraction>();
             YesNoConfirmationRequest = new InteractionRequest<Confirmation3WayInteraction>();
-            _changedEventHandler = (sender, args) => Saved = false;
+            // A refreshed id list (Ids) is no edit of the scenario.
+            _changedEventHandler = (sender, args) => { if (args.PropertyName != nameof(AssemblyIdItemViewModel.Ids)) Saved = false; };
             config = config ?? assembly.Config;
 
             Settings = new AssemblyObjectViewModel("Settings", config, config.GetType(), assembly, _changedEventHandler, isSettingsItem: true);
@@ -221,14 +222,14 @@ namespace ClickScenarioEditor.ViewModels
 
         /// <summary>
         /// FindParentSheet: the item's object ids come from the sheet named by the nearest sheet
-        /// action before it.
+        /// action before it; sheet id fields are told to read the sheets again.
         /// </summary>
         public void UpdateIds(UpdateIdsMethod method, AssemblyObjectViewModel viewModel)
         {
             var index = ScenarioItems.IndexOf(viewModel);
             var sheetAction = ScenarioItems.Take(Math.Max(index, 0)).LastOrDefault(i => i.Flags.IsSheetAction);
             var sheetId = sheetAction?.Children.OfType<AssemblyIdItemViewModel>().FirstOrDefault()?.Value as string;
-            foreach (var idItem in viewModel.Children.OfType<AssemblyIdItemViewModel>().Where(i => !i.Flags.HasSheetId))
+            foreach (var idItem in viewModel.Children.OfType<AssemblyIdItemViewModel>())
                 idItem.ParentSheetId = sheetId;
         }
         #endregion

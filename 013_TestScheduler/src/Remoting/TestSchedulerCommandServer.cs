@@ -21,6 +21,7 @@ namespace TestScheduler
         private readonly string _pipeName;
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
         private readonly List<NamedPipeServerStream> _pipes = new List<NamedPipeServerStream>();
+        private readonly List<Task> _tasks = new List<Task>();
 
         public event EventHandler<FullStopCommandEvent> FullStopReceived;
         public event EventHandler<TaskStopCommandEvent> TaskStopReceived;
@@ -33,7 +34,7 @@ namespace TestScheduler
 
         public void Start()
         {
-            Task.Run(Accept);
+            lock (_tasks) _tasks.Add(Task.Run(Accept));
         }
 
         private async Task Accept()
@@ -53,7 +54,7 @@ namespace TestScheduler
                         Log.Error("Command pipe failed", ex);
                     return;
                 }
-                Task.Factory.StartNew(() => Serve(pipe), TaskCreationOptions.LongRunning);
+                lock (_tasks) _tasks.Add(Task.Factory.StartNew(() => Serve(pipe), TaskCreationOptions.LongRunning));
             }
         }
 
@@ -103,6 +104,11 @@ namespace TestScheduler
                 _pipes.ForEach(p => p.Dispose());
                 _pipes.Clear();
             }
+            // The loops end on their disposed pipes; the process may exit only once they have (under
+            // Mono an exit while a thread is still unwinding can hang).
+            Task[] tasks;
+            lock (_tasks) tasks = _tasks.ToArray();
+            Task.WaitAny(new[] { Task.WhenAll(tasks) }, TimeSpan.FromSeconds(5));
         }
 
         public void Dispose()

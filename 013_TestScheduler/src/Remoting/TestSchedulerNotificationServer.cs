@@ -32,6 +32,7 @@ namespace TestScheduler
         private readonly List<KeyValuePair<NamedPipeServerStream, StreamWriter>> _clients = new List<KeyValuePair<NamedPipeServerStream, StreamWriter>>();
         private NamedPipeServerStream _waitingPipe;
         private Thread _sender;
+        private Task _accepting;
 
         public TestSchedulerNotificationServer(Guid notificationPipeToken, IEventAggregator eventAggregator)
         {
@@ -47,7 +48,7 @@ namespace TestScheduler
             _subscriptionTokens.Add(_eventAggregator.GetEvent<TaskPlanCompletedEvent>().Subscribe(e => _outbox.Add(PipeMessage.Serialize(PipeMessageType.TaskPlanCompleted))));
             _sender = new Thread(SendMessages) { IsBackground = true };
             _sender.Start();
-            Task.Run(Accept);
+            _accepting = Task.Run(Accept);
         }
 
         private void SendStatus(int taskId, TaskStatus status)
@@ -122,6 +123,8 @@ namespace TestScheduler
             _sender?.Join(TimeSpan.FromSeconds(5));
             _cancellation.Cancel();
             _waitingPipe?.Dispose();
+            // As in the command server: the process exits only after the accept loop has ended.
+            _accepting?.Wait(TimeSpan.FromSeconds(5));
             lock (_clients)
             {
                 _clients.ForEach(c => c.Key.Dispose());

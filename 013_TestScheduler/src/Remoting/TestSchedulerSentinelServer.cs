@@ -18,6 +18,8 @@ namespace TestScheduler
         private static readonly ILog Log = LogManager.GetLogger(typeof(TestSchedulerSentinelServer));
         private readonly string _answer;
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
+        private NamedPipeServerStream _pipe;
+        private Task _serving;
 
         public TestSchedulerSentinelServer(int pid, string scheduleFullPath, Guid notificationPipeToken, Guid commandPipeToken)
         {
@@ -26,7 +28,7 @@ namespace TestScheduler
 
         public void Run()
         {
-            Task.Run(Serve);
+            _serving = Task.Run(Serve);
         }
 
         private async Task Serve()
@@ -36,7 +38,7 @@ namespace TestScheduler
             {
                 try
                 {
-                    using (var pipe = new NamedPipeServerStream(PipeNames.Sentinel, PipeDirection.Out, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    using (var pipe = _pipe = new NamedPipeServerStream(PipeNames.Sentinel, PipeDirection.Out, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                     {
                         await pipe.WaitForConnectionAsync(_cancellation.Token).ConfigureAwait(false);
                         var writer = new StreamWriter(pipe, new UTF8Encoding(false));
@@ -44,7 +46,7 @@ namespace TestScheduler
                         writer.Flush();
                     }
                 }
-                catch (OperationCanceledException)
+                catch (Exception) when (_cancellation.IsCancellationRequested)
                 {
                     return;
                 }
@@ -62,6 +64,10 @@ namespace TestScheduler
         public void Stop()
         {
             _cancellation.Cancel();
+            // Mono does not cancel a pending wait for a client; closing the pipe ends it. As in the
+            // command server, the process exits only after the loop has ended.
+            _pipe?.Dispose();
+            _serving?.Wait(TimeSpan.FromSeconds(5));
         }
 
         public void Dispose()
