@@ -123,7 +123,7 @@ namespace ClickScenarioEditor.Helpers
 
             // Only items inside an array get a remove button. The tooltip names the item, e.g.
             // "Remove Delay".
-            if (arrayView != null) arrayView.ChildRemoveButton(view, $"Remove {viewModel.Key}");
+            if (arrayView != null && view != null) arrayView.ChildRemoveButton(view, $"Remove {viewModel.Key}");
 
             return view;
         }
