@@ -124,8 +124,11 @@ namespace ClickScenarioEditor.Helpers
             {
                 // Each element is mapped by its own runtime type, so one list can hold several
                 // kinds of item. Reference-type elements may be cleared.
-                var nullable = !childObject.GetType().IsValueType;
-                PopulateChildren(viewModel.Key ?? "", childObject, viewModel.Assembly, childObject.GetType(), changedEventHandler, viewModel.Description, ref viewModel.Children, nullable);
+                // A null element is mapped by the collection's declared element type.
+                var childType = childObject?.GetType() ?? viewModel.Type.GetElementType() ?? viewModel.Type.GetGenericArguments().FirstOrDefault() ?? typeof(object);
+                childType = Nullable.GetUnderlyingType(childType) ?? childType;
+                var nullable = childObject == null || !childType.IsValueType;
+                PopulateChildren(viewModel.Key ?? "", childObject, viewModel.Assembly, childType, changedEventHandler, viewModel.Description, ref viewModel.Children, nullable);
             }
         }
 
