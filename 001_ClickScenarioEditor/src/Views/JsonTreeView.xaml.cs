@@ -42,9 +42,9 @@ namespace ClickScenarioEditor.Views
                 PopulateTree (dict, ref parent);
             }
             else {
-                // A null value throws here; values whose text is empty or whitespace get no leaf,
+                // A null value, or one whose text is empty or whitespace, gets no leaf,
                 // leaving a bare key node.
-                string s = kp.Value.ToString ();
+                string s = kp.Value?.ToString ();
                 if (!string.IsNullOrWhiteSpace (s))
                     parent.Items.Add (s);
             }
