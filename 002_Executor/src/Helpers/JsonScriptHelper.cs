@@ -27,8 +27,8 @@ namespace Executor.Helpers
                 using (var file = filepath.OpenText())
                     jsonFile = file.ReadToEnd();
                 
-                // An empty file is logged as an error but is not parsed, so defaults come back.
-                if (string.IsNullOrEmpty(jsonFile))
+                // An empty or blank file is logged as an error but is not parsed, so defaults come back.
+                if (string.IsNullOrWhiteSpace(jsonFile))
                 {
                     Log.Error("File <{0}> is empty", filepath);
                     return runSettings;
