@@ -73,6 +73,8 @@ public class PropEntry
             var b = ParseTo(value, JsonType.JsonBool);
             if (b != null)
                 _value = b;
+            if (_value == null)
+                _value = value;
         }
     }
 
