@@ -46,8 +46,10 @@ namespace SDKExerciserService.Driver.Collections
 
         internal void Clear()
         {
-            // Runs without the lock, so it can race with the other operations.
-            CellList.Clear();
+            lock (_syncObject)
+            {
+                CellList.Clear();
+            }
         }
 
         internal void AddOrUpdate(IDataCell cell)
@@ -74,11 +76,10 @@ namespace SDKExerciserService.Driver.Collections
 
             lock(_syncObject)
             {
-                // Where is lazy, so the list is actually read after the lock has been released,
-                // while the caller enumerates it.
+                // The query is materialized here, so the list is read while the lock is held.
                 result = CellList.Where(cell =>
                         state == DataPageCollection.SelectionState.All ||
-                        _selectionGroupStateMap[state].Contains(cell.State));
+                        _selectionGroupStateMap[state].Contains(cell.State)).ToList();
             }
 
             return result;
