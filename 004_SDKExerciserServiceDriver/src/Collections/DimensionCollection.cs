@@ -20,19 +20,18 @@ namespace SDKExerciserService.Driver.Collections
             // tree.
             if (dim < 0) { return; }
             
-            // The key is checked again under the lock so that only one list is created per
+            // The key is checked under the lock so that only one list is created per
             // dimension.
-            if (!this.DimensionDictionary.ContainsKey(dim))
+            DataCellList cellList;
+            lock (this._syncObject)
             {
-                lock (this._syncObject)
+                if (!this.DimensionDictionary.ContainsKey(dim))
                 {
-                    if (!this.DimensionDictionary.ContainsKey(dim))
-                    {
-                        this.DimensionDictionary.Add(dim, new DataCellList());
-                    }
+                    this.DimensionDictionary.Add(dim, new DataCellList());
                 }
+                cellList = this.DimensionDictionary[dim];
             }
-            this.DimensionDictionary[dim].AddOrUpdate(cell);
+            cellList.AddOrUpdate(cell);
         }
 
         /// <summary>
