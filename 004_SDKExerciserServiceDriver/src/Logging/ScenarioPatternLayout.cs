@@ -39,6 +39,7 @@ namespace SDKExerciserService.Driver.Logging
             this.AddConverter("vu", typeof(VuConverter));
             this.AddConverter("requestssent", typeof(RequestsSentConverter));
             this.AddConverter("stack", typeof(StackConverter));
+            this.ActivateOptions();
         }
     }
 
