@@ -28,6 +28,7 @@ namespace SDKExerciserService.Driver.Logging
             // Requests and Sessions, so a pattern must use these names.
             this.AddConverter("requestscount", typeof(RequestsConverter));
             this.AddConverter("sessionscount", typeof(SessionsConverter));
+            this.ActivateOptions();
         }
     }
 
