@@ -212,7 +212,7 @@ namespace SDKExerciserService.Driver.Workers
                                                 new Qlik.Engine.Communication.IO.Request(fpobject.Handle, "GetProperties"),
                                                 resp => wsresp = resp.Json);
 
-                                            var fpJsonXmlPropertiesDoc = JsonConvert.DeserializeXmlNode(wsresp.ToString(), "properties");
+                                            var fpJsonXmlPropertiesDoc = JsonConvert.DeserializeXmlNode(wsresp.ToString().Replace("$$hashKey", "hashkey"), "properties");
                                             var fpTitleNode = fpJsonXmlPropertiesDoc.SelectSingleNode("/properties/result/qProp/title");
                                             if (fpTitleNode != null )
                                             {
@@ -308,8 +308,8 @@ namespace SDKExerciserService.Driver.Workers
                 xmldoc.AppendChild(appNode);
 
                 // The file is written to the current directory and replaces any file of the same
-                // name. A title with characters not allowed in a path makes Save throw.
-                string applayoutfile = string.Format("{0}.xml", this.Config.App);
+                // name. Characters not allowed in a file name are replaced with underscores.
+                string applayoutfile = string.Format("{0}.xml", string.Join("_", this.Config.App.Split(System.IO.Path.GetInvalidFileNameChars())));
                 xmldoc.Save(applayoutfile);
                 Console.WriteLine("Applayout printed to {0}", applayoutfile);
             }
