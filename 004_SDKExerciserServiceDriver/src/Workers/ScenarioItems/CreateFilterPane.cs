@@ -117,10 +117,11 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             await SheetObjects.SetObjectPositionAsync(State, filterpane.Id ?? filterpane.Info.Id, Col, Row, Colspan, Rowspan)
                 .EnqueueTask(State).ConfigureAwait(false);
 
-            // Null listbox settings leave just the empty pane, and the end notification is never
-            // sent on this path.
+            // Null listbox settings leave just the empty pane, and the end notification is sent
+            // right away on this path.
             if (ListboxProperties == null)
             {
+                DoNotifyEndAction(itemNumber, actionId, Id, "FilterPane");
                 return;
             }
 
@@ -142,7 +143,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             // All listboxes must finish before the pane is fetched again, so the fetch sees the
             // complete pane.
             await State.WaitAll();
-            State.EnqueueTask(State.GetObjectAsync(filterpane.Id));
+            State.EnqueueTask(State.GetObjectAsync(filterpane.Id ?? filterpane.Info.Id));
             await State.WaitAll();
             // End is reported only after every queued listbox and the final fetch have completed.
             DoNotifyEndAction(itemNumber, actionId, Id, "FilterPane");
