@@ -128,7 +128,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
           // after them.
           var listbox = isField
             ? await SessionObjects.GetOrCreateFieldListboxAsync(State, Field).EnqueueTask(State).ConfigureAwait(false)
-            : await SessionObjects.GetOrCreateDimensionSessionListboxAsync(State, Field).EnqueueTask(State).ConfigureAwait(false);
+            : await SessionObjects.GetOrCreateDimensionSessionListboxAsync(State, dimensionList.Items.First(dc => dc.Data.Title.Equals(Field)).Info.Id).EnqueueTask(State).ConfigureAwait(false);
 
           if (listbox == null)
           {
