@@ -237,7 +237,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                     var cellsCount = filteredCells.Count;
                     var maxCnt = (Max > cellsCount) ? cellsCount : Max;
                     var minCnt = (Min > maxCnt) ? maxCnt : Min;
-                    var selectCount = (minCnt == maxCnt) ? minCnt : State.Random.Next(minCnt, maxCnt);
+                    var selectCount = (minCnt == maxCnt) ? minCnt : State.Random.Next(minCnt, maxCnt + 1);
 
                     var selectionCellList = new List<NxSelectionCell>();
 
@@ -444,9 +444,16 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                 else if (currentCell.Type == NxDimCellType.NxDimCellTotal)
                 {
                     // A total row is listed at the parent's column (col - 1) and takes the
-                    // parent's expand and collapse flags. This relies on a total always having a
-                    // parent cell.
-                    flatList.Add(new Tuple<int, int, bool, bool>(row++, col - 1, parent.CanExpand, parent.CanCollapse));
+                    // parent's expand and collapse flags. A top-level total has no parent, so it
+                    // only takes up its row.
+                    if (parent != null)
+                    {
+                        flatList.Add(new Tuple<int, int, bool, bool>(row++, col - 1, parent.CanExpand, parent.CanCollapse));
+                    }
+                    else
+                    {
+                        row++;
+                    }
                 }
 
                 var subNodes = currentCell.SubNodes.ToList();
