@@ -374,7 +374,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
 
         /// <summary>
         /// max is the number of candidates. The result is clamped into Min..Max and also kept no
-        /// larger than max. For example, Min=2, Max=10 and max=4 gives Random.Next(2, 4). If max is
+        /// larger than max. For example, Min=2, Max=10 and max=4 gives Random.Next(2, 5). If max is
         /// 0, the result is 0.
         /// </summary>
         private int GetSelectQty(int max)
@@ -387,7 +387,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             // if possibilities are the same don't use random number generator
             return minOrPossible == maxOrPossible
                 ? minOrPossible
-                : State.Random.Next(minOrPossible, maxOrPossible);
+                : State.Random.Next(minOrPossible, maxOrPossible + 1);
         }
 
         /// <summary>
