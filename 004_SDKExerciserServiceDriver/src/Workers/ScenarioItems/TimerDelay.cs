@@ -156,9 +156,9 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             switch (this.Distribution)
             {
                 case DistributionType.Exponential:
-                    // Here Param1 goes to the Exponential constructor as its only parameter and
+                    // Here the rate 1/Param1 goes to the Exponential constructor as its only parameter and
                     // Param2 is ignored; ExecuteAction uses the sample directly as seconds.
-                    this.MathDistribution = new Exponential(this.Param1);
+                    this.MathDistribution = new Exponential(1.0 / this.Param1);
                     break;
                 case DistributionType.Gaussian:
                     // Param2 is passed as the second Normal parameter, so a negative Param2 makes
