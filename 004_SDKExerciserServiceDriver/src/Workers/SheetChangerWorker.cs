@@ -56,9 +56,8 @@ namespace SDKExerciserService.Driver.Workers
                 // Create a session object
                 var session = Session.WithApp(appIdentifier); 
                 session.SessionToken = state.AppSessionName;
-                // The application path is set from the app name here, while the other workers use
-                // the app id.
-                session.ApplicationPath = appIdentifier.AppName;
+                // The application path is set from the app id, as in the other workers.
+                session.ApplicationPath = appIdentifier.AppId;
 
                 await new ConnectWebSocket { State = state }.ExecuteAction(itemNumber);
 
