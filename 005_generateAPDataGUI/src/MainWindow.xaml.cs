@@ -38,6 +38,7 @@ namespace generateAPDataGUI
             // source.
             var stream = new MemoryStream();
             Properties.Resources.ArrivalPatternGui.Save(stream); 
+            stream.Position = 0;
             Icon = BitmapFrame.Create(stream);
 
             // DataContext is set first so the bindings in the XAML resolve against this same
