@@ -199,7 +199,7 @@ namespace SDKExerciserConsole
 
         /// <summary>
         /// 001's DoGetAppStructure: after the handshake it sends the config as one JSON line and reads
-        /// to the end the AppStructure JSON, or "ERROR:&lt;message&gt;".
+        /// back one line: the AppStructure JSON, or "ERROR:&lt;message&gt;".
         /// </summary>
         private static ExitCode GetAppStructure(string pipename)
         {

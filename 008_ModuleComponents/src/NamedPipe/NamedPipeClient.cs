@@ -186,9 +186,9 @@ namespace ModuleComponents.NamedPipe
                 return ReadMsgLegacy();
             }
 
-            // ReadToEnd returns only after the server closes its end. This path therefore collects
-            // everything until disconnect, not a single message.
-            return _reader != null ? _reader.ReadToEnd() : string.Empty;
+            // ReadLine returns one line-delimited message, blocking until a line arrives or the
+            // pipe closes.
+            return _reader != null ? _reader.ReadLine() : string.Empty;
         }
         
         private string ReadMsgLegacy()
