@@ -41,7 +41,17 @@ namespace ModuleComponents.NamedPipe
             }
 
             var inBuffer = new byte[b];
-            _ioStream.Read(inBuffer, 0, b);
+            var read = 0;
+            while (read < b)
+            {
+                var n = _ioStream.Read(inBuffer, read, b - read);
+                if (n <= 0)
+                {
+                    break;
+                }
+
+                read += n;
+            }
 
             return _streamEncoding.GetString(inBuffer);
         }
