@@ -44,9 +44,13 @@ namespace TestScheduleEditor.Converters
                 {
                     return true;
                 }
+                else if (result == 0)
+                {
+                    return false;
+                }
                 else
                 {
-                    // Null rather than false is returned for a partial or empty selection, which a
+                    // Null is returned for a partial selection, which a
                     // three-state checkbox shows as indeterminate.
                     return null;
                 }
