@@ -131,7 +131,8 @@ namespace TestScheduleEditor.ViewModels
         {
             // A new source is made for each scan. It is kept in a field so OnCancel can stop the
             // scan.
-            _cancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = new CancellationTokenSource();
+            _cancellationTokenSource = cancellationTokenSource;
             var runningInstances = new ConcurrentDictionary<int, ServerInfo>();
 
             try
@@ -143,22 +144,22 @@ namespace TestScheduleEditor.ViewModels
                 {
                     var client = new TestSchedulerSentinelClient(runningInstances);
                     clients.Add(client);
-                    client.Run(_cancellationTokenSource.Token);
+                    client.Run(cancellationTokenSource.Token);
 
                     client = new TestSchedulerSentinelClient(runningInstances);
                     clients.Add(client);
-                    client.Run(_cancellationTokenSource.Token);
+                    client.Run(cancellationTokenSource.Token);
 
                     client = new TestSchedulerSentinelClient(runningInstances);
                     clients.Add(client);
-                    client.Run(_cancellationTokenSource.Token);
+                    client.Run(cancellationTokenSource.Token);
                 }
 
                 // The scan lasts three seconds unless OnCancel cancels the token first.
                 // ConfigureAwait(false) lets the rest of this method run off the calling context.
-                await Task.Delay(TimeSpan.FromSeconds(3), _cancellationTokenSource.Token).ConfigureAwait(false);
+                await Task.Delay(TimeSpan.FromSeconds(3), cancellationTokenSource.Token).ConfigureAwait(false);
                 // Cancelling after the delay tells every client started above to stop.
-                _cancellationTokenSource.Cancel();
+                cancellationTokenSource.Cancel();
             }
             catch (OperationCanceledException)
             {
@@ -167,8 +168,8 @@ namespace TestScheduleEditor.ViewModels
             {
                 // This runs whether the delay finished or was cancelled. Clearing the field makes
                 // later OnCancel and Dispose calls skip the disposed source.
-                _cancellationTokenSource.Dispose();
-                _cancellationTokenSource = null;
+                cancellationTokenSource.Dispose();
+                Interlocked.CompareExchange(ref _cancellationTokenSource, null, cancellationTokenSource);
             }
 
             // The dictionary is keyed by PID, so an instance reported by several clients yields
@@ -333,10 +334,11 @@ namespace TestScheduleEditor.ViewModels
             if (!disposing)
                 return;
             // The field is non-null only while a scan is running.
-            if (_cancellationTokenSource != null)
+            var cancellationTokenSource = Interlocked.Exchange(ref _cancellationTokenSource, null);
+            if (cancellationTokenSource != null)
             {
-                _cancellationTokenSource.Dispose();
-                _cancellationTokenSource = null;
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
             }
         }
     }
