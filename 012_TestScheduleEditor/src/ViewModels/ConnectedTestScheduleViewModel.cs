@@ -43,7 +43,7 @@ namespace TestScheduleEditor.ViewModels
 			try {
 				// Five is passed along with both pipe tokens; a connection failure arrives as an
 				// ApplicationException.
-				await TryConnectClients(NotificationPipeToken, CommandPipeToken, 5).ConfigureAwait(false);
+				await TryConnectClients(NotificationPipeToken, CommandPipeToken, 5).ConfigureAwait(true);
 				CurrentState = ExecutionState.Connected;
 			}
 			catch (ApplicationException exception) {
