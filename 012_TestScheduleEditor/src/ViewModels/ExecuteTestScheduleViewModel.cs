@@ -110,6 +110,7 @@ namespace TestScheduleEditor.ViewModels
                 // returns to the caller's context before LoadScheduledTasks touches the bound
                 // collection.
                 _testSchedule = await System.Threading.Tasks.Task.Run(()=> TestScheduleDTO.Deserialize(ScriptFile));
+                LoadScheduledTasks();
             }
             catch (Exception e)
             {
@@ -127,7 +128,6 @@ namespace TestScheduleEditor.ViewModels
                                           });
                 return false;
             }
-            LoadScheduledTasks();
             return true;
         }
 
@@ -135,7 +135,7 @@ namespace TestScheduleEditor.ViewModels
         {
             ScheduledTasks.Clear();
             // Duplicate task ids make ToDictionary throw, and a CustomOrder id with no matching
-            // task throws KeyNotFoundException. Both happen outside the try in LoadScriptFile.
+            // task throws KeyNotFoundException. Both are caught by the try in LoadScriptFile.
             var tasks = _testSchedule.ScheduledTasks.ToDictionary(t => t.Id, MakeTask);
             // A non-empty CustomOrder decides both the order and which tasks appear. Tasks it does
             // not list are not shown.
