@@ -135,7 +135,8 @@ namespace TestScheduleEditor.ViewModels
 				return;
 
 			SearchableItem item = _searchList[_currentIndex];
-			ReplaceInItem(item);
+			if (SearchItemMatch(item, SearchString, MatchCase, MatchWholeWord, SelectedColumn))
+				ReplaceInItem(item);
 			FindItem(SearchType.ForwardSkipCurrent);
 		}
 
@@ -526,7 +527,7 @@ namespace TestScheduleEditor.ViewModels
 					if (_source is ValueHolder)
 						return (_source as ValueHolder).Value?.ToString() ?? string.Empty;
 
-					return _source.ToString();
+					return _source?.ToString() ?? string.Empty;
 				}
 				set
 				{
