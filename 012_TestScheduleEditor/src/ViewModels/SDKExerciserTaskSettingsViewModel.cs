@@ -208,7 +208,9 @@ namespace TestScheduleEditor.ViewModels
 
             // The path is stored before loading, so a file that fails to parse still stays
             // selected, with a warning shown.
-            await LoadSettingsFromFileAsync(scriptFile);
+            await LoadSettingsFromFileAsync(Path.IsPathRooted(scriptFile)
+                ? scriptFile
+                : Path.GetFullPath(Path.Combine(Settings.BaseDirectory, scriptFile)));
             _resetOverridesCommand.RaiseCanExecuteChanged();
         }
 
