@@ -72,9 +72,9 @@ namespace TestScheduler.Tasks
         public Task DoTask(IEventAggregator eventAggregator, CancellationToken cancellationToken)
         {
 #pragma warning disable 4014
-            // StartNew returns the outer Task wrapping RunRestartTask; callers get Task<Task>
-            // typed as Task, so awaiting it does not wait for the restart.
-            return Task.Factory.StartNew<Task>(ea => RunRestartTask((IEventAggregator) ea, cancellationToken), eventAggregator);
+            // StartNew returns the outer Task wrapping RunRestartTask; it is unwrapped so
+            // awaiting it waits for the restart.
+            return Task.Factory.StartNew<Task>(ea => RunRestartTask((IEventAggregator) ea, cancellationToken), eventAggregator).Unwrap();
 #pragma warning restore 4014
         }
 
