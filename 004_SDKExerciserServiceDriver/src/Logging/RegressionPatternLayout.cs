@@ -21,6 +21,7 @@ namespace SDKExerciserService.Driver.Logging
             // Overrides the built-in %message so it reads the "Message" property instead of the
             // null event message.
             this.AddConverter("message", typeof(MessageConverter));
+            this.ActivateOptions();
         }
     }
 
