@@ -28,7 +28,15 @@ namespace TestScheduleEditor.ViewModels
             {
                 try
                 {
-                    _testScheduleDTO = TestScheduleDTO.Deserialize(FileName);
+                    // A custom order naming a missing task, or a repeated task id, fails the open
+                    // as an unreadable file does, before any row is shown.
+                    var schedule = TestScheduleDTO.Deserialize(FileName);
+                    var tasks = schedule.ScheduledTasks.ToDictionary(t => t.Id, MakeTask);
+                    var order = schedule.Settings.CustomOrder != null && schedule.Settings.CustomOrder.Count > 0
+                        ? schedule.Settings.CustomOrder
+                        : schedule.ScheduledTasks.Select(t => t.Id).ToList();
+                    ScheduledTasksEx.AddRange(order.Select(id => tasks[id]).ToList());
+                    _testScheduleDTO = schedule;
                 }
                 catch (Exception e)
                 {
@@ -41,12 +49,6 @@ namespace TestScheduleEditor.ViewModels
                     return;
                 }
             }
-
-            var tasks = _testScheduleDTO.ScheduledTasks.ToDictionary(t => t.Id, MakeTask);
-            var order = _testScheduleDTO.Settings.CustomOrder != null && _testScheduleDTO.Settings.CustomOrder.Count > 0
-                ? _testScheduleDTO.Settings.CustomOrder
-                : _testScheduleDTO.ScheduledTasks.Select(t => t.Id).ToList();
-            ScheduledTasksEx.AddRange(order.Select(id => tasks[id]));
 
             OnPropertyChanged((string)null);
             IsDirty = false;
