@@ -88,6 +88,7 @@ namespace Tests.Driver
             @"{""action"":""TimerDelay"",""distribution"":""Constant"",""param1"":0.01}",
             @"{""action"":""CreateChart"",""objectType"":""barchart"",""dimensions"":[{""fields"":[""Year""]}],""measures"":[{""measure"":""Sum(Sales)"",""sort"":{},""numFormat"":{}}],""settings"":{}}",
             @"{""action"":""CreateChart"",""objectType"":""table"",""dimensions"":[{""fields"":[""Year""]}],""measures"":[{""measure"":""Sum(Sales)"",""sort"":{},""numFormat"":{}}],""settings"":{}}",
+            @"{""action"":""CreateFilterPane"",""title"":""Filters""}",
             @"{""action"":""CreateBookmark"",""title"":""Mine {session}""}",
             @"{""action"":""ApplyBookmark"",""title"":""North""}",
             @"{""action"":""CloneObject"",""name"":""bar-1""}",
@@ -107,7 +108,7 @@ namespace Tests.Driver
         {
             Run(NewConfig(Config.WorkerEnum.ScenarioWorker, EveryAction), scheduler);
 
-            var actions = new[] { "OpenApp", "ChangeSheet", "Select", "ClearAll", "TimerDelayItem", "CreateBarchart", "CreateTable", "CreateBookmark", "ApplyBookmark", "CloneObject", "DestroyObject", "GlobalSearch", "PivotTableAction", "Reload", "Save" };
+            var actions = new[] { "OpenApp", "ChangeSheet", "Select", "ClearAll", "TimerDelayItem", "CreateBarchart", "CreateTable", "CreateFilterPane", "CreateBookmark", "ApplyBookmark", "CloneObject", "DestroyObject", "GlobalSearch", "PivotTableAction", "Reload", "Save" };
             var expected = actions.Select(a => a == "ChangeSheet" || a == "Select" ? 4 : 2).ToArray();
             var events = WaitFor(e => actions.Select(a => DriverLog.Ends(e, a + (a == "TimerDelayItem" ? "" : " #")).Length).SequenceEqual(expected));
             Assert.Equal("", DriverLog.Errors(events));
@@ -193,6 +194,19 @@ namespace Tests.Driver
                 .Select(e => string.Join(",", JArray.Parse(DriverLog.Prop(e, "Details").Split(':').Last()).Select(t => (int)t).OrderBy(i => i))).ToArray();
             // North in 2021 sold bikes and helmets only.
             Assert.Equal(new[] { "0,1,2", "0,1" }, products);
+        }
+
+        [Fact]
+        public void ARandomSelectionCountRangesUpToItsMax()
+        {
+            var select = @"{""action"":""Select"",""name"":""lb-product"",""type"":""RandomFromAll"",""min"":1,""max"":2}";
+            var config = NewConfig(Config.WorkerEnum.ScenarioWorker, EveryAction[0], select, select, select, select, select, select);
+            config.Iterations = 1;
+            Run(config);
+            var selects = WaitFor(e => DriverLog.Ends(e, "Select #").Length == 6);
+            var counts = DriverLog.Ends(selects, "Select #").Select(e => JArray.Parse(DriverLog.Prop(e, "Details").Split(':').Last()).Count).ToArray();
+            Assert.All(counts, c => Assert.InRange(c, 1, 2));
+            Assert.Contains(2, counts);
         }
 
         [Fact]

@@ -104,6 +104,7 @@ namespace Tests.Driver
         [InlineData(TimerDelay.DistributionType.Uniform, 0.05, 0.02, 30, 70)]
         [InlineData(TimerDelay.DistributionType.Gaussian, 0.05, 0.001, 40, 60)]
         [InlineData(TimerDelay.DistributionType.Poisson, 0.0001, 0, 0, 0)]
+        [InlineData(TimerDelay.DistributionType.Exponential, 0.3, 0, 0, 2000)]
         public async Task ThinkTimesAreDrawnFromTheirDistribution(TimerDelay.DistributionType distribution, double param1, double param2, double minMs, double maxMs)
         {
             DriverLog.Clear();

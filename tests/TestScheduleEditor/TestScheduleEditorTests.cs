@@ -73,6 +73,7 @@ namespace Tests.TestScheduleEditorTests
             Set(vm, "_testScheduleDTO", new TestScheduleDTO());
             Set(vm, "_scheduledTasksEx", new TrulyObservableCollection<ExpandoObject>());
             Set(vm, "<SelectedItemsEx>k__BackingField", new ObservableCollection<ExpandoObject>());
+            Set(vm, "<WarningNotification>k__BackingField", new InteractionRequest<INotification>());
             vm.FileName = file;
             vm.OnLoad();
             return vm;
@@ -110,6 +111,19 @@ namespace Tests.TestScheduleEditorTests
             Assert.Equal("host2", ((RestartQSSTaskSettingsDTO)Saved(saved, 2).Settings).Server);
             Assert.Equal(new[] { 2, 1 }, saved.Settings.CustomOrder);
             Assert.False(vm.IsDirty);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ACustomOrderNamingAMissingTaskFailsTheOpenWithAWarning()
+        {
+            var file = files.Write(new List<int> { 1, 2 }, Files.Task(1, true, TriggerType.TimeOffset, Files.At(0)));
+            Assert.Empty(Open(file).ScheduledTasksEx);
+
+            var execute = new ExecuteTestScheduleViewModel(new EventAggregator()) { ScriptFileInfo = new FileInfo(file) };
+            string warning = null;
+            execute.WarningNotification.Raised += (s, e) => warning = e.Context.Title;
+            Assert.False(await (System.Threading.Tasks.Task<bool>)typeof(ExecuteTestScheduleViewModel).GetMethod("LoadScriptFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(execute, null));
+            Assert.Equal("Failed to open the file", warning);
         }
 
         [Fact]
