@@ -131,7 +131,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
                         finalResultTask = State.Doc.SearchResultsAsync(searchOptions, termList, searchPage).EnqueueTask(State);
                         // The 250 ms pause between keystrokes paces the requests; cancelling the
                         // session token ends the typing early by throwing here.
-                        await Task.Delay(250, State.CancellationToken);
+                        await Task.Delay(GlobalValues.TYPER_DELAY, State.CancellationToken);
                     }
 
                     finishedTerms.Add(term);

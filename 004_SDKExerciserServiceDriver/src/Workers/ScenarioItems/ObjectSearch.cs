@@ -164,7 +164,7 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
         var searchfor = SearchTerm.Substring(0, i);
         if (i != 1)
         {
-          await Task.Delay(250);
+          await Task.Delay(GlobalValues.TYPER_DELAY);
         }
         if (i == SearchTerm.Length)
         {
