@@ -41,9 +41,8 @@ namespace TestScheduleEditor.ViewModels
 			// than started here.
 			_notificationClient.TaskPlanCompletedReceived += (s, e) => StopExecution();
 			try {
-				// Five is passed along with both pipe tokens; a connection failure arrives as an
-				// ApplicationException.
-				await TryConnectClients(NotificationPipeToken, CommandPipeToken, 5).ConfigureAwait(true);
+				// A connection failure arrives as an ApplicationException.
+				await TryConnectClients(NotificationPipeToken, CommandPipeToken, MAX_CONNECT_RETRIES).ConfigureAwait(true);
 				CurrentState = ExecutionState.Connected;
 			}
 			catch (ApplicationException exception) {
