@@ -58,6 +58,7 @@ namespace SDKExerciserService.Driver.Workers
                 session.SessionToken = state.AppSessionName;
                 // The application path is set from the app id, as in the other workers.
                 session.ApplicationPath = appIdentifier.AppId;
+                state.Session = session;
 
                 await new ConnectWebSocket { State = state }.ExecuteAction(itemNumber);
 
