@@ -65,10 +65,10 @@ namespace ClickScenarioEditor
 			Config = SdkExerciserDriverAssembly.CreateInstance(configType.FullName);
 
 			Type scenarioItemType = SdkExerciserDriverAssembly.GetType(GetScenarioItemName());
-			// Every concrete class deriving from the scenario item base type gets one instance;
-			// each needs a public parameterless constructor or CreateInstance throws.
+			// Every concrete class deriving from, or implementing, the scenario item base type gets
+			// one instance; each needs a public parameterless constructor or CreateInstance throws.
 			var scenarioItemTypes = SdkExerciserDriverAssembly.GetTypes().Where(type =>
-					type.IsClass && !type.IsAbstract && !type.IsInterface && type.IsSubclassOf(scenarioItemType));
+					type.IsClass && !type.IsAbstract && !type.IsInterface && type != scenarioItemType && scenarioItemType.IsAssignableFrom(type));
 
 			ScenarioItemList = scenarioItemTypes.Select(x => SdkExerciserDriverAssembly.CreateInstance(x.FullName)).ToList();
 		}
@@ -335,8 +335,7 @@ namespace ClickScenarioEditor
 
 			//Get dimension from library
 			var dimensionLibrary = (string)(child.GetValue("DimensionLibraryId", StringComparison.InvariantCultureIgnoreCase) ?? string.Empty);
-			// Library lookups need a non-null library; GetObjectFromLibrary dereferences it
-			// without checking.
+			// Without a library section GetObjectFromLibrary finds nothing and the lookup is skipped.
 			if (!string.IsNullOrWhiteSpace(dimensionLibrary))
 			{
 				if (GetObjectFromLibrary(dimensionLibrary, library, LibraryType.Dimension) is JObject libraryDimension)
@@ -457,7 +456,7 @@ namespace ClickScenarioEditor
 		/// </summary>
 		private static JToken GetObjectFromLibrary(string id, JObject library, LibraryType requestedType = LibraryType.Any)
 		{
-			if (!(library.GetValue(id, StringComparison.InvariantCultureIgnoreCase) is JObject libraryObj)) return null;
+			if (!(library?.GetValue(id, StringComparison.InvariantCultureIgnoreCase) is JObject libraryObj)) return null;
 
 			var currentType = (string)(libraryObj.GetValue("type", StringComparison.InvariantCultureIgnoreCase) ?? string.Empty);
 			if (requestedType != LibraryType.Any && !requestedType.ToString().Equals(currentType, StringComparison.InvariantCultureIgnoreCase))

@@ -132,6 +132,9 @@ namespace ClickScenarioEditorTests
             Assert.False(vm.Saved);
             Assert.Equal(new[] { "fp-2", "pivot-1", "line-1" }, objectIds.Ids.Select(o => o.ToString().Split(' ')[0]));
             Assert.Throws<System.ComponentModel.WarningException>(() => vm.ExerciserAssembly.ParseAppStructureResults("ERROR: no app"));
+            // A reply without a library section skips what refers to it.
+            vm.ExerciserAssembly.ParseAppStructureResults(@"{""sheets"": {""s"": {""Children"": [{""Id"": ""v"", ""DimensionLibraryId"": ""d"", ""Measures"": [{""libraryid"": ""m""}, {""Measure"": ""Sum(X)""}]}]}}}");
+            Assert.Equal(new[] { "Sum(X)" }, vm.ExerciserAssembly.Sheets.Single().Children.Single().Measure);
         }
     }
 }
