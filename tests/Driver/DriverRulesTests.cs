@@ -116,6 +116,14 @@ namespace Tests.Driver
             Assert.All(DriverLog.Ends(ends, "TimerDelayItem"), e => Assert.InRange(double.Parse(DriverLog.Prop(e, "ResponseTimeFrac"), System.Globalization.CultureInfo.InvariantCulture), minMs, maxMs));
         }
 
+        [Fact(Timeout = 20000)]
+        public async Task ANegativeRandomThinkTimeDoesNotWait()
+        {
+            var delay = new TimerDelay { Distribution = TimerDelay.DistributionType.Gaussian, Param1 = -0.05, Param2 = 0.001 };
+            delay.SetState(new SessionState(CancellationToken.None) { Random = new Random(1) });
+            await delay.ExecuteAction(0);
+        }
+
         [Fact]
         public void ANegativeSpreadIsRefusedWhenTheDelayIsSetUp()
         {

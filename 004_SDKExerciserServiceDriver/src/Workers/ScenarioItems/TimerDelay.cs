@@ -231,9 +231,13 @@ namespace SDKExerciserService.Driver.Workers.ScenarioItems
             // handle infinite delay
             var waitTime = delay;
             // A negative sample, possible from Gaussian or a uniform range that goes below zero,
-            // would make Task.Delay throw. It becomes -1 ms, which Task.Delay treats as waiting
-            // forever; only the CancellationToken ends the wait.
-            if (delay.TotalMilliseconds < 0)
+            // would make Task.Delay throw, so it does not wait. A negative Constant becomes -1 ms,
+            // which Task.Delay treats as waiting forever; only the CancellationToken ends the wait.
+            if (delay.TotalMilliseconds < 0 && this.Distribution != DistributionType.Constant)
+            {
+                waitTime = TimeSpan.Zero;
+            }
+            else if (delay.TotalMilliseconds < 0)
             {
                 ScenarioLogger.LogError(this.State, "Infinite think time used, consider replacing with MessageLoop action to avoid socket timeout", ScenarioLogger.ErrorLevel.WARNING, this.Action, actionId);
                 waitTime = TimeSpan.FromMilliseconds(-1); // infinite wait
