@@ -61,6 +61,11 @@ namespace ExecutorTools
                 executor.DoStop();
                 WaitFor(() => executor.Executing == false);
                 Assert.Equal((int)SDKExerciserService.Driver.Logging.GlobalValues.ExitCode.Cancelled & 0xFF, process.ExitCode);
+
+                // Stop once the run has ended leaves the executor ready for the next run.
+                executor.DoStop();
+                Thread.Sleep(1000);
+                Assert.Equal(false, executor.Executing);
             }
             finally
             {

@@ -235,23 +235,26 @@ namespace Executor.ViewModels
         {
             get
             {
-                int count = DataReceivedList.Count;
-                int start = count - OutputLinesShown;
-                start = start < 0
-                    ? 0
-                    : start;
-                int end = OutputLinesShown;
-                end = end > count
-                    ? count
-                    : end;
-                List<string> lines = DataReceivedList.GetRange(start, end);
-                return string.Join(Environment.NewLine, lines);
+                lock (DataReceivedList)
+                {
+                    int count = DataReceivedList.Count;
+                    int start = count - OutputLinesShown;
+                    start = start < 0
+                        ? 0
+                        : start;
+                    int end = OutputLinesShown;
+                    end = end > count
+                        ? count
+                        : end;
+                    List<string> lines = DataReceivedList.GetRange(start, end);
+                    return string.Join(Environment.NewLine, lines);
+                }
             }
         }
 
         /// <summary>
-        /// Filled by the process output callbacks, which run off the UI thread. It is cleared at
-        /// the start of each run.
+        /// Filled by the process output callbacks, which run off the UI thread, under a lock on
+        /// the list. It is cleared at the start of each run.
         /// </summary>
         public readonly List<string> DataReceivedList;
 
@@ -336,7 +339,8 @@ namespace Executor.ViewModels
 
             // Cleared before validation, so a run that aborts on a check still empties the
             // previous output.
-            DataReceivedList.Clear();
+            lock (DataReceivedList)
+                DataReceivedList.Clear();
 
             if (SdkExerciserExecutable == null)
             {
@@ -507,9 +511,11 @@ namespace Executor.ViewModels
 
             // Stop sets Executing to null, then tries a pipe cancel, falling back to a kill. After
             // TimeoutBeforeProcessKilled ms it kills anyway, unless _process now holds a different
-            // pid because a newer run replaced it.
+            // pid because a newer run replaced it. A run that has already ended is left as it is.
             _cancelExecution = () =>
             {
+                if (_process.HasExited)
+                    return;
                 Task.Run(() =>
             {
                 Log.Info("Executor: Trying to cancel sdkexericser process");
@@ -545,7 +551,8 @@ namespace Executor.ViewModels
         {
             try
             {
-                DataReceivedList.Add(data);
+                lock (DataReceivedList)
+                    DataReceivedList.Add(data);
                 OnPropertyChanged(nameof(Output));
             }
             catch (Exception e)
@@ -631,6 +638,7 @@ namespace Executor.ViewModels
             try
             {
                 using (var file = new StreamWriter(targetPath))
+                lock (DataReceivedList)
                     DataReceivedList.ForEach(file.WriteLine);
             }
             catch (Exception e)
