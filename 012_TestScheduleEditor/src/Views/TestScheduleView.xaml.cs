@@ -55,9 +55,14 @@ namespace TestScheduleEditor.Views
 
 			string baseDirectory = ((TestScheduleViewModel)DataContext).GetBaseDirectory();
 			// A relative log folder is resolved against the view model's base directory, so the
-			// dialog opens where the schedule would actually write.
-			string path = System.IO.Path.IsPathRooted(tbLogFolder.Text) ?
-				tbLogFolder.Text : System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDirectory, tbLogFolder.Text));
+			// dialog opens where the schedule would actually write; text that is no path leaves
+			// the dialog at its default location.
+			string path = null;
+			try {
+				path = System.IO.Path.IsPathRooted(tbLogFolder.Text) ?
+					tbLogFolder.Text : System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDirectory, tbLogFolder.Text));
+			} catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException) {
+			}
 			// The dialog is only preselected when the folder exists; otherwise it opens at its
 			// default location.
 			if (!string.IsNullOrEmpty(path) && System.IO.Directory.Exists(path)) {
